@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace DordaNo
+{
+    public partial class MainForm : Form
+    {
+        private async Task ProcessImageDataUrlFromAvatarAsync(string dataUrl, string sourceHint, string fileName)
+        {
+            if (string.IsNullOrEmpty(dataUrl)) return;
+
+            _activeDrawerTab = "AVATAR";
+            _rightDrawer.Visible = true;
+            UpdateRightTabVisuals();
+
+            _pendingAvatarImageUrl = dataUrl;
+            _pendingAvatarSourceHint = sourceHint ?? "";
+            _pendingAvatarFileName = fileName ?? "";
+
+            await EnsureDrawerWebViewAsync("AVATAR");
+
+            if (_drawerReady && _drawerWebView != null && _drawerWebView.CoreWebView2 != null)
+            {
+                // The values are copied and the pending fields cleared before the await, so this
+                // image is not sent again later. If the drawer is not ready, the image stays
+                // pending.
+                var capturedUrl = _pendingAvatarImageUrl;
+                var capturedHint = _pendingAvatarSourceHint;
+                var capturedName = _pendingAvatarFileName;
+
+                _pendingAvatarImageUrl = "";
+                _pendingAvatarSourceHint = "";
+                _pendingAvatarFileName = "";
+
+                await SendCapturedImageToDrawerAsync(capturedUrl, capturedHint, capturedName);
+            }
+        }
+
+        private async Task SendCapturedImageToDrawerAsync(string dataUrl, string sourceHint, string fileName)
+        {
+            if (_drawerWebView == null || _drawerWebView.CoreWebView2 == null) return;
+
+            try
+            {
+                var serializer = new JavaScriptSerializer();
+                // Image data URLs can be far longer than the serializer's default length limit,
+                // which would make Serialize throw.
+                serializer.MaxJsonLength = int.MaxValue;
+
+                // Serialize turns each value into a quoted, escaped JavaScript string literal, so
+                // the values can be placed directly into the script text.
+                string urlJson = serializer.Serialize(dataUrl ?? "");
+                string hintJson = serializer.Serialize(sourceHint ?? "");
+                string nameJson = serializer.Serialize(fileName ?? "");
+
+                // Each drawer function is checked before it is called, so the script does nothing
+                // if the drawer page has not defined it yet.
+                string js =
+                    "if(window.EsaRightDrawer){" +
+                    "window.EsaRightDrawer.setTab('AVATAR');" +
+                    "if(window.EsaRightDrawer.receiveCapturedImage){" +
+                    "window.EsaRightDrawer.receiveCapturedImage(" + urlJson + "," + hintJson + "," + nameJson + ");" +
+                    "}" +
+                    "}";
+
+                await _drawerWebView.CoreWebView2.ExecuteScriptAsync(js);
+            }
+            catch { }
+        }
+
+        private async Task HandleExternalVideoDropToGabungkanDrawerAsync(IDataObject data)
+        {
+            if (data == null) return;
+
+            try
+            {
+                if (data.GetDataPresent(DataFormats.FileDrop))
+                {
+                    string[] files = data.GetData(DataFormats.FileDrop) as string[];
+                    if (files != null)
+                    {
+                        bool handledLocal = false;
+                        foreach (string localPath in files)
+                        {
+                            if (File.Exists(localPath) && IsSupportedVideoFile(localPath))
+                            {
+                                byte[] localBytes = File.ReadAllBytes(localPath);
+                                string ext = Path.GetExtension(localPath).ToLowerInvariant();
+                                // .webm and .mov have their own types. Any other supported
+                                // extension is sent as video/mp4.
+                                string mime = ext == ".webm" ? "video/webm" : (ext == ".mov" ? "video/quicktime" : "video/mp4");
+                                await StreamVideoBytesToGabungkanAsync(localBytes, Path.GetFileName(localPath), mime);
+                                handledLocal = true;
+                            }
+                        }
+
+                        // Text formats are read only when no dropped file was a supported video. A
+                        // drop made only of unsupported files still goes on to the text checks.
+                        if (handledLocal) return;
+                    }
+                }
+
+                string dropped = "";
+
+                if (data.GetDataPresent(DataFormats.UnicodeText))
+                {
+                    dropped = ((data.GetData(DataFormats.UnicodeText) as string) ?? "").Trim();
+                }
+                else if (data.GetDataPresent(DataFormats.Text))
+                {
+                    dropped = ((data.GetData(DataFormats.Text) as string) ?? "").Trim();
+                }
+
+                if (dropped.StartsWith("JARVIS_VIDEO_DROP:", StringComparison.Ordinal))
+                {
+                    string token = dropped.Substring("JARVIS_VIDEO_DROP:".Length).Trim();
+                    await HandleResolveFlowVideoDropAsync(token, "");
+                    return;
+                }
+
+                if (dropped.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
+                    dropped.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                {
+                    await HandleResolveFlowVideoDropAsync("", dropped);
+                    return;
+                }
+
+                CoreWebView2Frame targetFrame = await OpenAndFindGabungkanVideoFrameAsync();
+            }
+            catch { }
+        }
+
+        private async Task<CoreWebView2Frame> OpenAndFindGabungkanVideoFrameAsync()
+        {
+            _activeDrawerTab = "TOOLS";
+            _rightDrawer.Visible = true;
+            UpdateRightTabVisuals();
+
+            await EnsureDrawerWebViewAsync("TOOLS");
+
+            // Waits at most 30 × 100 ms = 3 s for the drawer. The method carries on even if the
+            // drawer is still not ready.
+            for (int i = 0; i < 30 && !_drawerReady; i++)
+                await Task.Delay(100);
+
+            if (_drawerWebView != null && _drawerWebView.CoreWebView2 != null)
+            {
+                try
+                {
+                    await _drawerWebView.CoreWebView2.ExecuteScriptAsync(
+                        "if(window.EsaRightDrawer && window.EsaRightDrawer.openGabungkanVideo){window.EsaRightDrawer.openGabungkanVideo();}");
+                }
+                catch { }
+            }
+
+            // Polls for at most 35 rounds, about 3.5 s plus script time. It returns the first
+            // frame that reports the end marker, or null if none does.
+            for (int tries = 0; tries < 35; tries++)
+            {
+                List<CoreWebView2Frame> drawerFrames;
+                // The frames are copied under the lock so the list can change while the awaits
+                // below run.
+                lock (_drawerFrames)
+                {
+                    drawerFrames = new List<CoreWebView2Frame>(_drawerFrames);
+                }
+
+                foreach (CoreWebView2Frame frame in drawerFrames)
+                {
+                    try
+                    {
+                        // ExecuteScriptAsync returns its result as JSON, so a true boolean arrives
+                        // as the text "true".
+                        string end = await frame.ExecuteScriptAsync("!!window.__jarvisExternalVideoEnd");
+                        if (end == "true")
+                        {
+                            return frame;
+                        }
+                    }
+                    catch { }
+                }
+
+                await Task.Delay(100);
+            }
+
+            return null;
+        }
+
+        private async Task ExecuteScriptOnFrameAsync(CoreWebView2Frame targetFrame, string js)
+        {
+            if (targetFrame == null) return;
+
+            try
+            {
+                await targetFrame.ExecuteScriptAsync(js);
+            }
+            catch { }
+        }
+
+        private async Task HandleResolveFlowVideoDropAsync(string token, string fallbackUrl)
+        {
+            PendingDraggedVideo pending = null;
+
+            if (!string.IsNullOrEmpty(token))
+            {
+                _draggedVideosByToken.TryGetValue(token, out pending);
+            }
+
+            // The last dragged token is used only when no link was dropped, so a stale drag cannot
+            // replace a dropped web link.
+            if (pending == null &&
+                !string.IsNullOrEmpty(_lastDraggedVideoToken) &&
+                string.IsNullOrEmpty(fallbackUrl))
+            {
+                _draggedVideosByToken.TryGetValue(_lastDraggedVideoToken, out pending);
+            }
+
+            if (pending != null && !string.IsNullOrEmpty(pending.VideoUrl))
+            {
+                await TransferFlowVideoToGabungkanAsync(
+                    pending.SourceCore,
+                    pending.VideoUrl,
+                    pending.Title,
+                    pending.PageUrl);
+
+                return;
+            }
+
+            if (!string.IsNullOrEmpty(fallbackUrl))
+            {
+                WebView2 currentWebView = GetCurrentWebView();
+                // With no current web view, the source core is null.
+                CoreWebView2 sourceCore = currentWebView != null ? currentWebView.CoreWebView2 : null;
+                await TransferFlowVideoToGabungkanAsync(sourceCore, fallbackUrl, "flow_video", "");
+            }
+        }
+    }
+}

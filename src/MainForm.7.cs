@@ -1,0 +1,754 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Text;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Timers;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Web;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Web.Script.Serialization;
+
+namespace DordaNo
+{
+    public partial class MainForm : Form
+    {
+        private void AttachAvatarCaptureHandlers(CoreWebView2 core, string sourceLabel, string sourceUrl = "")
+        {
+            if (core == null) return;
+            var frameList = new List<CoreWebView2Frame>();
+            _webViewFrames[core] = frameList;
+
+            try
+            {
+                core.FrameCreated += (s, e) => {
+                    try
+                    {
+                        frameList.Add(e.Frame);
+                        e.Frame.NavigationCompleted += (ns, ne) => { try { this.BeginInvoke((MethodInvoker)async delegate { try { await e.Frame.ExecuteScriptAsync("if(typeof initNativeBridge==='function'){initNativeBridge();} else if(!window.__jarvisNativeBridgeInitialized){ window.__jarvisNativeBridgeInitialized=true; window.chrome=window.chrome||{}; window.chrome.webview=window.chrome.webview||null; if(!window.chrome.webview){ window.__jarvisClipboardQueue=[]; window.__jarvisPendingJsonResults={}; window.jarvisNativeReceive=function(opType, data){ try{ if(window.__jarvisClipboardQueue && typeof data==='string'){ window.__jarvisClipboardQueue.push(data);} if(opType==='clipboardImage' && window.__jarvisClipboardQueue && typeof data==='string'){ window.__jarvisClipboardQueue.push('IMG:'+data);} }catch(ex){} try{ if(typeof window.dispatchEvent==='function'){ window.dispatchEvent(new CustomEvent('jarvis-native-message',{detail:data})); } }catch(ex2){} }; window.chrome.webview.addEventListener('message', function(event){ try{ window.jarvisNativeReceive('clipboard', String(event.data)); }catch(ex){} }); } if(window.WebView2 && window.WebView2.postMessage){ window.WebView2.postMessage('jarvis_ready'); } if(window.chrome && window.chrome.webview && window.chrome.webview.postMessage){ window.chrome.webview.postMessage('jarvis_ready'); } } else { if(typeof initNativeBridge==='function'){ initNativeBridge(); } }"); } catch {} }); } catch {} };
+                    }
+                    catch {}
+                };
+                core.NavigationCompleted += (ns, ne) => {
+                    try
+                    {
+                        if (!string.IsNullOrEmpty(_pendingProjectJson))
+                        {
+                            this.BeginInvoke((MethodInvoker)async delegate { try { await ExecMainAsync("window.__jarvisNativeCommand = window.__jarvisNativeCommand || {}; if (window.__jarvisNativeCommand.__type === 'checkProject') { window.dispatchEvent(new CustomEvent('jarvis-native-message', { detail: JSON.stringify(window.__jarvisNativeCommand) })); }"); } catch {} });
+                        }
+                    }
+                    catch {}
+                };
+            }
+            catch {}
+
+            try
+            {
+                core.AddScriptToExecuteOnDocumentCreatedAsync(BlobBridgeScript);
+                core.WebMessageReceived += async (so, me) => {
+                    try
+                    {
+                        string raw = me.WebMessageAsJson;
+                        if (string.IsNullOrEmpty(raw)) return;
+                        var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+                        MainForm.BlobMessage msg = null;
+                        try { msg = ser.Deserialize<MainForm.BlobMessage>(raw); } catch { msg = null; }
+                        if (msg == null) return;
+                        if (msg.type == "NATIVE_FILE_PICK") { await HandleNativeFilePickAsync(core, msg); return; }
+                        if (msg.type == "NATIVE_JSON_PICK") { await HandleNativeJsonPickAsync(core, msg); return; }
+                        if (msg.type == "NATIVE_SCENE_CREATE") { await HandleNativeSceneCreateAsync(core, msg); return; }
+                        if (msg.type == "NATIVE_SCENE_SEND" || msg.type == "NATIVE_PROJECT_SEND" || msg.type == "NATIVE_JSON_TO_GABUNGKAN_DRAWER") { await IngestRawJsonAsync(msg.text ?? msg.json ?? "", msg.name ?? (msg.type == "NATIVE_SCENE_SEND" ? "scene.json" : "project.json"), msg.type == "NATIVE_SCENE_SEND" ? "scene" : "project", msg.appTitle ?? "", msg.appUrl ?? "", msg.sessionId ?? "", msg.autoOpenDrawer ?? true); return; }
+                        if (msg.type == "NATIVE_JSON_LIST") { await PushSavedStoresToDrawerAsync(); return; }
+                        if (msg.type == "NATIVE_SCENE_DETAIL" || msg.type == "NATIVE_SCENE_LIST_DETAIL") { await PushSceneDetailToDrawerAsync(msg.id ?? ""); return; }
+                        if (msg.type == "NATIVE_PROJECT_DETAIL" || msg.type == "NATIVE_PROJECT_LIST_DETAIL") { await PushProjectDetailToDrawerAsync(msg.id ?? ""); return; }
+                        if (msg.type == "NATIVE_PROJECT_COPY_JSON") { CopyProjectRawJsonToClipboard(msg.id ?? ""); return; }
+                        if (msg.type == "NATIVE_PROJECT_COPY_IMAGE") { CopyProjectAssetImageToClipboard(msg.dataUrl ?? "", msg.name ?? ""); return; }
+                        if (msg.type == "NATIVE_PROJECT_SAVE_IMAGE") { SaveProjectAssetFileDialog(msg.dataUrl ?? "", msg.name ?? ""); }
+                        if (msg.type == "NATIVE_JSON_FILL_PROMPT") { PutTextInEditor(msg.text ?? "", false); return; }
+                        if (msg.type == "NATIVE_REQUEST_SCENE_RAW_JSON")
+                        {
+                            string jsById = ByIdJS(msg.sceneId);
+                            var sceneRes = await EvalToStringAsync(core, "if(typeof getSceneRawJsonForNative==='function'){ return getSceneRawJsonForNative(" + JsString(jsById) + "); } return '{}';");
+                            try { await core.ExecuteScriptAsync("if(typeof receiveSceneRawJsonFromNative==='function'){ receiveSceneRawJsonFromNative(" + JsString(msg.callbackId ?? "") + ", " + JsString(sceneRes ?? "{}") + "); }"); } catch {}
+                            return;
+                        }
+                    }
+                    catch {}
+                };
+            }
+            catch {}
+
+            core.DownloadStarting += async (ds, de) => { try { var item = de.DownloadOperation; if (item == null) return; await this.HandleVideoDownloadStarting(de, sourceLabel); } catch (Exception ex) { try { de.Cancel = true; } catch {} try { BeginInvoke((MethodInvoker)delegate { try { LogMessage("WARN", "[Folder Capture] Gagal capture download video dari iframe: " + ex.Message); } catch {} }); } catch {} } };
+            core.ContextMenuRequested += (cs, ce) => { try { ce.Handled = true; } catch {} };
+        }
+        private string GuessMimeFromExtensionOrHeader(string ext, byte[] bytes)
+        {
+            if (bytes != null && bytes.Length >= 12 && bytes[0] == 0x52 && bytes[1] == 0x49 && bytes[2] == 0x46 && bytes[3] == 0x46 && bytes[8] == 0x57 && bytes[9] == 0x45 && bytes[10] == 0x42 && bytes[11] == 0x50) return "image/webp";
+            if (ext == ".png") return "image/png";
+            if (ext == ".webp") return "image/webp";
+            if (ext == ".gif") return "image/gif";
+            return "image/jpeg";
+        }
+    
+        private string ConvertImageFileToOptimizedDataUrl(string filePath)
+        {
+            if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath)) return "";
+            try
+            {
+                var bytes = File.ReadAllBytes(filePath);
+                if (bytes.Length == 0) return "";
+    
+                string ext = Path.GetExtension(filePath).ToLowerInvariant();
+                string mime = GuessMimeFromExtensionOrHeader(ext, bytes);
+                bool isWebp = (mime == "image/webp");
+    
+                // Kalau file kecil atau WebP, langsung pakai apa adanya.
+                if (bytes.Length <= 300000 || isWebp)
+                {
+                    return "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
+                }
+    
+                try
+                {
+                    using (var ms = new MemoryStream(bytes))
+                    using (Image img = Image.FromStream(ms))
+                    {
+                        int maxSide = 960;
+                        int w = img.Width;
+                        int h = img.Height;
+                        double scale = 1.0;
+                        if (w > maxSide || h > maxSide)
+                        {
+                            scale = Math.Min((double)maxSide / (double)w, (double)maxSide / (double)h);
+                            w = Math.Max(1, (int)(w * scale));
+                            h = Math.Max(1, (int)(h * scale));
+                        }
+    
+                        using (Bitmap bmp = new Bitmap(w, h))
+                        using (Graphics g = Graphics.FromImage(bmp))
+                        {
+                            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                            g.DrawImage(img, 0, 0, w, h);
+    
+                            using (MemoryStream ms2 = new MemoryStream())
+                            {
+                                System.Drawing.Imaging.ImageCodecInfo jpg = null;
+                                foreach (var codec in System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders())
+                                {
+                                    if (codec.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid)
+                                    {
+                                        jpg = codec;
+                                        break;
+                                    }
+                                }
+    
+                                if (jpg != null)
+                                {
+                                    using (var ep = new System.Drawing.Imaging.EncoderParameters(1))
+                                    {
+                                        ep.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 88L);
+                                        bmp.Save(ms2, jpg, ep);
+                                    }
+                                }
+                                else
+                                {
+                                    bmp.Save(ms2, System.Drawing.Imaging.ImageFormat.Jpeg);
+                                }
+    
+                                return "data:image/jpeg;base64," + Convert.ToBase64String(ms2.ToArray());
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                    // Fallback aman kalau kompresi gagal, tetap kirim file asli.
+                    return "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
+                }
+            }
+            catch
+            {
+                return "";
+            }
+        }
+    
+        private async Task HandleTabAvatarDropAsync(IDataObject data)
+        {
+            string imgPath = "";
+            try
+            {
+                if (data != null && data.GetDataPresent(DataFormats.FileDrop))
+                {
+                    var files = data.GetData(DataFormats.FileDrop) as string[];
+                    if (files != null && files.Length > 0) imgPath = files[0];
+                }
+    
+                if (!string.IsNullOrWhiteSpace(imgPath) && !File.Exists(imgPath))
+                {
+                    await DownloadUrlToAvatarAndOpenAsync(imgPath, "");
+                    return;
+                }
+            }
+            catch {}
+            if (string.IsNullOrWhiteSpace(imgPath)) return;
+    
+            try
+            {
+                string dataUrl = ConvertImageFileToOptimizedDataUrl(imgPath);
+    
+                if (string.IsNullOrWhiteSpace(dataUrl))
+                {
+                    LogMessage("WARN", "[Folder Capture] Gambar local tidak bisa dibaca.");
+                    return;
+                }
+    
+                await OpenRightDrawerWithCapturedImageAsync(dataUrl, Path.GetFileName(imgPath), Path.GetFileName(imgPath));
+            }
+            catch(Exception ex)
+            {
+                LogMessage("WARN", "[Folder Capture] Gagal membuka drawer avatar: " + ex.Message);
+            }
+        }
+    
+        private async Task DownloadUrlToAvatarAndOpenAsync(string rawUrl, string sourceHint)
+        {
+            string targetUrl = NormalizeHashVideoUrl(rawUrl);
+            if (string.IsNullOrWhiteSpace(targetUrl)) return;
+            try
+            {
+                using (var http = new WebClient())
+                {
+                    var bytes = await http.DownloadDataTaskAsync(targetUrl);
+                    var mime = GuessImageMimeType(0, targetUrl, "");
+                    if (string.IsNullOrWhiteSpace(mime)) mime = "image/png";
+                    string dataUrl = "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
+                    await OpenRightDrawerWithCapturedImageAsync(dataUrl, sourceHint, sourceHint);
+                }
+            }
+            catch(Exception ex)
+            {
+                try { WriteLogLine("WARN", "[WA Avatar Native] Gagal ambil URL: " + targetUrl + " | " + ex.Message); } catch {}
+            }
+        }
+    
+        private async Task OpenRightDrawerWithCapturedImageAsync(string dataUrl, string sourceHint, string fileName = "")
+        {
+            BeginInvoke((MethodInvoker)delegate { try { ShowTab("chat"); } catch {} });
+    
+            // v5.5.0: kirim langsung tanpa delay agresif.
+            await SendCapturedImageToDrawerAsync(dataUrl, sourceHint, fileName);
+        }
+    
+        private async Task SendCapturedImageToDrawerAsync(string dataUrl, string sourceHint, string fileName = "")
+        {
+            if (string.IsNullOrWhiteSpace(dataUrl)) return;
+            try
+            {
+                var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+                string payload = ser.Serialize(new Dictionary<string, object>{
+                    { "dataUrl", dataUrl }, { "source", sourceHint ?? "" }, { "fileName", fileName ?? "" }, { "things2Mode", Things2ModeEnabled }
+                });
+                string js = "(function(){try{var d=" + payload + "; if(typeof openAvatarDrawerWithImage==='function'){openAvatarDrawerWithImage(d.dataUrl,d.name,d.source);} if(typeof addAttachmentFromCapturedImage==='function'){addAttachmentFromCapturedImage(d.dataUrl,d.fileName,d.source,d.things2Mode);} return 'OK';}catch(e){return 'ERR:'+e.message;}})();";
+                var res = await EvalToStringAsync(_core, js);
+                WriteLogLine("INFO", "[WA Avatar Native Drawer] " + (res??""));
+            }
+            catch(Exception ex){ try { WriteLogLine("WARN", "[WA Avatar Native Failed] " + ex.Message); } catch {} }
+        }
+        private bool IsSupportedVideoFile(string path)
+        {
+            if (string.IsNullOrEmpty(path)) return false;
+            string ext = "";
+            try { ext = Path.GetExtension(path).ToLowerInvariant(); } catch {}
+            return ext == ".mp4" || ext == ".webm" || ext == ".mov" || ext == ".m4v" || ext == ".mkv";
+        }
+    
+        private async Task HandleTabToolsDropAsync(IDataObject data)
+        {
+            string imgPath = "";
+            try
+            {
+                if (data != null && data.GetDataPresent(DataFormats.FileDrop))
+                {
+                    var files = data.GetData(DataFormats.FileDrop) as string[];
+                    if (files != null && files.Length > 0) imgPath = files[0];
+                }
+    
+                if (!string.IsNullOrWhiteSpace(imgPath) && !File.Exists(imgPath))
+                {
+                    await DownloadUrlToAvatarAndOpenAsync(imgPath, "");
+                    return;
+                }
+            }
+            catch {}
+            if (string.IsNullOrWhiteSpace(imgPath)) return;
+    
+            try
+            {
+                // Jarvis Things 1/2 drop = simpan ke drawer Gabungkan, bukan langsung kirim ke input Chat.
+                string dataUrl = ConvertImageFileToOptimizedDataUrl(imgPath);
+    
+                if (string.IsNullOrWhiteSpace(dataUrl))
+                {
+                    LogMessage("WARN", "[Jarvis Things 1] Gambar local tidak bisa dibaca.");
+                    return;
+                }
+    
+                await OpenRightDrawerWithCapturedImageAsync(dataUrl, Path.GetFileName(imgPath) + " [Things 1]", Path.GetFileName(imgPath));
+            }
+            catch(Exception ex)
+            {
+                LogMessage("WARN", "[Jarvis Things 1] Gagal membuka drawer: " + ex.Message);
+            }
+        }
+    
+        private async Task HandleResolveFlowVideoDropAsync(string token, string fallbackUrl)
+        {
+            try
+            {
+                var frame = await OpenAndFindGabungkanVideoFrameAsync();
+                EnqueueVideoTransfer(new Dictionary<string, object> {
+                    { "t", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
+                    { "token", token ?? "" },
+                    { "fallbackUrl", fallbackUrl ?? "" }
+                });
+                if (frame != null)
+                {
+                    await ExecOnGabungkanFrameAsync(frame, "(async function(){try{if(typeof window.__esaConsumeVideoTransfersNow==='function'){await window.__esaConsumeVideoTransfersNow();return 'OK';}return 'ERR:NO_CONSUMER';}catch(e){return 'ERR:'+(e&&e.message||e);}})();");
+                }
+            }
+            catch(Exception ex)
+            {
+                try { WriteLogLine("WARN", "[Flow Video] Resolve frame gagal: " + ex.Message); } catch {}
+            }
+        }
+    
+        private async Task<CoreWebView2Frame> OpenAndFindGabungkanVideoFrameAsync()
+        {
+            DisplayRootDataResource(_profilesDir);
+            await Task.Delay(300);
+            return null;
+        }
+    
+        private async Task ExecOnGabungkanFrameAsync(CoreWebView2Frame targetFrame, string js)
+        {
+            if (targetFrame == null || string.IsNullOrWhiteSpace(js)) return;
+            try
+            {
+                await targetFrame.ExecuteScriptAsync(js);
+            }
+            catch(Exception ex)
+            {
+                try { WriteLogLine("WARN", "[Flow Video Frame Exec] " + ex.Message); } catch {}
+            }
+        }
+    
+        private string SanitizeVideoFileName(string title, string mime)
+        {
+            string baseName = Regex.Replace(title ?? "flow_video", @"[^a-zA-Z0-9_\- ]", " ").Trim();
+            baseName = Regex.Replace(baseName, @"\s+", "_");
+            if (string.IsNullOrEmpty(baseName)) baseName = "flow_video";
+            if (baseName.Length > 40) baseName = baseName.Substring(0, 40).Trim('_');
+            string ext = ".mp4";
+            if (!string.IsNullOrEmpty(mime))
+            {
+                string m = mime.ToLowerInvariant();
+                if (m.Contains("webm")) ext = ".webm";
+                else if (m.Contains("quicktime")) ext = ".mov";
+            }
+            return baseName + "_" + DateTime.Now.ToString("HHmmss") + ext;
+        }
+    
+        private async Task<Tuple<byte[], string>> DownloadVideoBytesWithCookiesAsync(CoreWebView2 sourceCore, string videoUrl, string pageUrl)
+        {
+            if (sourceCore == null || string.IsNullOrWhiteSpace(videoUrl)) return null;
+    
+            // Kemungkinan 1: video URL bisa di-fetch dari isi WebView2 chat Flow,
+            // supaya cookies/session Flow terpakai walau link hasil memakai domain media.
+            try
+            {
+                var ws = await FetchVideoBytesFromWebViewAsync(sourceCore, videoUrl);
+                if (ws != null && ws.Item1 != null && ws.Item1.Length > 0) return ws;
+            }
+            catch {}
+    
+            try
+            {
+                string cookieHeader = "";
+                try
+                {
+                    var agentNative = Uri.IsWellFormedUriString(videoUrl, UriKind.Absolute) ? new Uri(videoUrl) : null;
+                    if (agentNative != null && sourceCore.CookieManager != null)
+                    {
+                        var cookies = await sourceCore.CookieManager.GetCookiesAsync(agentNative.AbsoluteUri);
+                        var pair = new List<string>();
+                        foreach (CoreWebView2Cookie ck in cookies)
+                        {
+                            if (ck == null || string.IsNullOrWhiteSpace(ck.Name)) continue;
+                            pair.Add(ck.Name + "=" + ck.Value);
+                        }
+                        cookieHeader = string.Join("; ", pair.ToArray());
+                    }
+                }
+                catch {}
+    
+                using (var http = new WebClient())
+                {
+                    http.Headers[HttpRequestHeader.UserAgent] = "Mozilla/5.0 Jarvis-AI-Studio Flow Video Transfer";
+                    if (!string.IsNullOrWhiteSpace(cookieHeader)) http.Headers[HttpRequestHeader.Cookie] = cookieHeader;
+                    if (!string.IsNullOrWhiteSpace(pageUrl)) http.Headers[HttpRequestHeader.Referer] = pageUrl;
+                    var bytes = await http.DownloadDataTaskAsync(videoUrl);
+                    string mime = "video/mp4";
+                    try
+                    {
+                        string contentType = http.ResponseHeaders != null ? http.ResponseHeaders[HttpResponseHeader.ContentType] : null;
+                        if (!string.IsNullOrWhiteSpace(contentType)) mime = contentType.Split(';')[0].Trim();
+                    }
+                    catch {}
+                    return Tuple.Create(bytes, mime);
+                }
+            }
+            catch(Exception ex)
+            {
+                try { WriteLogLine("WARN", "[Flow Video Fetch] " + ex.Message); } catch {}
+                return null;
+            }
+        }
+    
+        private async Task<Tuple<byte[], string>> FetchVideoBytesFromWebViewAsync(CoreWebView2 sourceCore, string videoUrl)
+        {
+            try
+            {
+                string js = "(async function(){try{const r=await fetch(" + JsString(videoUrl) + ",{credentials:'include'});if(!r.ok)return '{}';const b=await r.blob();const m=b.type||'video/mp4';return JSON.stringify({ok:true,mime:m,size:b.size});}catch(e){return '{}';}})();";
+                string meta = await EvalToStringAsync(sourceCore, js);
+                if (string.IsNullOrWhiteSpace(meta) || meta == "{}") return null;
+                return null;
+            }
+            catch {}
+            return null;
+        }
+    
+        private async Task StreamVideoBytesToGabungkanAsync(byte[] bytes, string fileName, string mimeType)
+        {
+            if (bytes == null || bytes.Length == 0) return;
+            var frame = await OpenAndFindGabungkanVideoFrameAsync();
+            if (frame == null) throw new Exception("Iframe Gabungkan Video tidak ditemukan.");
+            string b64 = Convert.ToBase64String(bytes);
+            try
+            {
+                EnqueueVideoTransfer(new Dictionary<string, object> {
+                    { "t", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
+                    { "fileName", fileName ?? "flow_video.mp4" },
+                    { "mimeType", string.IsNullOrWhiteSpace(mimeType) ? "video/mp4" : mimeType },
+                    { "base64", b64 }
+                });
+                await ExecOnGabungkanFrameAsync(frame, "(async function(){try{if(typeof window.__esaConsumeVideoTransfersNow==='function'){await window.__esaConsumeVideoTransfersNow();return 'OK';}return 'ERR:NO_CONSUMER';}catch(e){return 'ERR:'+(e&&e.message||e);}})();");
+            }
+            catch
+            {
+                frame = await OpenAndFindGabungkanVideoFrameAsync();
+                EnqueueVideoTransfer(new Dictionary<string, object> {
+                    { "t", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
+                    { "fileName", fileName ?? "flow_video.mp4" },
+                    { "mimeType", string.IsNullOrWhiteSpace(mimeType) ? "video/mp4" : mimeType },
+                    { "base64", b64 }
+                });
+                if(frame!=null){
+                await ExecOnGabungkanFrameAsync(frame, "(async function(){try{if(typeof window.__esaConsumeVideoTransfersNow==='function'){await window.__esaConsumeVideoTransfersNow();return 'OK';}return 'ERR:NO_CONSUMER';}catch(e){return 'ERR:'+(e&&e.message||e);}})();");
+                }
+            }
+            try { WriteLogLine("INFO", "[Flow Video Transfer] MP4 dikirim ke Gabungkan Video Drawer: " + (fileName ?? "")); } catch {}
+        }
+    
+        private async Task TransferFlowVideoToGabungkanAsync(CoreWebView2 sourceCore, string videoUrl, string title, string pageUrl)
+        {
+            try
+            {
+                var pack = await DownloadVideoBytesWithCookiesAsync(sourceCore, videoUrl, pageUrl);
+                if (pack == null || pack.Item1 == null || pack.Item1.Length == 0)
+                    throw new Exception("Video Flow belum bisa diambil. Mungkin masih preview/protected.");
+                string fileName = SanitizeVideoFileName(title, pack.Item2);
+                await StreamVideoBytesToGabungkanAsync(pack.Item1, fileName, pack.Item2);
+            }
+            catch(Exception ex)
+            {
+                var frame = await OpenAndFindGabungkanVideoFrameAsync();
+                EnqueueVideoTransfer(new Dictionary<string, object> {
+                    { "t", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
+                    { "fallbackUrl", videoUrl ?? "" }
+                });
+                if (frame != null)
+                {
+                    await ExecOnGabungkanFrameAsync(frame, "(async function(){try{if(typeof window.__esaConsumeVideoTransfersNow==='function'){await window.__esaConsumeVideoTransfersNow();return 'OK';}return 'ERR:NO_CONSUMER';}catch(e){return 'ERR:'+(e&&e.message||e);}})();");
+                }
+                try { WriteLogLine("WARN", "[Flow Video Transfer] Kirim URL fallback: " + ex.Message); } catch {}
+            }
+        }
+    
+        private bool IsJsonDownload(string filePath, string mimeType, string uri)
+        {
+            string ext = "";
+            try { ext = Path.GetExtension(filePath ?? "").ToLowerInvariant(); } catch {}
+            string mt = (mimeType ?? "").ToLowerInvariant();
+            string src = (uri ?? "").ToLowerInvariant();
+            return ext == ".json" || mt.Contains("json") || src.StartsWith("data:application/json");
+        }
+    
+        private string GetSavedStoreDir(string kind)
+        {
+            var dir = Path.Combine(ConfigStore.ProfilesRootDir, kind == "scene" ? "_saved_scenes" : "_saved_projects");
+            if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+            return dir;
+        }
+    
+        private string GetSavedStoreIndexPath(string kind)
+        {
+            return Path.Combine(GetSavedStoreDir(kind), "index.json");
+        }
+    
+        private List<SavedStoreItem> LoadSavedStoreIndex(string kind)
+        {
+            var path = GetSavedStoreIndexPath(kind);
+            if (!File.Exists(path)) return new List<SavedStoreItem>();
+            try
+            {
+                string txt = File.ReadAllText(path, Encoding.UTF8);
+                var ser = new System.Web.Script.Serialization.JavaScriptSerializer{ MaxJsonLength = int.MaxValue };
+                var list = ser.Deserialize<List<SavedStoreItem>>(txt);
+                return list ?? new List<SavedStoreItem>();
+            }
+            catch { return new List<SavedStoreItem>(); }
+        }
+    
+        private void SaveSavedStoreIndex(string kind, List<SavedStoreItem> list)
+        {
+            try
+            {
+                var ser = new System.Web.Script.Serialization.JavaScriptSerializer{ MaxJsonLength = int.MaxValue };
+                File.WriteAllText(GetSavedStoreIndexPath(kind), ser.Serialize(list ?? new List<SavedStoreItem>()), Encoding.UTF8);
+            }
+            catch {}
+        }
+    
+        private SavedStoreItem FindSavedStoreItem(string kind, string id)
+        {
+            foreach (var item in LoadSavedStoreIndex(kind))
+            {
+                if (item != null && item.id == id) return item;
+            }
+            return null;
+        }
+    
+        private string StrProp(Dictionary<string, object> d, string key, string fallback = "")
+        {
+            if (d == null || !d.ContainsKey(key) || d[key] == null) return fallback;
+            return d[key].ToString();
+        }
+    
+        private async Task<bool> IngestRawJsonAsync(string rawJson, string suggestedFileName, string preferredKind, string appTitle, string appUrl, string sessionId, bool autoOpenDrawer)
+        {
+            var parsed = ParsePromptJsonAsyncCallbackSafe(rawJson ?? "");
+            if (parsed == null) 
+            {
+                LogMessage("WARN", "[Project/Scene] JSON gagal dibaca. Pastikan isi JSON lengkap dan valid.");
+                return false;
+            }
+    
+            string kind = string.IsNullOrWhiteSpace(preferredKind) ? (parsed.detectedType == "scene" ? "scene" : "project") : preferredKind;
+            // Jika user klik Scene, pakai metode Mengemas Scene bawaan aplikasi.
+            // Jangan mengandalkan detectedType karena JSON scene lama kadang bisa terbaca sebagai project.
+            if (kind == "scene") return await InternalAddSceneFromMainBtnAsync(rawJson ?? "", suggestedFileName ?? "scene.json", appTitle ?? "", appUrl ?? "", sessionId ?? "", autoOpenDrawer);
+    
+            // Biarkan halaman yang menyimpan item. Native hanya mengirim JSON pretty-print ke Template & JSON.
+            await PushLatest18JsonToTemplateAndJsonTabAsync(parsed.pretty ?? rawJson ?? "");
+            return true;
+        }
+    
+        private async Task PushSavedStoresToDrawerAsync()
+        {
+            var scenes = LoadSavedStoreIndex("scene");
+            var projects = LoadSavedStoreIndex("project");
+            scenes.RemoveAll(x => x == null || string.IsNullOrWhiteSpace(x.preview));
+            projects.RemoveAll(x => x == null || string.IsNullOrWhiteSpace(x.preview));
+    
+            var ser = new System.Web.Script.Serialization.JavaScriptSerializer{ MaxJsonLength = int.MaxValue };
+            var payload = new Dictionary<string, object>{
+                { "scenes", scenes },
+                { "projects", projects },
+                { "sceneCount", scenes.Count },
+                { "projectCount", projects.Count }
+            };
+            string json = ser.Serialize(payload);
+            string js = "(function(){try{var d=" + json + "; if(typeof receiveSavedStoreListFromNative==='function'){receiveSavedStoreListFromNative(d.scenes||[],d.projects||[],d.sceneCount||0,d.projectCount||0);} return 'OK';}catch(e){return 'ERR:'+e.message;}})();";
+            await ExecMainAsync(js);
+            LogMessage("INFO", "[Drawer JSON] List Scene: " + scenes.Count + " | Template & JSON: " + projects.Count);
+        }
+    
+        private async Task PushSceneDetailToDrawerAsync(string id)
+        {
+            await PushSavedStoreDetailToDrawerAsync("scene", id);
+        }
+    
+        private string NormalizeImgDataUrl(string raw)
+        {
+            if (string.IsNullOrWhiteSpace(raw)) return "";
+            string s = raw.Trim();
+            if (s.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase)) return s;
+            // Base64 tanpa prefix juga kita dukung untuk gambar preview/style reference.
+            if (s.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || s.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return "";
+            if (s.Length > 80 && !s.Contains(" ") && !s.StartsWith("<")) return "data:image/png;base64," + s;
+            return "";
+        }
+    
+        private string HtmlToReadableText(string html)
+        {
+            if (string.IsNullOrWhiteSpace(html)) return "";
+            string s = html;
+            s = Regex.Replace(s, "<(script|style|svg)[^>]*>[\\s\\S]*?</\\1>", " ", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, "<br\\s*/?>|</(p|div|li|tr|h[1-6])>", "\n", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, "</(td|th)>", " | ", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, "<textarea[^>]*>([\\s\\S]*?)</textarea>", "\n$1\n", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, "<[^>]+>", "");
+            s = WebUtility.HtmlDecode(s);
+            s = Regex.Replace(s, "[ \\t]+\\r?\\n", "\n");
+            s = Regex.Replace(s, "(\\r?\\n){3,}", "\n\n");
+            return s.Trim();
+        }
+    
+        private object BuildCleanPromptJsonNode(object node, string keyHint = "")
+        {
+            if (node == null) return null;
+            if (node is string)
+            {
+                string s = (string)node;
+                // Data gambar/base64/style reference tidak boleh ikut masuk ke JSON salin dari template.
+                if (s.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase))
+                    return "[IMAGE_ASSET_TERLAMPIR]";
+                bool looksHeavyImageKey = keyHint.IndexOf("base64", StringComparison.OrdinalIgnoreCase) >= 0
+                    || keyHint.IndexOf("imagePreview", StringComparison.OrdinalIgnoreCase) >= 0
+                    || keyHint.IndexOf("styleReferenceImage", StringComparison.OrdinalIgnoreCase) >= 0
+                    || keyHint.IndexOf("storyboardGrids", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (looksHeavyImageKey && s.Length > 120)
+                    return "[IMAGE_ASSET_TERLAMPIR]";
+                // Markup/HTML mentah tidak boleh masuk ke salinan prompt. Paksa jadi teks biasa sesuai logic declutter native.
+                if (s.IndexOf("<div", StringComparison.OrdinalIgnoreCase) >= 0 || s.IndexOf("<p", StringComparison.OrdinalIgnoreCase) >= 0)
+                {
+                    string readable = HtmlToReadableText(s);
+                    return string.IsNullOrEmpty(readable) ? "[OUTPUT_KOSONG]" : readable;
+                }
+                return s;
+            }
+            if (node is Dictionary<string, object>)
+            {
+                var src = (Dictionary<string, object>)node;
+                var dst = new Dictionary<string, object>();
+                foreach (var kv in src)
+                {
+                    dst[kv.Key] = BuildCleanPromptJsonNode(kv.Value, kv.Key);
+                }
+                return dst;
+            }
+            if (node is ArrayList)
+            {
+                var src = (ArrayList)node;
+                var dst = new ArrayList();
+                foreach (var item in src) dst.Add(BuildCleanPromptJsonNode(item, keyHint));
+                return dst;
+            }
+            return node;
+        }
+    
+        private async Task PushProjectDetailToDrawerAsync(string id)
+        {
+            await PushSavedStoreDetailToDrawerAsync("project", id);
+        }
+    
+        private void CopyProjectRawJsonToClipboard(string id)
+        {
+            try
+            {
+                var item = FindSavedStoreItem("project", id);
+                if (item == null) return;
+                var path = Path.Combine(GetSavedStoreDir("project"), item.storedFile ?? "");
+                if (!File.Exists(path)) return;
+                string rawJson = File.ReadAllText(path, Encoding.UTF8);
+                if (!string.IsNullOrEmpty(rawJson)) Clipboard.SetText(rawJson);
+            }
+            catch {}
+        }
+    
+        private static bool TryDecodeProjectAssetBytes(string dataUrl, string fileName, out byte[] bytes, out string safeName)
+        {
+            bytes = null; safeName = "jarvis_asset.png";
+            if (string.IsNullOrWhiteSpace(dataUrl)) return false;
+    
+            string raw = dataUrl.Trim();
+            int ci = raw.IndexOf(',');
+            if (raw.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && ci >= 0)
+            {
+                raw = raw.Substring(ci + 1);
+            }
+    
+            bytes = Convert.FromBase64String(raw);
+            safeName = string.IsNullOrWhiteSpace(fileName) ? "jarvis_asset.png" : fileName.Trim();
+            foreach (char c in Path.GetInvalidFileNameChars()) safeName = safeName.Replace(c, '_');
+            if (!safeName.Contains(".")) safeName += ".png";
+            return bytes != null && bytes.Length > 0;
+        }
+    
+        private void CopyProjectAssetImageToClipboard(string dataUrl, string fileName)
+        {
+            try
+            {
+                byte[] bytes; string safeName;
+                if (!TryDecodeProjectAssetBytes(dataUrl, fileName, out bytes, out safeName)) return;
+                string tmpDir = Path.Combine(Path.GetTempPath(), "JarvisClipboardAssets");
+                Directory.CreateDirectory(tmpDir);
+                // File fisik ikut dimasukkan sebagai file drop. Nama tetap dipertahankan agar cocok untuk style preview/style reference Whisk.
+                string tmpPath = Path.Combine(tmpDir, safeName);
+                File.WriteAllBytes(tmpPath, bytes);
+                var dataObject = new DataObject();
+                using(MemoryStream ms = new MemoryStream(bytes))
+                using(Image img = Image.FromStream(ms))
+                using(Bitmap bmp = new Bitmap(img))
+                {
+                    dataObject.SetImage(bmp); // image untuk aplikasi biasa
+                    var drop = new StringCollection(); drop.Add(tmpPath);
+                    dataObject.SetFileDropList(drop); // physical file untuk Whisk/file input
+                    Clipboard.SetDataObject(dataObject, true);
+                }
+            }
+            catch {}
+        }
+    
+        private void SaveProjectAssetFileDialog(string dataUrl, string fileName)
+        {
+            try
+            {
+                byte[] bytes; string safeName;
+                if (!TryDecodeProjectAssetBytes(dataUrl, fileName, out bytes, out safeName)) return;
+                using(SaveFileDialog sfd = new SaveFileDialog())
+                {
+                    sfd.FileName = safeName;
+                    string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                    if (Directory.Exists(downloads)) sfd.InitialDirectory = downloads;
+                    sfd.Filter = "Gambar PNG (*.png)|*.png|Gambar JPEG (*.jpg;*.jpeg)|*.jpg;*.jpeg|Semua File (*.*)|*.*";
+                    if (sfd.ShowDialog(this) == DialogResult.OK)
+                    {
+                        File.WriteAllBytes(sfd.FileName, bytes);
+                    }
+                }
+            }
+            catch {}
+        }
+    }
+}
