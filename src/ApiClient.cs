@@ -158,6 +158,67 @@ namespace DordaNo
                    u.StartsWith("http://", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>The studio's backend control (catalog sync) runs through the worker.</summary>
+        public static bool IsCloudflareControlEnabled(AppConfig cfg)
+        {
+            return HasCloudflareWorker(cfg);
+        }
+
+        public static ApiEnvironmentConfig GetActiveEnvironment(AppConfig cfg)
+        {
+            return new ApiEnvironmentConfig
+            {
+                Name = cfg != null && string.Equals(cfg.ApiEnvironment, "production", StringComparison.OrdinalIgnoreCase) ? "production" : "staging",
+                ApiUrl = GetActiveApiUrl(cfg),
+                WorkerUrl = cfg != null ? NormalizeWorkerBase(cfg.CloudflareWorkerUrl) : "",
+                Config = cfg
+            };
+        }
+
+        /// <summary>The member behind a session token, as the backend knows it.</summary>
+        public static async Task<ApiWhoAmIResult> WhoAmIAsync(ApiEnvironmentConfig env, string token)
+        {
+            ApiResult r = await PostAsync(env != null ? env.ApiUrl : "", new Dictionary<string, object> { { "action", "whoAmI" }, { "token", token ?? "" } });
+            ApiWhoAmIResult who = new ApiWhoAmIResult { Ok = r.Success && r.Data != null, Message = r.Message };
+            if (!who.Ok) return who;
+            who.User = new ApiWhoAmIUser
+            {
+                Name = GetStr(r.Data, "name", ""),
+                Email = GetStr(r.Data, "email", ""),
+                LicenseCode = GetStr(r.Data, "license_code", ""),
+                IsPro = GetBool(r.Data, "is_pro", false)
+            };
+            who.PlanCode = GetStr(r.Data, "plan_code", "");
+            who.Plan = new ApiWhoAmIPlan { Name = GetStr(r.Data, "plan_name", "") };
+            return who;
+        }
+
+        /// <summary>The public catalog from the worker (FetchPublicCatalogAsync).</summary>
+        public static async Task<ApiProductsResult> GetPublicProductsAsync(ApiEnvironmentConfig env)
+        {
+            ApiResult r = await FetchPublicCatalogAsync(env != null ? env.Config : null);
+            return new ApiProductsResult { Ok = r.Success && r.Data != null, Message = r.Message, Plans = r.Data };
+        }
+
+        /// <summary>Per-member extras for a session: App+ link overrides and store tokens.</summary>
+        public static async Task<ApiExtrasResult> GetWorkspaceExtrasAsync(ApiEnvironmentConfig env, string token)
+        {
+            ApiResult r = await PostAsync(env != null ? env.ApiUrl : "", new Dictionary<string, object> { { "action", "getWorkspaceExtras" }, { "token", token ?? "" } });
+            ApiExtrasResult extras = new ApiExtrasResult { Ok = r.Success && r.Data != null, Message = r.Message };
+            if (!extras.Ok) return extras;
+            extras.ReferralLinkOverrides = r.Data.ContainsKey("referral_link_overrides") ? r.Data["referral_link_overrides"] as Dictionary<string, object> : null;
+            extras.StoreTokens = new List<Dictionary<string, object>>();
+            System.Collections.ArrayList tokens = r.Data.ContainsKey("store_tokens") ? r.Data["store_tokens"] as System.Collections.ArrayList : null;
+            if (tokens != null)
+            {
+                foreach (object t in tokens)
+                {
+                    if (t is Dictionary<string, object>) extras.StoreTokens.Add((Dictionary<string, object>)t);
+                }
+            }
+            return extras;
+        }
+
         private static string NormalizeWorkerBase(string url)
         {
             string u = (url ?? "").Trim();

@@ -87,6 +87,17 @@ namespace DordaNo
 
         public string StudioUrl { get; set; }
 
+        // Trial: account cap per site while TrialMode is on (0 or less means no cap).
+        public bool TrialMode { get; set; }
+        public int TrialMaxAccounts { get; set; }
+        // Id of the site whose accordion was last opened in the sidebar layout.
+        public string AccordionOpen { get; set; }
+        // Remote desktop page configured from the internal prompt workspace.
+        public string RemoteDesktopUrl { get; set; }
+        // Settings handed as they are to the profile agent runner (multi-login browser, access).
+        public object MultiLoginBrowser { get; set; }
+        public object AccessProfile { get; set; }
+
         /// <summary>
         /// Deserialising runs this constructor first, then sets only the keys present in the JSON,
         /// so any key missing from a saved file keeps the default below.
@@ -162,6 +173,8 @@ namespace DordaNo
             // is saved.
             Landing = new LandingPageConfig();
             StudioUrl = "https://share.gemini.google/YOUR_SHARE_ID";
+            AccordionOpen = "";
+            RemoteDesktopUrl = "";
         }
     }
 }

@@ -826,6 +826,39 @@ namespace DordaNo
             return res.Verified;
         }
 
+        /// <summary>
+        /// Applies the public catalog (ApiClient.ApplyPublicCatalogToConfig) and counts the plans
+        /// it adds; Updated is 1 when anything else in the config changed.
+        /// </summary>
+        public static CatalogSyncResult MergeCatalogPlansIntoConfig(AppConfig cfg, Dictionary<string, object> catalog)
+        {
+            CatalogSyncResult result = new CatalogSyncResult();
+            HashSet<string> known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (List<AccessPlanItem> plans in new[] { cfg.AccessPlans, cfg.AndroidPlans, cfg.DualPlans })
+                if (plans != null) foreach (AccessPlanItem p in plans) if (p != null && p.Id != null) known.Add(p.Id);
+
+            bool configChanged, sitesChanged;
+            string latest, url, notes;
+            if (!ApiClient.ApplyPublicCatalogToConfig(cfg, catalog, out configChanged, out sitesChanged, out latest, out url, out notes)) return result;
+
+            HashSet<string> added = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (List<AccessPlanItem> plans in new[] { cfg.AccessPlans, cfg.AndroidPlans, cfg.DualPlans })
+                if (plans != null) foreach (AccessPlanItem p in plans) if (p != null && p.Id != null && !known.Contains(p.Id)) added.Add(p.Id);
+            result.Added = added.Count;
+            result.Updated = configChanged && added.Count == 0 ? 1 : 0;
+            result.SitesChanged = sitesChanged;
+            result.LatestDesktopVersion = latest;
+            result.DownloadFileUrl = url;
+            result.UpdateNotes = notes;
+            return result;
+        }
+
+        /// <summary>Account cap shown and enforced for a site outside trial mode; 0 means no cap.</summary>
+        public static int GetVisualMaxAccounts(AppConfig cfg, WorkspaceSite site)
+        {
+            return site != null && site.MaxProfiles > 0 ? site.MaxProfiles : 0;
+        }
+
         public static string GenerateReferralCodeFromName(string name, string email, List<ResellerMemberItem> existing)
         {
             string raw = string.IsNullOrWhiteSpace(name) ? "" : name.Trim();

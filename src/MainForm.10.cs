@@ -88,40 +88,11 @@ namespace DordaNo
                     wv.CoreWebView2.Settings.AreDefaultContextMenusEnabled = true;
                     wv.CoreWebView2.Settings.IsZoomControlEnabled = true;
 
-                    wv.CoreWebView2.NewWindowRequested += async delegate (object s, CoreWebView2NewWindowRequestedEventArgs e)
-                    {
-                        var deferral = e.GetDeferral();
-
-                        try
-                        {
-                            e.Handled = true;
-                            var newUrl = (e.Uri != null ? e.Uri : "") ?? "";
-
-                            if (!string.IsNullOrWhiteSpace(newUrl)
-                                && (newUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
-                                    || newUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
-                            {
-                                if (LooksLikeTikTokUrl(newUrl))
-                                {
-                                    await Task.Delay(500);
-                                    await OpenUrlInActiveWorkspaceAsync(newUrl);
-                                }
-                                else
-                                {
-                                    await wv.CoreWebView2.ExecuteScriptAsync(
-                                        "window.location.href = " + JsonString(newUrl) + ";"
-                                    );
-                                }
-                            }
-                        }
-                        catch
-                        {
-                        }
-                        finally
-                        {
-                            deferral.Complete();
-                        }
-                    };
+                    // One context and handler set per profile view: popups open on this
+                    // environment, and each navigation runs the traffic check and Flow detection.
+                    var context = new WebViewProfileContext { wv = wv, owner = this, profile = profile };
+                    var handlers = new WebViewEventHandlers { context = context, env = env, capDetProf = profile };
+                    wv.CoreWebView2.NewWindowRequested += handlers.OnNewWindowRequested;
 
                     AttachAvatarCaptureHandlers(
                         wv.CoreWebView2,
@@ -141,22 +112,11 @@ namespace DordaNo
                         await CanvasHelper.AttachCleanerAsync(wv);
                     }
 
-                    var capDetProf = profile;
-
-                    wv.CoreWebView2.NavigationCompleted += async delegate
-                    {
-                        await CheckWorkspaceTrafficErrorNoticeAsync(wv);
-
-                        if (!_isDetectingFlow)
-                            await DetectFlowProfileAsync(wv, capDetProf);
-                    };
+                    wv.CoreWebView2.NavigationCompleted += handlers.OnNavigationCompleted;
 
                     wv.ZoomFactor = _cfg.ZoomFactor;
 
-                    var url =
-                        !string.IsNullOrEmpty(profile.CustomUrl)
-                            ? profile.CustomUrl
-                            : site.Url;
+                    var url = profile.GetFullUrl(site);
 
                     wv.CoreWebView2.Navigate(url);
                 }
@@ -189,7 +149,7 @@ namespace DordaNo
             var profile = FindProfileById(_activeProfileId);
             if (profile == null) return;
 
-            await DetectFlowProfileAsync(wv, profile);
+            await DetectFlowProfileEmailAsync(wv, profile);
         }
         private async void OnResetProfileSessionClick(object s, EventArgs e)
         {

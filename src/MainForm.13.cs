@@ -12,9 +12,6 @@ namespace DordaNo
 {
     public partial class MainForm : Form
     {
-        private Microsoft.Web.WebView2.WinForms.WebView2 _drawerWebView;
-        private readonly List<Microsoft.Web.WebView2.Core.CoreWebView2Frame> _drawerFrames = new List<Microsoft.Web.WebView2.Core.CoreWebView2Frame>();
-
         private async Task ToggleRightDrawerAsync(string tabKey)
         {
             // Clicking the tab that is already open closes the drawer. Any other click switches to
@@ -130,7 +127,7 @@ namespace DordaNo
             }
         }
 
-        private async Task PushSavedStoresToDrawerAsync()
+        private async Task RefreshRightDrawerApiStatusAsync()
         {
             if (!_drawerReady || _drawerWebView == null || _drawerWebView.CoreWebView2 == null) return;
             try { await _drawerWebView.CoreWebView2.ExecuteScriptAsync("if(window.EsaRightDrawer){window.EsaRightDrawer.setApiKeyStatus(" + CountRealApiKeys() + ");}"); } catch { }

@@ -463,5 +463,118 @@ namespace DordaNo
                 }
             }
         }
+
+        /// <summary>
+        /// The page a set of handlers belongs to: the form, the CoreWebView2, its frame list (the
+        /// same list kept in _webViewFrames) and the caption for images it downloads.
+        /// </summary>
+        private sealed partial class ef
+        {
+            public MainForm bbx;
+
+            public CoreWebView2 core;
+
+            public List<CoreWebView2Frame> frameList;
+
+            public string sourceLabel;
+
+            /// <summary>
+            /// Lists each new frame under the same lock readers use, and removes it again when the
+            /// frame is destroyed.
+            /// </summary>
+            public void OnFrameCreated(object sender, CoreWebView2FrameCreatedEventArgs args)
+            {
+                lock (frameList)
+                {
+                    frameList.Add(args.Frame);
+                }
+                FrameDestroyedHandler destroyed = new FrameDestroyedHandler();
+                destroyed.owner = this;
+                destroyed.fr = args.Frame;
+                args.Frame.Destroyed += destroyed.OnDestroyed;
+            }
+
+            /// <summary>
+            /// "Kirim Video ke Gabungkan Video": sends the menu's video to the merge drawer.
+            /// </summary>
+            internal sealed class el
+            {
+                public ef bcq;
+
+                public string vidMenuUrl;
+
+                public string vidMenuTitle;
+
+                public string vidMenuPage;
+
+                public void bcr(object sender, object args)
+                {
+                    bcq.bbx.BeginInvoke(new MethodInvoker(async delegate
+                    {
+                        await bcq.bbx.TransferFlowVideoToGabungkanAsync(bcq.core, vidMenuUrl, vidMenuTitle, vidMenuPage);
+                    }));
+                }
+            }
+
+            /// <summary>
+            /// "Simpan Gambar ke GALERI": keeps the menu's image under the avatar assets folder and
+            /// shows it in the GALERI drawer. A blob: image is taken from the page's blob cache.
+            /// </summary>
+            internal sealed class em
+            {
+                public el bct;
+
+                public ef bcu;
+
+                public string imgUri;
+
+                public void bcv(object sender, object args)
+                {
+                    bcu.bbx.BeginInvoke(new MethodInvoker(async delegate
+                    {
+                        try
+                        {
+                            MainForm form = bcu.bbx;
+                            string caption = !string.IsNullOrEmpty(bcu.sourceLabel) ? bcu.sourceLabel : "Gambar Web";
+                            string dataUrl = imgUri ?? "";
+                            string cached;
+                            if (dataUrl.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && form._blobImageCache.TryGetValue(dataUrl, out cached)) dataUrl = cached;
+                            if (!dataUrl.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase))
+                            {
+                                await form.DownloadUrlToAvatarAndOpenAsync(dataUrl, caption);
+                                return;
+                            }
+                            byte[] bytes;
+                            string name;
+                            string ext = form.GuessImageMimeAndExt(dataUrl.Substring(5, Math.Max(0, dataUrl.IndexOf(';') - 5)), null, "").Item2;
+                            if (!TryDecodeProjectAssetBytes(dataUrl, "avatar_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ext, out bytes, out name)) return;
+                            File.WriteAllBytes(Path.Combine(form.GetAvatarAssetsDir(), name), bytes);
+                            await form.OpenRightDrawerWithCapturedImageAsync(dataUrl, caption, name);
+                        }
+                        catch { }
+                    }));
+                }
+            }
+
+            internal sealed partial class ek
+            {
+                /// <summary>
+                /// Saves the finished JSON download into the store under its original file name,
+                /// then removes the temporary copy.
+                /// </summary>
+                public async void bcp()
+                {
+                    try
+                    {
+                        if (!File.Exists(tempJsonPath)) return;
+                        string raw = File.ReadAllText(tempJsonPath);
+                        string name = Path.GetFileName(bcm.origPath ?? "");
+                        await bcn.bbx.IngestRawJsonAsync(raw, name, "", bcn.sourceLabel ?? "", "", "", true);
+                        File.Delete(tempJsonPath);
+                    }
+                    catch { }
+                }
+            }
+        }
     };
 }

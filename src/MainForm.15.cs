@@ -240,5 +240,95 @@ namespace DordaNo
                 await TransferFlowVideoToGabungkanAsync(sourceCore, fallbackUrl, "flow_video", "");
             }
         }
+
+        /// <summary>
+        /// Puts a transfer on the merge page's queue in every drawer frame that hosts the merge
+        /// page; window.__esaConsumeVideoTransfersNow then takes it from there. Scripts run in
+        /// order, so a consume call issued after this sees the item.
+        /// </summary>
+        private void EnqueueVideoTransfer(Dictionary<string, object> transfer)
+        {
+            string item = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(transfer);
+            string js = "if(window.__jarvisExternalVideoEnd){(window.__esaVideoTransferQueue=window.__esaVideoTransferQueue||[]).push(" + item + ");}";
+            List<CoreWebView2Frame> frames;
+            lock (_drawerFrames)
+            {
+                frames = new List<CoreWebView2Frame>(_drawerFrames);
+            }
+            foreach (CoreWebView2Frame frame in frames)
+            {
+                try { _ = frame.ExecuteScriptAsync(js); } catch { }
+            }
+        }
+
+        /// <summary>
+        /// A video download (from a page or one of its frames) is saved under _video_capture and,
+        /// once complete, sent to the Gabungkan Video drawer. Other downloads are left alone.
+        /// </summary>
+        private async Task HandleVideoDownloadStarting(CoreWebView2DownloadStartingEventArgs args, string sourceLabel)
+        {
+            CoreWebView2DownloadOperation op = args.DownloadOperation;
+            string mime = op.MimeType ?? "";
+            string origPath = args.ResultFilePath ?? "";
+            if (!mime.StartsWith("video/", StringComparison.OrdinalIgnoreCase) && !IsSupportedVideoFile(origPath)) return;
+
+            string dir = Path.Combine(ConfigStore.ProfilesRootDir, "_video_capture");
+            if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+            string name = Path.GetFileName(origPath);
+            if (string.IsNullOrEmpty(name)) name = SanitizeVideoFileName(sourceLabel, mime);
+            string target = Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + "_" + name);
+            // Set before the first await: WebView2 reads the path when the handler returns.
+            args.ResultFilePath = target;
+            args.Handled = true;
+
+            TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
+            op.StateChanged += (s, e) =>
+            {
+                if (op.State == CoreWebView2DownloadState.Completed) done.TrySetResult(true);
+                else if (op.State == CoreWebView2DownloadState.Interrupted) done.TrySetResult(false);
+            };
+            if (!await done.Task || !File.Exists(target)) return;
+            await StreamVideoBytesToGabungkanAsync(File.ReadAllBytes(target), name, string.IsNullOrEmpty(mime) ? "video/mp4" : mime);
+        }
+
+        /// <summary>
+        /// Fills the page's file input marked data-jarvis-drop-id with a web image dropped on it:
+        /// a drag token, a cached blob, a data URL or a link fetched with the page's cookies.
+        /// </summary>
+        private async Task HandleDropWebImgToInputAsync(CoreWebView2 core, string url, string dropId)
+        {
+            try
+            {
+                string imgUrl = url ?? "";
+                CoreWebView2 sourceCore = core;
+                string pageUrl = "";
+                PendingDraggedImage pending;
+                if (imgUrl.StartsWith("JARVIS_IMG_DROP:", StringComparison.Ordinal) &&
+                    _draggedImgsByToken.TryGetValue(imgUrl.Substring("JARVIS_IMG_DROP:".Length).Trim(), out pending) && pending != null)
+                {
+                    imgUrl = pending.ImageUrl ?? "";
+                    if (pending.SourceCore != null) sourceCore = pending.SourceCore;
+                    pageUrl = pending.PageUrl ?? "";
+                }
+                string cached;
+                if (imgUrl.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && _blobImageCache.TryGetValue(imgUrl, out cached)) imgUrl = cached;
+
+                string dataUrl = imgUrl;
+                if (!dataUrl.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase))
+                {
+                    if (!imgUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !imgUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return;
+                    Tuple<byte[], string> pack = await DownloadVideoBytesWithCookiesAsync(sourceCore, imgUrl, pageUrl);
+                    if (pack == null || pack.Item1 == null || pack.Item1.Length == 0) return;
+                    dataUrl = "data:" + GuessImageMimeAndExt(pack.Item2, pack.Item1, imgUrl).Item1 + ";base64," + Convert.ToBase64String(pack.Item1);
+                }
+                string ext = GuessImageMimeAndExt(dataUrl.Substring(5, Math.Max(0, dataUrl.IndexOf(';') - 5)), null, "").Item2;
+                string js = "(async function(){try{var inp=document.querySelector('input[data-jarvis-drop-id=\"" + JsSafe(dropId) + "\"]');if(!inp)return 'NO_INPUT';" +
+                    "var b=await (await fetch(" + JsString(dataUrl) + ")).blob();var f=new File([b],'jarvis_image" + ext + "',{type:b.type});" +
+                    "var dt=new DataTransfer();dt.items.add(f);inp.files=dt.files;" +
+                    "inp.dispatchEvent(new Event('input',{bubbles:true}));inp.dispatchEvent(new Event('change',{bubbles:true}));return 'OK';}catch(e){return 'ERR';}})();";
+                await core.ExecuteScriptAsync(js);
+            }
+            catch { }
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -160,12 +161,12 @@ namespace DordaNo
                 _tikTokTooltip.Show("Mendeteksi status akun @" + _cfg.SocialHandle + "...", _tikTokCard, 14, 34, 2000);
                 // Before WebView2 finishes initialising, CoreWebView2 is null. In that case this
                 // item only logs and shows the tooltip.
-                if (_webView != null && _webView.CoreWebView2 != null)
+                if (_internalWebView != null && _internalWebView.CoreWebView2 != null)
                 {
                     // Prefer the page's nav() function and fall back to clicking the dashboard tab
                     // element. Page errors are caught in the script and only written to the
                     // browser console.
-                    await _webView.ExecuteScriptAsync(@"
+                    await _internalWebView.ExecuteScriptAsync(@"
 try {
   if (typeof nav === 'function') nav('dashboard');
   else { var db = document.getElementById('tab-dashboard'); if (db) db.click(); }
@@ -190,14 +191,14 @@ try {
                     Log("Akun TikTok diupdate menjadi @" + _cfg.SocialHandle);
                     // This only changes the visible link text if the loaded page has such a link.
                     // If there is none, it does nothing.
-                    if (_webView != null && _webView.CoreWebView2 != null)
+                    if (_internalWebView != null && _internalWebView.CoreWebView2 != null)
                     {
                         var js = @"
 (function(){
   const link = document.getElementById('tt-link') || document.querySelector('a[href*=""tiktok.com""]');
   if(link) link.textContent = '@" + _cfg.SocialHandle + @"';
 })()";
-                        await _webView.ExecuteScriptAsync(js);
+                        await _internalWebView.ExecuteScriptAsync(js);
                     }
                 }
             };
@@ -207,6 +208,8 @@ try {
                 // Flips only the card's live preview state. The online count passed back in is the
                 // saved value, unchanged.
                 UpdateTikTokCardUi(!_tikTokCard.IsLive, _cfg.OnlineCount);
+                // While the preview is on, the live-status timer leaves the card alone.
+                _tikTokSimulateLive = _tikTokCard.IsLive;
                 Log("Mock Preview LIVE TikTok Card: " + (_tikTokCard.IsLive ? "AKTIF" : "MATI"));
             };
             tiktokMenu.Items.AddRange(new ToolStripItem[] { miCheckLive, miEditTiktok, new ToolStripSeparator(), miSimLive });
@@ -488,6 +491,17 @@ try {
             _btnTopReseller.Click += async (s, e) => await SwitchSourceSmoothAsync("reseller");
             _navFlow.Controls.Add(_btnTopReseller);
 
+            // Active workspace header ("Site · Profile" or the open page's title).
+            _lblSite = new Label
+            {
+                AutoSize = true,
+                Font = UiTheme.FontSmallBold,
+                ForeColor = UiTheme.TextMuted,
+                BackColor = Color.Transparent,
+                Margin = new Padding(12, 10, 0, 0)
+            };
+            _navFlow.Controls.Add(_lblSite);
+
             // Account strip (dock TOP on page, below top bar)
             _accountStripBar = new Panel
             {
@@ -573,7 +587,7 @@ try {
             };
             _tabAvatar.Click += async (s, e) =>
             {
-                await EnsureGalleryDrawerOpenedAsync();
+                await ToggleRightDrawerAsync("AVATAR");
             };
             _tabAvatar.DragEnter += (s, e) =>
             {
@@ -600,7 +614,7 @@ try {
                 _tabAvatar.Invalidate();
                 // Both the raw screen coordinates and the point converted to tab-client
                 // coordinates are passed on.
-                await HandleAvatarDrop(e.Data, e.X, e.Y, _tabAvatar.PointToClient(new Point(e.X, e.Y)));
+                await HandleTabAvatarDropAsync(e.Data);
             };
             _rightTabStrip.Controls.Add(_tabAvatar);
 
@@ -616,9 +630,9 @@ try {
                 Log("Opening AI Studio Composer...");
                 _toastNotifier?.Show("Membuka composer AI Studio...", UiTheme.AccentPurpleBright, 1800);
 
-                if (_webView != null && _webView.CoreWebView2 != null)
+                if (_internalWebView != null && _internalWebView.CoreWebView2 != null)
                 {
-                    await _webView.ExecuteScriptAsync(@"
+                    await _internalWebView.ExecuteScriptAsync(@"
 try {
   if (typeof nav === 'function') {
     nav('aistudio');
@@ -643,7 +657,7 @@ try {
             };
             _tabTools.Click += async (s, e) =>
             {
-                await EnsureToolsDrawerOpenedAsync();
+                await ToggleRightDrawerAsync("TOOLS");
             };
             _tabTools.DragEnter += (s, e) =>
             {
@@ -663,7 +677,7 @@ try {
             {
                 _tabTools.TabColor = UiTheme.AccentTeal;
                 _tabTools.Invalidate();
-                await HandleToolsDrop(e.Data, _tabTools.PointToClient(new Point(e.X, e.Y)));
+                await HandleTabToolsDropAsync(e.Data);
             };
             _rightTabStrip.Controls.Add(_tabTools);
 
@@ -746,6 +760,47 @@ try {
             _viewportHost.BringToFront();
             _sidebarContainer.BringToFront();
             _centerColumn.BringToFront();
+        }
+
+        /// <summary>
+        /// The top navigation: each key opens its internal page.
+        /// </summary>
+        private async Task SwitchSourceSmoothAsync(string source)
+        {
+            if (source == "promts") await OpenPromptLibraryInAppAsync("");
+            else if (source == "tools") await ShowAppPlusTabAsync();
+            else if (source == "tutorial") await OpenKelasInAppAsync("");
+            else if (source == "shop") await OpenShopInAppAsync();
+            else if (source == "reseller") await OpenResellerInAppAsync();
+        }
+
+        /// <summary>
+        /// Shows the workspace column and opens the URL in its current view, or in the browser
+        /// when no view is ready.
+        /// </summary>
+        private async Task SwitchToCentralColumnTabAsync(string url)
+        {
+            ShowActiveOrHome();
+            WebView2 wv = GetCurrentWebView();
+            if (wv != null && wv.CoreWebView2 != null)
+            {
+                wv.CoreWebView2.Navigate(url);
+                return;
+            }
+            try { Process.Start(url); } catch { }
+            await Task.Yield();
+        }
+
+        /// <summary>Runs a script in the studio's own page; failures are ignored.</summary>
+        private void ExecuteJarvisJsSafe(string js)
+        {
+            if (_internalWebView == null || _internalWebView.CoreWebView2 == null) return;
+            try { _ = _internalWebView.CoreWebView2.ExecuteScriptAsync(js); } catch { }
+        }
+
+        private void UpdateActiveWorkspaceHeader(string title)
+        {
+            if (_lblSite != null) _lblSite.Text = title ?? "";
         }
 
         private string PromptTikTokHandle(string prompt, string title, string defaultValue)

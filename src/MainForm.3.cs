@@ -330,13 +330,13 @@ namespace DordaNo
                             _appPlusRunnerBar.Visible = false;
                         }
                         RebuildAccountStrip();
-                        SyncTrialBadge();
+                        UpdateUserBadgeFromConfig();
 
                         // Only web and app embed modes with an existing WebView2 are brought
                         // forward. Otherwise only the labels and the strip change.
                         if ((currentSite.EmbedMode == "web" || currentSite.EmbedMode == "app") && _webViews.TryGetValue(currentProfile.Id, out WebView2 wv) && wv != null)
                         {
-                            MaximizeActiveWorkspace(wv);
+                            HideAllWebViews(); wv.Visible = true; wv.BringToFront();
                         }
                     };
 
@@ -359,7 +359,7 @@ namespace DordaNo
                                 // is why a new profile's Id below is built to be distinct. Delete
                                 // failures are ignored, and the profile stays removed from the
                                 // config.
-                                string userDir = Path.Combine(AppPaths.WebView2UserData, currentProfile.Id);
+                                string userDir = Path.Combine(ConfigStore.ProfilesRootDir, currentProfile.Id);
                                 if (Directory.Exists(userDir)) Directory.Delete(userDir, true);
                             }
                             catch { }
@@ -381,9 +381,9 @@ namespace DordaNo
                             ConfigStore.Save(_cfg);
                             RebuildAccountStrip();
 
-                            if (_activeSiteId == currentSite.Id && _activeProfileId != null && _webViews.TryGetValue(currentProfile.Id, out WebView2 wv) && wv != null)
+                            if (_activeSiteId == currentSite.Id && _activeProfileId != null && _webViews.TryGetValue(_activeProfileId, out WebView2 wv) && wv != null)
                             {
-                                ShowOnly(wv);
+                                HideAllWebViews(); wv.Visible = true; wv.BringToFront();
                             }
                         }
                     };
@@ -536,7 +536,7 @@ namespace DordaNo
                     string.Equals(_activeAppPlusSessionId, "flow_kie", StringComparison.OrdinalIgnoreCase) ? CodeGenerWorkspace.WorkspaceTitle : "Flow Suite",
                     targetProf.CustomUrl,
                     targetProf.Id);
-                await ActivateWorkspaceAsync(site);
+                await LoadContentAndNavigateAsync(site, targetProf);
                 if (_webViews.TryGetValue(targetProf.Id, out WebView2 wv) && wv != null && wv.CoreWebView2 != null)
                 {
                     // The script runs half a second after activation, and only when CoreWebView2
@@ -615,7 +615,7 @@ namespace DordaNo
             };
             // The returned task is discarded, so an exception inside the async handler does not
             // surface at this call.
-            _cmbAppPlusSession.SelectedIndexChanged += (s, e) => _ = OnAppPlusSessionChangedAsync();
+            _cmbAppPlusSession.SelectedIndexChanged += CmbAppPlusSession_SelectedIndexChanged;
             _appPlusRunnerBar.Controls.Add(_cmbAppPlusSession);
 
             _lblAppPlusInfo = new Label

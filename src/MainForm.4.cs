@@ -14,33 +14,6 @@ namespace DordaNo
 {
     public partial class MainForm : Form
     {
-        private AppConfig _cfg;
-        private Panel _sidebarContainer, _sidebarScroll, _centerColumn, _accountStripBar, _appPlusRunnerBar, _viewportHost, _rightDrawer;
-        private Label _lblUserEmail, _lblUserPlan, _lblUserExpiry;
-        private FlowLayoutPanel _navFlow;
-        private Panel _userPill, _userCard, _acctLeftWrap, _acctSearchBox;
-        private TextBox _txtSearchAccount;
-        private RoundedButton _btnAddAkun;
-        private RoundedButton _btnTopToggle, _btnTopPrompt, _btnTopAppPlus, _btnTopKelas, _btnTopShop, _btnTopReseller;
-        private Panel _wsNoticeBar;
-        private Label _wsNoticeLabel;
-        private Panel _appUpdateBar;
-        private Label _appUpdateLabel;
-        private RoundedButton _btnAppUpdateDownload;
-        private string _pendingUpdateUrl = "";
-        private string _dismissedUpdateVersion = "";
-        private string _activeSiteId = null;
-        private string _activeProfileId = null;
-        private bool _accountStripCollapsed = false;
-        private bool _showingInternalPage = false;
-        private bool _sidebarVisible = true;
-        private bool _autoSidebarCollapsed = false;
-        private bool _manualSidebarInCompact = false;
-        private bool _isAutoAdjustingChrome = false;
-        private bool _workspaceExpanded = true;
-        private bool _sosmedExpanded = true;
-        private bool _risetExpanded = true;
-
         private void ApplyResponsiveChromeLayout()
         {
             if (_isAutoAdjustingChrome || IsDisposed) return;
@@ -326,103 +299,23 @@ namespace DordaNo
             Panel row = new Panel { Location = new Point(10, y), Size = new Size(fullW, 42), BackColor = Color.Transparent, Cursor = Cursors.Hand };
             var capSite = site;
             ContextMenuStrip siteMenu = null;
+            Rectangle dotsRect = new Rectangle(fullW - 34, 8, 26, 26);
+            // One bn per row paints it and takes its clicks and its menu's "+ Tambah Akun".
+            var rowState = new bn { ajp = this, capSite = capSite, row = row, highlightRow = highlightRow, iconImg = iconImg, badgeCol = badgeCol, showThreeDots = showThreeDots, dotsRect = dotsRect };
             if (showThreeDots)
             {
                 siteMenu = new ContextMenuStrip();
                 var itemAdd = new ToolStripMenuItem("+ Tambah Akun " + site.Name);
-                itemAdd.Click += (s, e) => AddProfileToSite(capSite);
+                itemAdd.Click += rowState.OnAddProfileClick;
                 var itemDelete = new ToolStripMenuItem("Hapus Site '" + site.Name + "' dari Workspace");
-                itemDelete.Click += (s, e) =>
-                {
-                    var r = MessageBox.Show("Yakin ingin menghapus " + capSite.Name + " dari Workspace?", "Hapus Site", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                    if (r == DialogResult.Yes)
-                    {
-                        _cfg.Sites.RemoveAll(x => x.Id == capSite.Id && x.Group == "WORKSPACE");
-                        ConfigStore.Save(_cfg);
-                        RebuildSidebarList();
-                    }
-                };
+                itemDelete.Click += async (s, e) => await OpenSiteOptionsAsync(capSite);
                 siteMenu.Items.Add(itemAdd);
                 siteMenu.Items.Add(itemDelete);
                 row.ContextMenuStrip = siteMenu;
             }
-            Rectangle dotsRect = new Rectangle(fullW - 34, 8, 26, 26);
-            row.Paint += (s, e) => {
-                var g = e.Graphics;
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                g.Clear(Color.FromArgb(14, 16, 23));
-                Rectangle rc = new Rectangle(0, 0, row.Width - 1, row.Height - 1);
-                using (GraphicsPath path = RoundedButton.GetRoundedPath(rc, 11))
-                {
-                    if (highlightRow)
-                    {
-                        using (var b = new SolidBrush(Color.FromArgb(34, 38, 60))) { g.FillPath(b, path); }
-                        using (var p = new Pen(Color.FromArgb(167, 139, 250), 1f)) { g.DrawPath(p, path); }
-                    }
-                    else
-                    {
-                        using (var b = new SolidBrush(Color.FromArgb(18, 21, 31))) { g.FillPath(b, path); }
-                        using (var p = new Pen(Color.FromArgb(38, 42, 60), 1f)) { g.DrawPath(p, path); }
-                    }
-                }
-                int badgeSize = 30, badgeX = 9, badgeY = (42 - 30) / 2;
-                Rectangle badgeRect = new Rectangle(badgeX, badgeY, badgeSize, badgeSize);
-                if (iconImg != null)
-                {
-                    g.DrawImage(iconImg, badgeX, badgeY, badgeSize, badgeSize);
-                }
-                else
-                {
-                    using (var bBg = new SolidBrush(Color.FromArgb(6, 8, 14))) { g.FillRectangle(bBg, badgeRect); }
-                    using (var pBr = new Pen(badgeCol, 1.5f)) { g.DrawRectangle(pBr, badgeRect.X, badgeRect.Y, badgeRect.Width - 1, badgeRect.Height - 1); }
-                    using (var fF = new Font("Consolas", 7f, FontStyle.Bold)) using (var bT = new SolidBrush(badgeCol))
-                    {
-                        string al = site.BadgeLabel ?? "IT";
-                        var sz = g.MeasureString(al, fF);
-                        g.DrawString(al, fF, bT, badgeX + (badgeSize - sz.Width) / 2f, badgeY + (badgeSize - sz.Height) / 2f);
-                    }
-                }
-                int tx = 48;
-                using (var nF = new Font("Segoe UI", 9.5f, FontStyle.Bold)) using (var nB = new SolidBrush(highlightRow ? Color.White : Color.FromArgb(185, 190, 205)))
-                {
-                    string name = site.Name.Length > 9 ? site.Name.Substring(0, 8) + "." : site.Name;
-                    g.DrawString(name, nF, nB, tx, 4);
-                }
-                if (showThreeDots)
-                {
-                    using (var dF = new Font("Segoe UI", 14f, FontStyle.Bold)) using (var dB = new SolidBrush(Color.FromArgb(165, 170, 185)))
-                    {
-                        var lfs = g.MeasureString("⋮", dF);
-                        g.DrawString("⋮", dF, dB, dotsRect.Left + (dotsRect.Width - lfs.Width) / 2f, dotsRect.Top + (dotsRect.Height - lfs.Height) / 2f);
-                    }
-                }
-                var arrF = new Font("Segoe UI", 11f, FontStyle.Bold);
-                var arrB = new SolidBrush(highlightRow ? Color.FromArgb(167, 139, 250) : Color.FromArgb(165, 170, 185));
-                g.DrawString(site.Expanded ? "˅" : "›", arrF, arrB, fullW - 32, 7); arrF.Dispose(); arrB.Dispose();
-            };
-            row.MouseClick += (s, e) =>
-            {
-                if (e.Button == MouseButtons.Left && showThreeDots && dotsRect.Contains(e.Location))
-                {
-                    siteMenu.Show(row, e.X, e.Y);
-                    return;
-                }
-                _activeSiteId = capSite.Id;
-                _activeProfileId = null;
-                if (IsProfileBarLayout() && capSite.Group == "WORKSPACE")
-                {
-                    RebuildSidebarList();
-                    if (!_appPlusRunnerBar.Visible) _accountStripBar.Visible = true;
-                }
-                else
-                {
-                    _cfg.AccordionOpen = capSite.Id;
-                    capSite.Expanded = false;
-                    ConfigStore.Save(_cfg);
-                    RebuildSidebarList();
-                }
-                if (_showingInternalPage) ShowPage("workspace");
-            };
+            rowState.siteMenu = siteMenu;
+            row.Paint += rowState.PaintRow;
+            row.MouseClick += rowState.OnRowMouseClick;
             _sidebarScroll.Controls.Add(row);
             y += 46;
 
@@ -438,7 +331,7 @@ namespace DordaNo
                     bool hasTierQuota = !string.IsNullOrEmpty(prof.TierBadge) || !string.IsNullOrEmpty(prof.QuotaBadge);
                     int cardH = (hasEmail && hasTierQuota) ? 74 : (hasEmail || hasTierQuota) ? 56 : 44;
 
-                    var profCard = new FlowProfileCard
+                    var profCard = new HorizontalAccountPill
                     {
                         ProfileName = pName,
                         ProfileEmail = prof.Email,
@@ -448,38 +341,25 @@ namespace DordaNo
                         Location = new Point(20, y),
                         Size = new Size(fullW - 10, cardH)
                     };
-                    profCard.CardClicked += async (s, e) => { await OpenProfileAsync(capSite, capProf); };
-                    profCard.EditClicked += (s, e) =>
-                    {
-                        using (var ed = new AddAccountDialog(capProf.Name, capProf.Email, "", capProf.AvatarLetter))
-                        {
-                            ed.Text = "Edit Akun " + capProf.Name + " - PRODUCSTUDIO v5.5.9";
-                            if (ed.ShowDialog(this) == DialogResult.OK)
-                            {
-                                capProf.Name = ed.AccountName;
-                                capProf.Email = ed.AccountEmail;
-                                if (!string.IsNullOrEmpty(ed.AccountRawJson)) capProf.RawJson = ed.AccountRawJson;
-                                ConfigStore.Save(_cfg);
-                                RebuildSidebarList();
-                                _ = OpenProfileAsync(capSite, capProf);
-                            }
-                        }
-                    };
-                    profCard.DeleteClicked += (s, e) =>
-                    {
-                        var r = MessageBox.Show("Hapus akun '" + capProf.Name + "'?", "Hapus Akun", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                        if (r == DialogResult.Yes)
-                        {
-                            capSite.Profiles.RemoveAll(pr => pr.Id == capProf.Id);
-                            ConfigStore.Save(_cfg);
-                            RebuildSidebarList();
-                        }
-                    };
+                    // The card and its menu share one ProfileMenuActions: open, edit, remove.
+                    var actions = new ProfileMenuActions { siteRow = rowState, capProf = capProf };
+                    var profMenu = new ContextMenuStrip();
+                    var miOpen = new ToolStripMenuItem("Buka Akun");
+                    miOpen.Click += actions.OnOpenClick;
+                    var miEdit = new ToolStripMenuItem("Edit Akun");
+                    miEdit.Click += actions.OnEditClick;
+                    var miRemove = new ToolStripMenuItem("Hapus Akun");
+                    miRemove.Click += actions.OnRemoveClick;
+                    profMenu.Items.AddRange(new ToolStripItem[] { miOpen, miEdit, miRemove });
+                    profCard.ContextMenuStrip = profMenu;
+                    profCard.PillClicked += actions.OnOpenClick;
+                    profCard.EditClicked += actions.OnEditClick;
+                    profCard.DeleteClicked += actions.OnRemoveClick;
                     _sidebarScroll.Controls.Add(profCard);
                     y += profCard.Height + 8;
                 }
                 var btnAddProf = new RoundedButton { Text = "+ Tambah Akun " + site.Name, FillColor = Color.FromArgb(24, 28, 42), HoverColor = Color.FromArgb(34, 40, 62), BorderColor = Color.FromArgb(38, 46, 70), ForeColor = Color.FromArgb(129, 140, 248), Font = new Font("Segoe UI", 8.4f, FontStyle.Bold), Location = new Point(20, y), Size = new Size(fullW - 10, 36), CornerRadius = 10 };
-                btnAddProf.Click += (s, e) => AddProfileToSite(capSite);
+                btnAddProf.Click += rowState.OnAddProfileClick;
                 _sidebarScroll.Controls.Add(btnAddProf);
                 y += 46;
             }
@@ -491,7 +371,7 @@ namespace DordaNo
             _accountStripCollapsed = false;
             if (_accountStripBar != null) _accountStripBar.Height = 52;
 
-            if (!WebViewManager.IsRunning() && !string.IsNullOrEmpty(_activeSiteId))
+            if (_webViews.Count == 0 && !string.IsNullOrEmpty(_activeSiteId))
             {
                 var cfg = ConfigStore.Load();
                 foreach (var s in cfg.Sites)
@@ -504,10 +384,11 @@ namespace DordaNo
                             await Task.Delay(280);
                             try
                             {
-                                await WebViewManager.OpenAsync(s.Url, s.Name + " - PRODUCSTUDIO v5.5.9", _cfg.ChromeProfileMode, _cfg.ChromeProfileDir);
-                                if (s.Profiles.Count > 0)
+                                // The saved active profile comes back, else the site's first one.
+                                var p = s.Profiles.Find(x => x.Id == _cfg.ActiveProfileId) ?? (s.Profiles.Count > 0 ? s.Profiles[0] : null);
+                                if (p != null)
                                 {
-                                    _activeProfileId = s.Profiles[0].Id;
+                                    await LoadContentAndNavigateAsync(s, p);
                                 }
                             }
                             catch { }
@@ -520,7 +401,7 @@ namespace DordaNo
             await DetectActiveFlowAccountAsync();
             RebuildSidebarList();
             RebuildAccountStrip();
-            ShowPage("workspace");
+            ShowActiveOrHome();
             ApplyResponsiveChromeLayout();
         }
 
@@ -533,36 +414,36 @@ namespace DordaNo
             _accountStripCollapsed = false;
             if (_accountStripBar != null) _accountStripBar.Height = 52;
 
-            string url = profile.GetFullUrl(site);
-            string title = profile.Name + " - " + profile.Email + " - PRODUCSTUDIO v5.5.9";
 
             using (var loading = new LoadingForm($"🚀 Memuat Mesin Browser...\nMengaktifkan lingkungan aman & cookies akun " + profile.Name + "...\n\nJendela kredensial otomatis terpusat."))
             {
                 loading.Show(this);
                 await Task.Delay(420);
-                try { await WebViewManager.OpenAsync(url, title, _cfg.ChromeProfileMode, _cfg.ChromeProfileDir); } catch { }
+                try { await LoadContentAndNavigateAsync(site, profile); } catch { }
                 if (!string.IsNullOrEmpty(capProfile.RawJson))
                 {
                     string safeRaw = new JavaScriptSerializer().Serialize(capProfile.RawJson);
                     string fillCode = "setTimeout(function(){var raw=" + safeRaw + ";var r=document.querySelector('textarea')||document.querySelector('input[placeholder*=\"authorization\"],input[placeholder*=\"Auth\"],input[placeholder*=\"credential\"]');if(r){r.value=raw;r.dispatchEvent(new Event('input',{bubbles:true}));}},1500);";
-                    await WebViewManager.ExecuteScript(fillCode);
+                    var fillView = GetCurrentWebView();
+                    if (fillView != null && fillView.CoreWebView2 != null) await fillView.CoreWebView2.ExecuteScriptAsync(fillCode);
                 }
                 loading.Close();
             }
             await DetectActiveFlowAccountAsync();
             RebuildSidebarList();
             RebuildAccountStrip();
-            ShowPage("workspace");
+            ShowActiveOrHome();
             ApplyResponsiveChromeLayout();
         }
 
         private async Task DetectActiveFlowAccountAsync()
         {
-            if (!WebViewManager.IsRunning()) return;
+            var wv = GetCurrentWebView();
+            if (wv == null || wv.CoreWebView2 == null) return;
             try
             {
                 string code = "(function(){var target=null;document.querySelectorAll('div,span,button').forEach(function(el){ if(['ACTIVE NOW','ACTIVE NOWNOW'].includes((el.textContent||'').trim())){ target=el; } });if(target){var curr=target;while(curr){var email=((curr.innerText||curr.textContent||'').match(/[\\w\\.-]+@[\\w\\.-]+\\.\\w+/i)||[])[0];if(email)return (email.toLowerCase().trim());curr=curr.parentElement;if(!curr||curr.tagName==='BODY')break;}}return '';})()";
-                string detectedEmail = await WebViewManager.ExecuteScriptResult(code);
+                string detectedEmail = await wv.CoreWebView2.ExecuteScriptAsync(code);
                 if (!string.IsNullOrEmpty(detectedEmail))
                 {
                     detectedEmail = detectedEmail.Trim().Trim('"').ToLowerInvariant();
@@ -624,8 +505,7 @@ namespace DordaNo
                 btnReset.Enabled = false;
                 try
                 {
-                    await WebViewManager.ResetProfileSessionAsync();
-                    MessageBox.Show("Sesi lama berhasil dihapus dari database mesin Workspace.\n\nKlik kembali menu akun di sidebar untuk membuat mesin sesi baru yang kebal blokir Shopee.", "Reset Sesi Berhasil - PRODUCSTUDIO v5.5.9", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    await ResetActiveWorkspaceProfileSessionAsync();
                 }
                 catch (Exception ex) { MessageBox.Show("Gagal reset sesi: " + ex.Message, "PRODUCSTUDIO Shopee", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 btnReset.Enabled = true;
@@ -768,114 +648,6 @@ namespace DordaNo
                 _appUpdateBar.SendToBack();
             }
             catch { }
-        }
-
-        private async Task OpenPendingUpdateDownloadAsync()
-        {
-            try
-            {
-                string remoteVer = _appUpdateBar != null && _appUpdateBar.Tag != null ? _appUpdateBar.Tag.ToString() : null;
-                if (string.IsNullOrWhiteSpace(_pendingUpdateUrl))
-                {
-                    using (LoadingForm loading = new LoadingForm("📡 Mencari tautan Setup.exe terbaru...\nMohon tunggu sebentar..."))
-                    {
-                        loading.Show(this);
-                        await Task.Delay(250);
-                        UpdateInfo info = await UpdateChecker.CheckForNewRelease();
-                        loading.Close();
-                        if (info != null && info.IsNewer)
-                        {
-                            _pendingUpdateUrl = info.DownloadUrl;
-                            remoteVer = info.RemoteVersion;
-                        }
-                    }
-                }
-
-                if (string.IsNullOrWhiteSpace(_pendingUpdateUrl)) return;
-
-                string sourceExeName = Path.GetFileName(_pendingUpdateUrl);
-                if (string.IsNullOrWhiteSpace(sourceExeName) || !sourceExeName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-                    sourceExeName = "DigitalPro_Shopee_Setup.exe";
-
-                string installDir = AppDomain.CurrentDomain.BaseDirectory;
-                string tempDir = Path.Combine(installDir, "updates", "temp");
-                Directory.CreateDirectory(tempDir);
-                string dest = Path.Combine(tempDir, sourceExeName);
-
-                string vTxt = string.IsNullOrWhiteSpace(remoteVer) ? "" : " (v" + remoteVer.TrimStart('v', 'V') + ")";
-                
-                using (LoadingForm dLoad = new LoadingForm("⬇ Mengunduh Template Pembaru Software" + vTxt + "...\nMohon tunggu sebentar..."))
-                {
-                    dLoad.Show(this);
-                    try
-                    {
-                        await UpdateChecker.DownloadExeTemplateAsync(_pendingUpdateUrl, dest, null, null);
-                    }
-                    catch (OperationCanceledException) { dLoad.Close(); return; }
-                    catch (Exception dex)
-                    {
-                        dLoad.Close();
-                        if (MessageBox.Show("Gagal mengunduh pembaruan:\n\n" + dex.Message + "\n\nBuka halaman Releases di browser sebagai cadangan?", "PRODUCSTUDIO Auto Update", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
-                        {
-                            try { Process.Start(new ProcessStartInfo("https://github.com/sample-owner/sample-app/releases") { UseShellExecute = true }); } catch { }
-                        }
-                        return;
-                    }
-                    dLoad.Close();
-                }
-
-                string exePath = Process.GetCurrentProcess().MainModule.FileName;
-                if (string.IsNullOrEmpty(exePath)) exePath = Path.Combine(installDir, "JarvisAIStudio.exe");
-                string oldExeName = Path.GetFileNameWithoutExtension(exePath) + "_old.exe";
-                string oldExePath = Path.Combine(installDir, oldExeName);
-
-                string batPath = Path.Combine(tempDir, "update_main_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bat");
-                string batContent =
-                    "@echo off\r\n" +
-                    "setlocal enabledelayedexpansion\r\n" +
-                    "cd /d \"" + installDir + "\"\r\n" +
-                    "\r\n" +
-                    ":: 1. Tunggu sampai APP ini benar-benar ditutup (maksimal 15 detik)\r\n" +
-                    "set WAIT_COUNT=0\r\n" +
-                    ":WAIT_LOOP\r\n" +
-                    "tasklist /FI \"PID eq " + Process.GetCurrentProcess().Id + "\" 2>NUL | find \"" + Process.GetCurrentProcess().Id + "\" >NUL\r\n" +
-                    "if !ERRORLEVEL! EQU 0 (\r\n" +
-                    "  set /a WAIT_COUNT+=1\r\n" +
-                    "  if !WAIT_COUNT! LEQ 15 ( ping -n 2 127.0.0.1 >NUL & goto WAIT_LOOP )\r\n" +
-                    ")\r\n" +
-                    "ping -n 3 127.0.0.1 >NUL\r\n" +
-                    "\r\n" +
-                    ":: 2. Backup run.ps1 lama melalui backups utama dan siapkan script pembaru run.ps1\r\n" +
-                    "if not exist \"backups\" mkdir \"backups\"\r\n" +
-                    "if exist \"run.ps1\" copy /Y \"run.ps1\" \"backups\\run_backup_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".ps1\" >NUL\r\n" +
-                    "if exist \"run_new.ps1\" ren \"run_new.ps1\" \"run.ps1\" >NUL 2>&1\r\n" +
-                    "\r\n" +
-                    ":: 3. Eksekusi aplikasi lewat Launcher\r\n" +
-                    "start \"\" \"" + install_vbs_js_safe(installDir) + "\"\r\n" +
-                    "\r\n" +
-                    ": Hapus pembersih file sementara\r\n" +
-                    "del /f /q \"%~f0\" >nul 2>&1\r\n";
-
-                File.WriteAllText(batPath, batContent, System.Text.Encoding.Default);
-
-                try
-                {
-                    ProcessStartInfo si = new ProcessStartInfo
-                    {
-                        FileName = batPath,
-                        UseShellExecute = true,
-                        WindowStyle = ProcessWindowStyle.Hidden,
-                        WorkingDirectory = installDir
-                    };
-                    Process.Start(si);
-                    Application.Exit();
-                }
-                catch (Exception sex)
-                {
-                    MessageBox.Show("Gagal menjalankan file pembaruan:\n" + sex.Message, "Error Pembaruan", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                }
-            }
-            catch (Exception ex) { MessageBox.Show("Gagal mengunduh installer baru:\n" + ex.Message, "PRODUCSTUDIO Auto Update", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 
         private static string install_vbs_js_safe(string installDir)

@@ -14,18 +14,6 @@ namespace DordaNo
 {
     public partial class MainForm : Form
     {
-        private AppConfig _cfg;
-        private string _pendingPromptId = "";
-        private RoundedButton _btnTopPrompt;
-        private RoundedButton _btnTopAppPlus;
-        private RoundedButton _btnTopKelas;
-        private RoundedButton _btnTopShop;
-        private RoundedButton _btnTopReseller;
-        private Dictionary<string, WebView2> _webViews;
-        private WebView2 _internalWebView;
-        private string _activeProfileId;
-        private bool _showingInternalPage;
-
         private void OpenActiveWorkspaceInExternalBrowser()
         {
             try
@@ -43,128 +31,6 @@ namespace DordaNo
                     currentUrl = (profile != null && !string.IsNullOrEmpty(profile.CustomUrl)) ? profile.CustomUrl : (site != null ? site.Url : "");
                 if (currentUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || currentUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     Process.Start(currentUrl);
-            }
-            catch { }
-        }
-
-        private async Task CheckWorkspaceTrafficErrorNoticeAsync(WebView2 wv)
-        {
-            if (wv == null || wv.CoreWebView2 == null || _cfg == null || _activeProfileId != wv.Name) return;
-
-            try
-            {
-                string currentUrl = wv.CoreWebView2.Source ?? "";
-                string bodyText = "";
-
-                await wv.EnsureCoreWebView2Async();
-                string js = "(function(){ return JSON.stringify({title:document.title||'', bodyText:(document.body && document.body.innerText ? document.body.innerText.slice(0,2000) : '')}); })()";
-                string raw = await wv.CoreWebView2.ExecuteScriptAsync(js);
-                if (!string.IsNullOrEmpty(raw))
-                {
-                    try
-                    {
-                        raw = raw.Trim();
-                        if (raw.StartsWith("\"")) raw = new JavaScriptSerializer().Deserialize<string>(raw);
-                        JavaScriptSerializer ser = new JavaScriptSerializer();
-                        var obj = ser.Deserialize<Dictionary<string, object>>(raw);
-                        if (obj != null)
-                            bodyText = (obj.ContainsKey("bodyText") && obj["bodyText"] != null) ? obj["bodyText"].ToString().Trim() : "";
-                    }
-                    catch { }
-                }
-
-                bool isTrafficError = (!string.IsNullOrEmpty(currentUrl) && currentUrl.IndexOf("/verify/traffic/error", StringComparison.OrdinalIgnoreCase) >= 0)
-                    || (!string.IsNullOrEmpty(currentUrl) && currentUrl.IndexOf("verify/traffic/error", StringComparison.OrdinalIgnoreCase) >= 0)
-                    || (!string.IsNullOrEmpty(bodyText) && bodyText.Contains("Pemeriksaan lalu lintas tidak memungkinkan") && bodyText.Contains("Kami mengetahui kendalanya"));
-
-                if (isTrafficError)
-                    ShowWorkspaceNoticeBar("Kami mengetahui kendalanya dan mengupayakan untuk menyelesaikannya sesegera mungkin.", true);
-            }
-            catch { }
-        }
-
-        private async Task ResetActiveWorkspaceProfileSessionAsync()
-        {
-            if (_cfg == null || string.IsNullOrWhiteSpace(_activeProfileId)) return;
-            WorkspaceSite site = GetActiveSite();
-            if (site == null || !string.Equals(site.Id, "flow", StringComparison.OrdinalIgnoreCase)) return;
-
-            WebView2 wv;
-            if (!_webViews.TryGetValue(_activeProfileId, out wv) || wv == null) return;
-
-            string profileId = _activeProfileId;
-            string folder = FlowProfileManager.GetProfileFolder(profileId);
-
-            try
-            {
-                try { wv.Stop(); } catch { }
-
-                if (wv.CoreWebView2 != null)
-                {
-                    try { await wv.CoreWebView2.ExecuteScriptAsync("try{localStorage.removeItem('vidverse_finished_list');}catch(_e){}"); } catch { }
-                    try { await wv.CoreWebView2.ExecuteScriptAsync("try{localStorage.removeItem('flow_studio_project_local_id');}catch(_e){}"); } catch { }
-                    try { await wv.CoreWebView2.ExecuteScriptAsync("try{localStorage.clear();}catch(_e){}"); } catch { }
-                    try { await wv.CoreWebView2.ExecuteScriptAsync("try{sessionStorage.clear();}catch(_e){}"); } catch { }
-                    try { await wv.CoreWebView2.ExecuteScriptAsync("try{indexedDB.databases().then(ds=>ds.forEach(d=>{if(d.name)try{indexedDB.deleteDatabase(d.name);}catch(_e){}}));}catch(_e){}"); } catch { }
-                    try
-                    {
-                        wv.CoreWebView2.CookieManager.DeleteAllCookies();
-                        await Task.Delay(350);
-                    }
-                    catch { }
-                    try { wv.CoreWebView2.Reload(); } catch { }
-                }
-
-                FlowProfileManager.SetActiveProfile(profileId);
-                if (_cfg.MultiLoginBrowser != null) _cfg.MultiLoginBrowser.AutoHarvestToken = true;
-
-                FlowProfileManager.InvalidateSiteCache(folder);
-                TryStopProfileAgent(folder, site, false);
-
-                string runnerPath = EnsureFlowReloginRunnerForCurrentSession();
-                File.WriteAllText(FlowProfileManager.GetReloginStopFile(profileId), DateTime.Now.ToString("o"));
-                WriteFlowReloginProgressState("starting", "Login otomatis Flow sedang berjalan.", profileId, profileId, folder, site, _cfg);
-                bool launched = ProfileAgentRunner.LaunchDetachedScriptWithProfileEnv(
-                    "powershell.exe",
-                    "-ExecutionPolicy Bypass -File \"" + runnerPath + "\" \"" + profileId.Replace("\"", "") + "\"",
-                    folder,
-                    _cfg.MultiLoginBrowser,
-                    site,
-                    _cfg.AccessProfile,
-                    _cfg,
-                    BaseDir,
-                    profileId);
-
-                string note = launched
-                    ? "Cache/session " + profileId + " sudah direset. Login otomatis Flow berjalan."
-                    : "Cache/session " + profileId + " sudah direset, tapi runner login otomatis gagal dijalankan.";
-                File.WriteAllText(Path.Combine(folder, "reset-note.txt"), note);
-            }
-            catch (Exception ex)
-            {
-                try { File.WriteAllText(Path.Combine(folder, "reset-note.txt"), "Gagal reset session profil: " + ex.Message); } catch { }
-            }
-        }
-
-        private async Task DetectFlowProfileAsync(WebView2 wv, ProfileItem profile)
-        {
-            if (_cfg == null || wv == null || wv.CoreWebView2 == null || profile == null) return;
-            if (!IsFlowProfileSessionTarget(null, _cfg, wv.Name)) return;
-            WorkspaceSite site = GetActiveSite();
-
-            try
-            {
-                String url = wv.CoreWebView2.Source ?? "";
-                Boolean isVerified = !IsFlowTrafficChallengeUrl(url);
-
-                if (isVerified)
-                {
-                    HideWorkspaceNoticeBar();
-                }
-                else
-                {
-                    ShowWorkspaceNoticeBar("⚠️ Flow Demo Gratis: Traffic Error. Kami mengetahui kendalanya dan sedang mengupayakan server demo cadangan. Harap tunggu beberapa saat.", true);
-                }
             }
             catch { }
         }
@@ -236,20 +102,6 @@ namespace DordaNo
             popup.Show(this);
         }
 
-        private async Task OpenQuickUrlAsync(string key, string url)
-        {
-            if (key == "prompt" && _btnTopPrompt != null && _btnTopPrompt.Enabled
-                && !(_cfg != null && AccessProfileHelper.HasAccess(_cfg, "menu:prompts", "manage:prompts", "manage:all")))
-            {
-                _btnTopPrompt.Visible = false;
-                _btnTopPrompt.Enabled = false;
-            }
-
-            bool allowed = await EnsureWorkspaceAllowedAsync("module:" + key, key, true);
-            if (!allowed) return;
-            OpenExternalUrl(url);
-        }
-
         private void SetActiveTopView(string viewKey)
         {
             if (viewKey != "home")
@@ -315,7 +167,7 @@ namespace DordaNo
             _internalWebView = new WebView2();
             _internalWebView.Dock = DockStyle.Fill;
             _internalWebView.Visible = false;
-            panelSites.Controls.Add(_internalWebView);
+            _viewportHost.Controls.Add(_internalWebView);
 
             try
             {
@@ -500,7 +352,7 @@ namespace DordaNo
                                     string activePromptProjectId = "";
                                     try
                                     {
-                                        string profileFolder = FlowProfileManager.GetProfileFolder(profileId);
+                                        string profileFolder = Path.Combine(ConfigStore.ProfilesRootDir, profileId);
                                         string activeProjectProject = SharedProjectState.ResolveActiveProjectPath(profileFolder);
                                         if (!string.IsNullOrWhiteSpace(activeProjectProject) && Directory.Exists(activeProjectProject))
                                             activePromptProjectId = Path.GetFileName(activeProjectProject.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
@@ -512,7 +364,7 @@ namespace DordaNo
                                     string activeProjectTitle = "";
                                     try
                                     {
-                                        string profileFolder = FlowProfileManager.GetProfileFolder(profileId);
+                                        string profileFolder = Path.Combine(ConfigStore.ProfilesRootDir, profileId);
                                         string activeProjectPath = SharedProjectState.ResolveActiveProjectPath(profileFolder);
                                         if (!string.IsNullOrEmpty(activeProjectPath) && Directory.Exists(activeProjectPath))
                                         {
@@ -539,8 +391,6 @@ namespace DordaNo
 
                                     ProfileItem defaultProfile = FindProfileById(profileId);
                                     if (defaultProfile == null) defaultProfile = new ProfileItem { Id = profileId, Name = "Profil " + profileId.ToUpper() };
-
-                                    JsonForge.SetUserDefaults(_cfg.UserName, _cfg.UserBirthPlace, _cfg.UserBirthDate, _cfg.ReferralCode);
 
                                     PromptFifoItem fifo = new PromptFifoItem
                                     {
@@ -582,7 +432,7 @@ namespace DordaNo
                                     try
                                     {
                                         string activePid = !string.IsNullOrEmpty(_activeProfileId) ? _activeProfileId : "flow_1";
-                                        string folder = FlowProfileManager.GetProfileFolder(activePid);
+                                        string folder = Path.Combine(ConfigStore.ProfilesRootDir, activePid);
                                         ProfileAgentRunner.RunProjectTitleAgent(folder,
                                             _cfg != null ? _cfg.MultiLoginBrowser : null,
                                             GetActiveSite(),
@@ -645,7 +495,7 @@ namespace DordaNo
                                             }
                                         }
                                         string activePid = !string.IsNullOrEmpty(_activeProfileId) ? _activeProfileId : "flow_1";
-                                        string agentFolder = FlowProfileManager.GetProfileFolder(activePid);
+                                        string agentFolder = Path.Combine(ConfigStore.ProfilesRootDir, activePid);
                                         ProfileAgentRunner.RunProjectTitleAgent(agentFolder,
                                             _cfg != null ? _cfg.MultiLoginBrowser : null,
                                             GetActiveSite(),
@@ -707,7 +557,7 @@ namespace DordaNo
                                             }
                                         }
                                         string activePid = !string.IsNullOrEmpty(_activeProfileId) ? _activeProfileId : "flow_1";
-                                        string agentFolder = FlowProfileManager.GetProfileFolder(activePid);
+                                        string agentFolder = Path.Combine(ConfigStore.ProfilesRootDir, activePid);
                                         ProfileAgentRunner.RunProjectTitleAgent(agentFolder,
                                             _cfg != null ? _cfg.MultiLoginBrowser : null,
                                             GetActiveSite(),
@@ -820,15 +670,10 @@ namespace DordaNo
 
         private async Task<CoreWebView2Environment> GetOrCreateProfileEnvAsync(string profileId)
         {
-            string folder = FlowProfileManager.GetProfileFolder(profileId);
+            string folder = Path.Combine(ConfigStore.ProfilesRootDir, profileId);
             try
             {
-                var getter = SiteAutomation.FindCoreWebView2EnvironmentOptionsGetter(GetActiveSite());
-                var options = getter != null ? getter() : null;
-                return await CoreWebView2Environment.CreateAsync(
-                    null,
-                    folder,
-                    options != null && options.IsCustomCrashReportingEnabled ? new CoreWebView2EnvironmentOptions() : null);
+                return await CoreWebView2Environment.CreateAsync(null, folder, null);
             }
             catch
             {
@@ -859,7 +704,7 @@ namespace DordaNo
             string apiUrl = ApiClient.GetActiveApiUrl(_cfg);
             string token = _cfg.SessionToken != null ? _cfg.SessionToken.Trim() : "";
             string email = _cfg.UserEmail != null ? _cfg.UserEmail.Trim() : "";
-            string license = StudioProtection.BuildLicenseCode(email);
+            string license = ConfigStore.GenerateVerificationCode(_cfg.ActivePlanId, email);
             string vipPlan = !string.IsNullOrWhiteSpace(_cfg.PlanLabel) ? _cfg.PlanLabel.Trim() : "";
             string role = "vip";
 
@@ -911,7 +756,7 @@ namespace DordaNo
                 ApiEnvironmentConfig env = ApiClient.GetActiveEnvironment(_cfg);
                 string token = _cfg.SessionToken != null ? _cfg.SessionToken.Trim() : "";
 
-                ApiProductsResult plansRes = await ApiClient.GetPublicProductsAsync(env).ConfigureAwait(false);
+                ApiProductsResult plansRes = await ApiClient.GetPublicProductsAsync(env);
                 if (plansRes != null && plansRes.Ok)
                 {
                     CatalogSyncResult syncRes = ConfigStore.MergeCatalogPlansIntoConfig(_cfg, plansRes.Plans);
@@ -920,23 +765,28 @@ namespace DordaNo
                         ConfigStore.Save(_cfg);
                         PushRecentOrdersOverridesToInternalWeb();
                     }
+                    if (syncRes != null && syncRes.SitesChanged)
+                    {
+                        RebuildSidebarList();
+                        RebuildAccountStrip();
+                    }
+                    if (syncRes != null) ShowUpdateNotificationBar(syncRes.LatestDesktopVersion, syncRes.DownloadFileUrl, syncRes.UpdateNotes);
                 }
 
                 if (!string.IsNullOrEmpty(token))
                 {
-                    ApiExtrasResult extrasRes = await ApiClient.GetWorkspaceExtrasAsync(env, token).ConfigureAwait(false);
+                    ApiExtrasResult extrasRes = await ApiClient.GetWorkspaceExtrasAsync(env, token);
                     if (extrasRes != null && extrasRes.Ok)
                     {
                         bool changed = CloudflareClientState.ApplyCanvasAppPlusFromBackend(_cfg, extrasRes.ReferralLinkOverrides);
 
                         // ── Resync tiap-tiap toko jika sign-in terjadi tertinggal ──
-                        ProfileItem pTok = FlowProfileManager.LoadProfile(FlowProfileManager.GetActiveProfileId());
+                        ProfileItem pTok = FindProfileById(_activeProfileId ?? _cfg.ActiveProfileId);
                         if (pTok != null && extrasRes.StoreTokens != null && extrasRes.StoreTokens.Count > 0)
                         {
                             if (CloudflareClientState.TryApplyOpenAiStoreTokens(pTok, extrasRes.StoreTokens))
                             {
-                                (new ConfigStore()).ApplyProfileAccountFields(pTok);
-                                FlowProfileManager.SaveProfile(pTok);
+                                ConfigStore.Save(_cfg);
                             }
                         }
 
@@ -949,15 +799,6 @@ namespace DordaNo
                 }
             }
             catch { }
-        }
-
-        private async Task OpenAppPlusAsync()
-        {
-            bool allowed = await EnsureWorkspaceAllowedAsync("module:app+", "App+", true);
-            if (!allowed) return;
-
-            string title = _cfg != null && AccessProfileHelper.HasManageWorkspace(_cfg) ? "App+ Generator" : "App+ Preview";
-            await OpenAppPlusHereAsync(title, "JARVIS_STUDIO_APP_PLUS", GetActiveFlowSessionId());
         }
 
         private string GetActiveFlowSessionId()
@@ -992,9 +833,6 @@ namespace DordaNo
                 return;
             }
 
-            if (thumbnailPanel != null) thumbnailPanel.Visible = false;
-            if (searchPanel != null) searchPanel.Visible = false;
-            currentWebUrl = url;
             _activeProfileId = "studio_app_plus";
             _showingInternalPage = true;
 
@@ -1032,7 +870,7 @@ namespace DordaNo
                 else
                 {
                     string profileId = !string.IsNullOrEmpty(_activeProfileId) ? _activeProfileId : "flow_1";
-                    string profileFolder = FlowProfileManager.GetProfileFolder(profileId);
+                    string profileFolder = Path.Combine(ConfigStore.ProfilesRootDir, profileId);
                     string activeProjectPath = SharedProjectState.ResolveActiveProjectPath(profileFolder);
                     if (!string.IsNullOrEmpty(activeProjectPath) && Directory.Exists(activeProjectPath))
                     {
@@ -1054,95 +892,6 @@ namespace DordaNo
 
             UpdateActiveWorkspaceHeader(title);
             SetActiveTopView("app");
-        }
-
-        // Launches the Canvas & Image workflow in-place: navigates the shared WebView2 to the
-        // Gemini canvas URL (so window.location.search carries "?XHmWWd=<prompt>") and opens the
-        // app_plus_sync.html iframe overlay on top. Clicking the same source again re-navigates
-        // to the same canvas thread (Gemini's own share/reload logic restores the conversation).
-        private async Task LaunchCanvasHereAsync(string sourceKey, string title, string url, string sessionId)
-        {
-            if (_showingInternalPage && _activeProfileId == sourceKey &&
-                _internalWebView != null && _internalWebView.CoreWebView2 != null &&
-                IsCanvasSourceKey(_lastCanvasSourceKey))
-            {
-                ReQuestCanvasSyncOverlayListAsync();
-                _internalWebView.Visible = true; _internalWebView.BringToFront();
-                SetActiveTopView("internal");
-                UpdateActiveWorkspaceHeader(title);
-                return;
-            }
-
-            bool isSameCanvas = IsCanvasSourceKey(_lastCanvasSourceKey);
-            string promptForNav = ExtractCanvasPromptFromSourceKey(sourceKey);
-            string urlForNav = url;
-
-            if (thumbnailPanel != null) thumbnailPanel.Visible = false;
-            if (searchPanel != null) searchPanel.Visible = false;
-            currentWebUrl = sourceKey;
-            _activeProfileId = sourceKey;
-            _lastCanvasSourceKey = sourceKey;
-            _showingInternalPage = true;
-
-            await EnsureInternalWebViewAsync();
-            if (_internalWebView != null && _internalWebView.CoreWebView2 != null)
-            {
-                AttachCanvasContextMenuGuard(_internalWebView.CoreWebView2);
-                string apiParams = BuildApiQueryParams();
-                string promptParam = Uri.EscapeDataString(promptForNav == null ? "" : promptForNav.Trim());
-                bool noFlash = promptParam.Length > 0 || isSameCanvas;
-
-                string targetUrl;
-                if (isSameCanvas)
-                {
-                    // Reload Gemini (clears sync/overlay) and reopen the overlay with the fresh prompt.
-                    targetUrl = "https://gemini.google.com/app?v=3.4.30";
-                    if (promptParam.Length > 0)
-                        targetUrl += "&" + Uri.EscapeDataString("XHmWWd") + "=" + promptParam;
-                }
-                else
-                {
-                    targetUrl = !string.IsNullOrWhiteSpace(urlForNav) ? urlForNav : "https://gemini.google.com/canvas?v=3.4.30";
-                    if (urlForNav != null && urlForNav.IndexOf("gemini.google.com/app", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                        urlForNav.IndexOf("XHmWWd", StringComparison.OrdinalIgnoreCase) < 0 && promptParam.Length > 0)
-                    {
-                        targetUrl += (targetUrl.Contains("?") ? "&" : "?") + Uri.EscapeDataString("XHmWWd") + "=" + promptParam;
-                    }
-                }
-
-                if (targetUrl.IndexOf("v=", StringComparison.OrdinalIgnoreCase) < 0)
-                    targetUrl += (targetUrl.Contains("?") ? "&" : "?") + "v=3.4.30";
-                if (targetUrl.IndexOf("force_reload=", StringComparison.OrdinalIgnoreCase) < 0)
-                    targetUrl += "&force_reload=" + DateTime.Now.Ticks;
-
-                if (!noFlash)
-                {
-                    try
-                    {
-                        await Task.Delay(120);
-                        _internalWebView.CoreWebView2.Navigate(targetUrl);
-                        await Task.Delay(350); // brief settle so Gemini's URL query param is readable
-                    }
-                    catch { }
-                }
-                else
-                {
-                    // No flash and no transition when the canvas is already being shown:
-                    // popup stays still and only the content inside it changes.
-                    _internalWebView.CoreWebView2.Navigate(targetUrl);
-                }
-
-                _internalWebView.Visible = true; _internalWebView.BringToFront();
-
-                string syncUrl = "https://studio.portal.example/app_plus_sync.html?page=image&session_id=" +
-                                 Uri.EscapeDataString(sessionId) + "&local_api=" +
-                                 Uri.EscapeDataString("http://localhost/avatar_system") + "&v=" + DateTime.Now.Ticks;
-
-                _internalWebView.CoreWebView2.Navigate(syncUrl);
-                SetActiveTopView("internal");
-            }
-
-            UpdateActiveWorkspaceHeader(title);
         }
 
         private async Task OpenAppPlusPopupAsync(string title, string url, string sessionId)
@@ -1198,7 +947,7 @@ namespace DordaNo
                 else
                 {
                     string profileId = !string.IsNullOrEmpty(_activeProfileId) ? _activeProfileId : "flow_1";
-                    string profileFolder = FlowProfileManager.GetProfileFolder(profileId);
+                    string profileFolder = Path.Combine(ConfigStore.ProfilesRootDir, profileId);
                     string activeProjectPath = SharedProjectState.ResolveActiveProjectPath(profileFolder);
 
                     if (!string.IsNullOrEmpty(activeProjectPath) && Directory.Exists(activeProjectPath))
@@ -1229,9 +978,6 @@ namespace DordaNo
 
             try
             {
-                if (thumbnailPanel != null) thumbnailPanel.Visible = false;
-                if (searchPanel != null) searchPanel.Visible = false;
-                currentWebUrl = "HalamanProduk";
                 _activeProfileId = "prompt_workspace";
                 _showingInternalPage = true;
 
@@ -1258,9 +1004,6 @@ namespace DordaNo
         {
             try
             {
-                if (thumbnailPanel != null) thumbnailPanel.Visible = false;
-                if (searchPanel != null) searchPanel.Visible = false;
-                currentWebUrl = "JARVIS_STUDIO_RESELLER";
                 _activeProfileId = "studio_reseller";
                 _showingInternalPage = true;
 
@@ -1564,6 +1307,173 @@ namespace DordaNo
                 }
             }
             catch { }
+        }
+
+        /// <summary>A prompt queued by "copy_and_auto_send" until it is sent to Flow.</summary>
+        private sealed class PromptFifoItem
+        {
+            public string Id { get; set; }
+            public DateTime Timestamp { get; set; }
+            public string PromptClickId { get; set; }
+            public string ProfileId { get; set; }
+            public ProfileItem DefaultProfile { get; set; }
+            public string Title { get; set; }
+            public string Description { get; set; }
+            public string JsonText { get; set; }
+            public string TextOnlyPrompt { get; set; }
+            public string ZipName { get; set; }
+            public string FolderName { get; set; }
+            public string InitialActiveProjectTitle { get; set; }
+        }
+
+        private List<PromptFifoItem> activePromptFifo;
+
+        // Toggled by the internal pages' mute buttons ("toggle_mute").
+        private bool SilentTrimMode { get; set; }
+        private bool SilentCleanTitleMode { get; set; }
+
+        // Projects the internal pages started, by id (or title): title, state and status.
+        private readonly Dictionary<string, Dictionary<string, object>> _projectTriggerStates = new Dictionary<string, Dictionary<string, object>>();
+
+        /// <summary>
+        /// Sends a queued prompt to its Flow account: after the clipboard settles the account's
+        /// view is shown and the prompt is typed into its editor and sent. The queue entry is then
+        /// done and the prompt row is highlighted.
+        /// </summary>
+        private async Task TriggerPromptDelayedAsync(PromptFifoItem fifo, string promptId, bool writeActiveStateOnce, string title, string description, string jsonText, string textOnlyPrompt, string zipName)
+        {
+            await Task.Delay(1500);
+            if (writeActiveStateOnce) SetActiveProjectsTriggerState("start", !string.IsNullOrEmpty(fifo.InitialActiveProjectTitle) ? fifo.InitialActiveProjectTitle : title, null, promptId);
+
+            string profileId = fifo.ProfileId;
+            if (!_webViews.ContainsKey(profileId ?? ""))
+            {
+                WorkspaceSite flow = AppPlusToolInjector.FindFlowSite(_cfg);
+                ProfileItem open = flow != null ? flow.Profiles.Find(p => _webViews.ContainsKey(p.Id)) : null;
+                profileId = open != null ? open.Id : null;
+            }
+            if (profileId != null)
+            {
+                _activeProfileId = profileId;
+                ShowActiveOrHome();
+                PutTextInEditor(!string.IsNullOrEmpty(textOnlyPrompt) ? textOnlyPrompt : jsonText, true);
+            }
+            if (activePromptFifo != null) activePromptFifo.Remove(fifo);
+            _pendingPromptId = promptId ?? "";
+            PushPromptsToInternalWeb();
+        }
+
+        private Dictionary<string, object> GetProjectTriggerState(string id, string title)
+        {
+            string key = !string.IsNullOrEmpty(id) ? id : (title ?? "");
+            Dictionary<string, object> st;
+            if (!_projectTriggerStates.TryGetValue(key, out st))
+            {
+                st = new Dictionary<string, object> { { "id", id ?? "" }, { "title", title ?? "" }, { "state", "" }, { "status", "" } };
+                _projectTriggerStates[key] = st;
+            }
+            return st;
+        }
+
+        /// <summary>Marks a project started ("start") or stopped ("stop") and shows it on the page.</summary>
+        private void SetActiveProjectsTriggerState(string state, string title, string folder, string id)
+        {
+            Dictionary<string, object> st = GetProjectTriggerState(id, title);
+            if (!string.IsNullOrEmpty(title)) st["title"] = title;
+            st["state"] = state;
+            if (state == "start") st["status"] = "running";
+            PushProjectStatesToInternalWeb();
+        }
+
+        private void UpdateProjectStatusById(string id, string status)
+        {
+            if (string.IsNullOrEmpty(id)) return;
+            GetProjectTriggerState(id, "")["status"] = status;
+            PushProjectStatesToInternalWeb();
+        }
+
+        /// <summary>Drops the row highlight that a prompt click left for this id.</summary>
+        private void ClearHighlightById(string id)
+        {
+            if (!string.IsNullOrEmpty(id) && _pendingPromptId == id) _pendingPromptId = "";
+        }
+
+        private void PushProjectStatesToInternalWeb()
+        {
+            if (_internalWebView == null || _internalWebView.CoreWebView2 == null) return;
+            try
+            {
+                string json = new JavaScriptSerializer().Serialize(new List<Dictionary<string, object>>(_projectTriggerStates.Values));
+                _ = _internalWebView.CoreWebView2.ExecuteScriptAsync("if (typeof updateProjectStatesFromHost === 'function') { updateProjectStatesFromHost(" + json + "); }");
+            }
+            catch { }
+        }
+
+        /// <summary>The project folder (under any profile) named by id or whose flow_prompts.json has that id.</summary>
+        private string LocateProjectFolderById(string id)
+        {
+            return LocateProjectFolder((dir, doc) => string.Equals(Path.GetFileName(dir), id, StringComparison.OrdinalIgnoreCase)
+                || (doc != null && doc.ContainsKey("id") && doc["id"] != null && doc["id"].ToString().Trim() == id));
+        }
+
+        private string LocateProjectFolderByTitle(string title)
+        {
+            if (string.IsNullOrEmpty(title)) return "";
+            return LocateProjectFolder((dir, doc) => doc != null && doc.ContainsKey("title") && doc["title"] != null && doc["title"].ToString().Trim() == title);
+        }
+
+        private string LocateProjectFolder(Func<string, Dictionary<string, object>, bool> match)
+        {
+            JavaScriptSerializer ser = new JavaScriptSerializer();
+            foreach (string profileDir in Directory.GetDirectories(ConfigStore.ProfilesRootDir))
+            {
+                foreach (string dir in Directory.GetDirectories(profileDir))
+                {
+                    string file = Path.Combine(dir, SharedProjectState.PromptsFileName);
+                    if (!File.Exists(file)) continue;
+                    Dictionary<string, object> doc = null;
+                    try { doc = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(file)); } catch { }
+                    if (match(dir, doc)) return dir;
+                }
+            }
+            return "";
+        }
+
+        /// <summary>A typed address as an absolute URL (https:// added), or the fallback when blank.</summary>
+        private static string NormalizeUrlFromInput(string input, string fallback)
+        {
+            string u = (input ?? "").Trim();
+            if (u.Length == 0) return fallback;
+            if (!u.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !u.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) u = "https://" + u;
+            return u;
+        }
+
+        /// <summary>Shows the member's access (plan, expiry, days left) on the internal page.</summary>
+        private void PushAccessPermissionPreviewToInternalWeb()
+        {
+            if (_internalWebView == null || _internalWebView.CoreWebView2 == null || _cfg == null) return;
+            try
+            {
+                AccessCheckResult access = ConfigStore.EvaluateLocalMemberAccess(_cfg, _cfg.UserEmail, "", DateTime.UtcNow);
+                string json = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+                {
+                    { "email", _cfg.UserEmail ?? "" }, { "verified", access.Verified }, { "reason", access.Reason ?? "" },
+                    { "plan", access.PlanName ?? "" }, { "expiry", access.ExpiryDisplay ?? "" }, { "daysLeft", access.DaysLeft }
+                });
+                _ = _internalWebView.CoreWebView2.ExecuteScriptAsync("if (typeof updateAccessFromHost === 'function') { updateAccessFromHost(" + json + "); }");
+            }
+            catch { }
+        }
+
+        /// <summary>Re-pushes everything the open internal page shows after the backend changed the config.</summary>
+        private void PushRecentOrdersOverridesToInternalWeb()
+        {
+            if (!_showingInternalPage || _internalWebView == null || _internalWebView.CoreWebView2 == null) return;
+            PushAppPlusToolsToInternalWeb();
+            PushPromptsToInternalWeb();
+            PushTutorialsToInternalWeb();
+            PushShopModulesToInternalWeb();
+            PushResellerDataToInternalWeb();
         }
     }
 }

@@ -370,12 +370,12 @@ namespace DordaNo
                     if (InvokeRequired)
                         BeginInvoke(new Action(() => {
                             _isAvatarFileDragging = false;
-                            SaveJsonFileToStore(storeKind, path);
+                            _ = IngestRawJsonAsync(File.ReadAllText(path), Path.GetFileName(path), storeKind, "", "", "", true);
                         }));
                     else
                     {
                         _isAvatarFileDragging = false;
-                        SaveJsonFileToStore(storeKind, path);
+                        _ = IngestRawJsonAsync(File.ReadAllText(path), Path.GetFileName(path), storeKind, "", "", "", true);
                     }
                 });
             };

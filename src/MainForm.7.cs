@@ -43,7 +43,7 @@ namespace DordaNo
                     {
                         if (!string.IsNullOrEmpty(_pendingProjectJson))
                         {
-                            this.BeginInvoke((MethodInvoker)async delegate { try { await ExecMainAsync("window.__jarvisNativeCommand = window.__jarvisNativeCommand || {}; if (window.__jarvisNativeCommand.__type === 'checkProject') { window.dispatchEvent(new CustomEvent('jarvis-native-message', { detail: JSON.stringify(window.__jarvisNativeCommand) })); }"); } catch {} });
+                            this.BeginInvoke((MethodInvoker)async delegate { try { await core.ExecuteScriptAsync("window.__jarvisNativeCommand = window.__jarvisNativeCommand || {}; if (window.__jarvisNativeCommand.__type === 'checkProject') { window.dispatchEvent(new CustomEvent('jarvis-native-message', { detail: JSON.stringify(window.__jarvisNativeCommand) })); }"); } catch {} });
                         }
                     }
                     catch {}
@@ -229,7 +229,7 @@ namespace DordaNo
                 using (var http = new WebClient())
                 {
                     var bytes = await http.DownloadDataTaskAsync(targetUrl);
-                    var mime = GuessImageMimeType(0, targetUrl, "");
+                    var mime = GuessImageMimeAndExt(http.ResponseHeaders != null ? http.ResponseHeaders[HttpResponseHeader.ContentType] : "", bytes, targetUrl).Item1;
                     if (string.IsNullOrWhiteSpace(mime)) mime = "image/png";
                     string dataUrl = "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
                     await OpenRightDrawerWithCapturedImageAsync(dataUrl, sourceHint, sourceHint);
@@ -243,27 +243,90 @@ namespace DordaNo
     
         private async Task OpenRightDrawerWithCapturedImageAsync(string dataUrl, string sourceHint, string fileName = "")
         {
-            BeginInvoke((MethodInvoker)delegate { try { ShowTab("chat"); } catch {} });
-    
-            // v5.5.0: kirim langsung tanpa delay agresif.
-            await SendCapturedImageToDrawerAsync(dataUrl, sourceHint, fileName);
+            // Opens the GALERI drawer and hands the image over once the drawer page is ready.
+            await ProcessImageDataUrlFromAvatarAsync(dataUrl, sourceHint, fileName);
         }
     
-        private async Task SendCapturedImageToDrawerAsync(string dataUrl, string sourceHint, string fileName = "")
+        /// <summary>
+        /// A dropped or typed link as a plain http(s) URL: quotes and the #fragment are dropped and
+        /// a scheme-relative link gets https. Anything else gives "".
+        /// </summary>
+        private string NormalizeHashVideoUrl(string rawUrl)
         {
-            if (string.IsNullOrWhiteSpace(dataUrl)) return;
-            try
-            {
-                var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
-                string payload = ser.Serialize(new Dictionary<string, object>{
-                    { "dataUrl", dataUrl }, { "source", sourceHint ?? "" }, { "fileName", fileName ?? "" }, { "things2Mode", Things2ModeEnabled }
-                });
-                string js = "(function(){try{var d=" + payload + "; if(typeof openAvatarDrawerWithImage==='function'){openAvatarDrawerWithImage(d.dataUrl,d.name,d.source);} if(typeof addAttachmentFromCapturedImage==='function'){addAttachmentFromCapturedImage(d.dataUrl,d.fileName,d.source,d.things2Mode);} return 'OK';}catch(e){return 'ERR:'+e.message;}})();";
-                var res = await EvalToStringAsync(_core, js);
-                WriteLogLine("INFO", "[WA Avatar Native Drawer] " + (res??""));
-            }
-            catch(Exception ex){ try { WriteLogLine("WARN", "[WA Avatar Native Failed] " + ex.Message); } catch {} }
+            string u = (rawUrl ?? "").Trim().Trim('"', '\'');
+            if (u.StartsWith("//")) u = "https:" + u;
+            int hash = u.IndexOf('#');
+            if (hash >= 0) u = u.Substring(0, hash);
+            if (!u.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !u.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return "";
+            return u;
         }
+
+        /// <summary>
+        /// Types text into the current workspace page's prompt editor (a focused or the first
+        /// textarea, text input or contenteditable) and, with submit, presses its send button or
+        /// Enter.
+        /// </summary>
+        private void PutTextInEditor(string text, bool submit)
+        {
+            WebView2 wv = GetCurrentWebView();
+            if (wv == null || wv.CoreWebView2 == null || string.IsNullOrEmpty(text)) return;
+            string js = "(function(){var t=" + JsString(text) + ";" +
+                "var a=document.activeElement;" +
+                "var el=(a&&(a.tagName==='TEXTAREA'||(a.tagName==='INPUT'&&a.type==='text')||a.isContentEditable))?a:document.querySelector('textarea,[contenteditable=\"true\"],input[type=text]');" +
+                "if(!el)return 'NO_EDITOR';el.focus();" +
+                "if(el.isContentEditable){el.textContent=t;}else{var d=Object.getOwnPropertyDescriptor(Object.getPrototypeOf(el),'value');if(d&&d.set){d.set.call(el,t);}else{el.value=t;}}" +
+                "el.dispatchEvent(new Event('input',{bubbles:true}));el.dispatchEvent(new Event('change',{bubbles:true}));" +
+                (submit ? "var b=document.querySelector('button[type=submit],button[aria-label*=\"Send\" i],button[aria-label*=\"Kirim\" i]');if(b){b.click();}else{el.dispatchEvent(new KeyboardEvent('keydown',{key:'Enter',code:'Enter',keyCode:13,bubbles:true}));}" : "") +
+                "return 'OK';})();";
+            try { _ = wv.CoreWebView2.ExecuteScriptAsync(js); } catch {}
+        }
+
+        /// <summary>
+        /// Sends a native result back to the page through its bridge receiver.
+        /// </summary>
+        private async Task ReplyToNativeBridgeAsync(CoreWebView2 core, string opType, Dictionary<string, object> data)
+        {
+            if (core == null) return;
+            string payload = JsString(new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(data));
+            try { await core.ExecuteScriptAsync("if(typeof window.jarvisNativeReceive==='function'){window.jarvisNativeReceive(" + JsString(opType) + "," + payload + ");}"); } catch {}
+        }
+
+        /// <summary>The page asks for a local file: it gets the picked file as a data URL.</summary>
+        private async Task HandleNativeFilePickAsync(CoreWebView2 core, MainForm.BlobMessage msg)
+        {
+            using (OpenFileDialog ofd = new OpenFileDialog())
+            {
+                ofd.Filter = "Gambar (*.png;*.jpg;*.jpeg;*.webp;*.gif)|*.png;*.jpg;*.jpeg;*.webp;*.gif|Semua File (*.*)|*.*";
+                if (ofd.ShowDialog(this) != DialogResult.OK) return;
+                byte[] bytes = File.ReadAllBytes(ofd.FileName);
+                string mime = GuessImageMimeAndExt("", bytes, ofd.FileName).Item1;
+                await ReplyToNativeBridgeAsync(core, "filePick", new Dictionary<string, object> {
+                    { "callbackId", msg.callbackId ?? "" }, { "name", Path.GetFileName(ofd.FileName) }, { "dataUrl", "data:" + mime + ";base64," + Convert.ToBase64String(bytes) } });
+            }
+        }
+
+        /// <summary>The page asks for a JSON file: it gets the picked file's text.</summary>
+        private async Task HandleNativeJsonPickAsync(CoreWebView2 core, MainForm.BlobMessage msg)
+        {
+            using (OpenFileDialog ofd = new OpenFileDialog())
+            {
+                ofd.Filter = "File JSON (*.json)|*.json|Semua File (*.*)|*.*";
+                if (ofd.ShowDialog(this) != DialogResult.OK) return;
+                await ReplyToNativeBridgeAsync(core, "jsonPick", new Dictionary<string, object> {
+                    { "callbackId", msg.callbackId ?? "" }, { "name", Path.GetFileName(ofd.FileName) }, { "json", File.ReadAllText(ofd.FileName, Encoding.UTF8) } });
+            }
+        }
+
+        /// <summary>
+        /// The page creates a scene: its JSON is kept in the HASIL SCENE store and the page is told
+        /// whether that worked.
+        /// </summary>
+        private async Task HandleNativeSceneCreateAsync(CoreWebView2 core, MainForm.BlobMessage msg)
+        {
+            bool saved = await IngestRawJsonAsync(msg.json ?? msg.text ?? "", msg.name ?? "scene.json", "scene", msg.appTitle ?? "", msg.appUrl ?? "", msg.sessionId ?? "", msg.autoOpenDrawer ?? true);
+            await ReplyToNativeBridgeAsync(core, "sceneCreate", new Dictionary<string, object> { { "callbackId", msg.callbackId ?? "" }, { "ok", saved } });
+        }
+
         private bool IsSupportedVideoFile(string path)
         {
             if (string.IsNullOrEmpty(path)) return false;
@@ -311,33 +374,7 @@ namespace DordaNo
             }
         }
     
-        private async Task HandleResolveFlowVideoDropAsync(string token, string fallbackUrl)
-        {
-            try
-            {
-                var frame = await OpenAndFindGabungkanVideoFrameAsync();
-                EnqueueVideoTransfer(new Dictionary<string, object> {
-                    { "t", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
-                    { "token", token ?? "" },
-                    { "fallbackUrl", fallbackUrl ?? "" }
-                });
-                if (frame != null)
-                {
-                    await ExecOnGabungkanFrameAsync(frame, "(async function(){try{if(typeof window.__esaConsumeVideoTransfersNow==='function'){await window.__esaConsumeVideoTransfersNow();return 'OK';}return 'ERR:NO_CONSUMER';}catch(e){return 'ERR:'+(e&&e.message||e);}})();");
-                }
-            }
-            catch(Exception ex)
-            {
-                try { WriteLogLine("WARN", "[Flow Video] Resolve frame gagal: " + ex.Message); } catch {}
-            }
-        }
     
-        private async Task<CoreWebView2Frame> OpenAndFindGabungkanVideoFrameAsync()
-        {
-            DisplayRootDataResource(_profilesDir);
-            await Task.Delay(300);
-            return null;
-        }
     
         private async Task ExecOnGabungkanFrameAsync(CoreWebView2Frame targetFrame, string js)
         {
@@ -548,6 +585,55 @@ namespace DordaNo
             return null;
         }
     
+        private void RenameSavedStoreItem(string kind, string id, string title)
+        {
+            string newTitle = (title ?? "").Trim();
+            if (string.IsNullOrEmpty(newTitle)) return;
+            var list = LoadSavedStoreIndex(kind);
+            var item = list.Find(x => x != null && x.id == id);
+            if (item == null) return;
+            item.title = newTitle;
+            SaveSavedStoreIndex(kind, list);
+        }
+
+        private void DeleteSavedStoreItem(string kind, string id)
+        {
+            var list = LoadSavedStoreIndex(kind);
+            var item = list.Find(x => x != null && x.id == id);
+            if (item == null) return;
+            list.Remove(item);
+            SaveSavedStoreIndex(kind, list);
+            try
+            {
+                var path = Path.Combine(GetSavedStoreDir(kind), item.storedFile ?? "");
+                if (File.Exists(path)) File.Delete(path);
+            }
+            catch {}
+        }
+
+        private void ExportStoredJsonCopy(string kind, string id)
+        {
+            try
+            {
+                var item = FindSavedStoreItem(kind, id);
+                if (item == null) return;
+                var path = Path.Combine(GetSavedStoreDir(kind), item.storedFile ?? "");
+                if (!File.Exists(path)) return;
+                using(SaveFileDialog sfd = new SaveFileDialog())
+                {
+                    sfd.FileName = string.IsNullOrWhiteSpace(item.fileName) ? item.storedFile : item.fileName;
+                    string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                    if (Directory.Exists(downloads)) sfd.InitialDirectory = downloads;
+                    sfd.Filter = "File JSON (*.json)|*.json|Semua File (*.*)|*.*";
+                    if (sfd.ShowDialog(this) == DialogResult.OK)
+                    {
+                        File.Copy(path, sfd.FileName, true);
+                    }
+                }
+            }
+            catch {}
+        }
+
         private string StrProp(Dictionary<string, object> d, string key, string fallback = "")
         {
             if (d == null || !d.ContainsKey(key) || d[key] == null) return fallback;
@@ -556,47 +642,10 @@ namespace DordaNo
     
         private async Task<bool> IngestRawJsonAsync(string rawJson, string suggestedFileName, string preferredKind, string appTitle, string appUrl, string sessionId, bool autoOpenDrawer)
         {
-            var parsed = ParsePromptJsonAsyncCallbackSafe(rawJson ?? "");
-            if (parsed == null) 
-            {
-                LogMessage("WARN", "[Project/Scene] JSON gagal dibaca. Pastikan isi JSON lengkap dan valid.");
-                return false;
-            }
-    
-            string kind = string.IsNullOrWhiteSpace(preferredKind) ? (parsed.detectedType == "scene" ? "scene" : "project") : preferredKind;
-            // Jika user klik Scene, pakai metode Mengemas Scene bawaan aplikasi.
-            // Jangan mengandalkan detectedType karena JSON scene lama kadang bisa terbaca sebagai project.
-            if (kind == "scene") return await InternalAddSceneFromMainBtnAsync(rawJson ?? "", suggestedFileName ?? "scene.json", appTitle ?? "", appUrl ?? "", sessionId ?? "", autoOpenDrawer);
-    
-            // Biarkan halaman yang menyimpan item. Native hanya mengirim JSON pretty-print ke Template & JSON.
-            await PushLatest18JsonToTemplateAndJsonTabAsync(parsed.pretty ?? rawJson ?? "");
-            return true;
+            return await SaveFlowJsonFromBridgeAsync(rawJson ?? "", suggestedFileName, preferredKind, appTitle, appUrl, sessionId, autoOpenDrawer);
         }
     
-        private async Task PushSavedStoresToDrawerAsync()
-        {
-            var scenes = LoadSavedStoreIndex("scene");
-            var projects = LoadSavedStoreIndex("project");
-            scenes.RemoveAll(x => x == null || string.IsNullOrWhiteSpace(x.preview));
-            projects.RemoveAll(x => x == null || string.IsNullOrWhiteSpace(x.preview));
     
-            var ser = new System.Web.Script.Serialization.JavaScriptSerializer{ MaxJsonLength = int.MaxValue };
-            var payload = new Dictionary<string, object>{
-                { "scenes", scenes },
-                { "projects", projects },
-                { "sceneCount", scenes.Count },
-                { "projectCount", projects.Count }
-            };
-            string json = ser.Serialize(payload);
-            string js = "(function(){try{var d=" + json + "; if(typeof receiveSavedStoreListFromNative==='function'){receiveSavedStoreListFromNative(d.scenes||[],d.projects||[],d.sceneCount||0,d.projectCount||0);} return 'OK';}catch(e){return 'ERR:'+e.message;}})();";
-            await ExecMainAsync(js);
-            LogMessage("INFO", "[Drawer JSON] List Scene: " + scenes.Count + " | Template & JSON: " + projects.Count);
-        }
-    
-        private async Task PushSceneDetailToDrawerAsync(string id)
-        {
-            await PushSavedStoreDetailToDrawerAsync("scene", id);
-        }
     
         private string NormalizeImgDataUrl(string raw)
         {
@@ -669,7 +718,7 @@ namespace DordaNo
     
         private async Task PushProjectDetailToDrawerAsync(string id)
         {
-            await PushSavedStoreDetailToDrawerAsync("project", id);
+            await LoadProjectIntoDrawerPreview(id);
         }
     
         private void CopyProjectRawJsonToClipboard(string id)
@@ -730,6 +779,37 @@ namespace DordaNo
             catch {}
         }
     
+        private void SaveProjectAssetBatchDialog(ArrayList items)
+        {
+            if (items == null || items.Count == 0) return;
+            try
+            {
+                using(FolderBrowserDialog fbd = new FolderBrowserDialog())
+                {
+                    string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                    if (Directory.Exists(downloads)) fbd.SelectedPath = downloads;
+                    fbd.Description = "Pilih folder untuk menyimpan " + items.Count + " aset";
+                    if (fbd.ShowDialog(this) != DialogResult.OK) return;
+                    foreach (object o in items)
+                    {
+                        var d = o as Dictionary<string, object>;
+                        byte[] bytes; string safeName;
+                        try
+                        {
+                            if (d == null || !TryDecodeProjectAssetBytes(StrProp(d, "dataUrl"), StrProp(d, "fileName"), out bytes, out safeName)) continue;
+                        }
+                        catch { continue; }
+                        // A name already in the folder gets a number, so one batch never overwrites itself.
+                        string target = Path.Combine(fbd.SelectedPath, safeName);
+                        for (int n = 2; File.Exists(target); n++)
+                            target = Path.Combine(fbd.SelectedPath, Path.GetFileNameWithoutExtension(safeName) + " (" + n + ")" + Path.GetExtension(safeName));
+                        File.WriteAllBytes(target, bytes);
+                    }
+                }
+            }
+            catch {}
+        }
+
         private void SaveProjectAssetFileDialog(string dataUrl, string fileName)
         {
             try

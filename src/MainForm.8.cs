@@ -24,7 +24,6 @@ namespace DordaNo
         // PREMIUM BUTTON HANDLERS 
         private async void BtnMenu_Click(object s, EventArgs e) => await ToggleRightDrawerAsync("AISTUDIO");
 
-
         private async void BtnTools_Click(object s, EventArgs e) => await ToggleRightDrawerAsync("TOOLS");
 
         private async void TabTools_DragDrop(object s, DragEventArgs e)
@@ -58,46 +57,15 @@ namespace DordaNo
             await PromptAddProfileForSiteAsync(site);
         }
 
-        private async Task PromptAddProfileForSiteAsync(WorkspaceSite site)
-        {
-            // Default name is the site name plus the next profile number, cut to 20 characters.
-            // For example, a site named "Studio" with 2 profiles suggests "Studio 3". A site name
-            // of 19 or more characters loses the number entirely.
-            int nextNumber = site.Profiles.Count + 1;
-            string defaultName = site.Name + " " + nextNumber;
-            if (defaultName.Length > 20) defaultName = defaultName.Substring(0, 20);
-            using (var dlg = new AddProfileDialog(site.Name, defaultName))
-            {
-                // Cancelling leaves the site's profile list and the config untouched.
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                var profile = new ProfileItem
-                {
-                    Id = site.Id + "_" + DateTime.Now.Ticks,
-                    Name = dlg.ProfileName,
-                    Email = "",
-                    TierBadge = "",
-                    QuotaBadge = ""
-                };
-                site.Profiles.Add(profile);
-                _activeSiteId = site.Id;
-                // Saved before the sidebar rebuild and the awaited open, so the new profile is
-                // persisted even if opening it fails.
-                ConfigStore.Save(_cfg);
-                RebuildSidebarList();
-                RebuildAccountStrip();
-                await OpenProfileAsync(site, profile);
-            }
-        }
-
         private async void BtnShowSidebar_Click(object s, EventArgs e)
         {
             _sidebarVisible = true;
             _sidebarContainer.Visible = true;
             // Any source other than "shop" reopens the app view.
             if (_activeRunnerSource == "shop")
-                await OpenShopAsync();
+                await OpenShopInAppAsync();
             else
-                await OpenAppPlusAsync();
+                await ShowAppPlusTabAsync();
         }
 
         private async void CmbAppPlusSession_SelectedIndexChanged(object s, EventArgs e)

@@ -191,12 +191,12 @@ namespace DordaNo
 
             public async void OnEditClick(object s, EventArgs e)
             {
-                await siteRow.ajp.OpenEditProfileDialogAsync(siteRow.capSite, capProf);
+                await siteRow.ajp.OpenProfileOptionsAsync(siteRow.capSite, capProf);
             }
 
             public async void OnRemoveClick(object s, EventArgs e)
             {
-                await siteRow.ajp.ConfirmAndRemoveProfileAsync(siteRow.capSite, capProf);
+                await siteRow.ajp.ConfirmRemoveProfileAsync(siteRow.capSite, capProf);
             }
         }
 
@@ -231,8 +231,32 @@ namespace DordaNo
             {
                 await context.owner.CheckWorkspaceTrafficErrorNoticeAsync(context.wv);
                 await Task.Delay(1200);
-                await context.owner.DetectFlowProfileAsync(context.wv, capDetProf);
+                await context.owner.DetectFlowProfileEmailAsync(context.wv, capDetProf);
             }
+        }
+
+        /// <summary>
+        /// The state of one sidebar site row, filled in by AddSiteBlock.
+        /// </summary>
+        private sealed partial class bn
+        {
+            public MainForm ajp;
+
+            public WorkspaceSite capSite;
+
+            public Panel row;
+
+            public bool highlightRow;
+
+            public Image iconImg;
+
+            public Color badgeCol;
+
+            public bool showThreeDots;
+
+            public Rectangle dotsRect;
+
+            public ContextMenuStrip siteMenu;
         }
     }
 }

@@ -388,5 +388,13 @@ namespace DordaNo {
             } catch { }
         }
 
+        /// <summary>The SHA-256 of a data URL as hex: equal images give equal keys.</summary>
+        private static string ImageHashKeyForDataUrl(string dataUrl) {
+            using (SHA256 sha = SHA256.Create()) {
+                byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(dataUrl ?? ""));
+                return BitConverter.ToString(h).Replace("-", "");
+            }
+        }
+
     }
 }

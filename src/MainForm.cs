@@ -714,6 +714,75 @@ namespace DordaNo
     return;
   }, false);
 })();";
+        public MainForm()
+        {
+            _cfg = ConfigStore.Load();
+            _webViews = new Dictionary<string, WebView2>();
+            _envs = new Dictionary<string, CoreWebView2Environment>();
+            _appPlusPopups = new List<WebView2>();
+            _blobImageCache = new Dictionary<string, string>();
+            _webViewFrames = new Dictionary<CoreWebView2, List<CoreWebView2Frame>>();
+            _draggedVideosByToken = new Dictionary<string, PendingDraggedVideo>();
+            _ctxVideoByCore = new Dictionary<CoreWebView2, PendingDraggedVideo>();
+            _draggedImgsByToken = new Dictionary<string, PendingDraggedImage>();
+            _incomingVideoStreams = new Dictionary<string, IncomingVideoStream>();
+
+            // The last active account and its site come back at start.
+            _activeProfileId = _cfg.ActiveProfileId;
+            foreach (var site in _cfg.Sites)
+            {
+                if (site.Profiles.Exists(p => p.Id == _activeProfileId)) _activeSiteId = site.Id;
+            }
+
+            Text = (_cfg.BrandName ?? "Jarvis AI Studio") + " v5.5.13";
+            Size = new System.Drawing.Size(1366, 820);
+            MinimumSize = new System.Drawing.Size(900, 600);
+            StartPosition = FormStartPosition.CenterScreen;
+            BackColor = UiTheme.BgWindow;
+            try
+            {
+                string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "galvetro.ico");
+                if (File.Exists(iconPath)) Icon = new System.Drawing.Icon(iconPath);
+            }
+            catch { }
+            UiTheme.EnableDarkTitleBar(Handle);
+
+            BuildLayout();
+            _toastNotifier = new ToastNotifier(_viewportHost);
+            RebuildSidebarList();
+            RebuildAccountStrip();
+            UpdateUserBadgeFromConfig();
+            SetupConfigWatcher();
+            Resize += (s, e) => ApplyResponsiveChromeLayout();
+
+            _licenseExpiryTimer = new System.Windows.Forms.Timer { Interval = 60 * 1000 };
+            _licenseExpiryTimer.Tick += (s, e) => CheckLiveAccessValidity();
+            _catalogSyncTimer = new System.Windows.Forms.Timer { Interval = 10 * 60 * 1000 };
+            _catalogSyncTimer.Tick += async (s, e) => await SyncCloudflareCatalogAsync(true);
+            _flowSyncTimer = new System.Windows.Forms.Timer { Interval = 45 * 1000 };
+            _flowSyncTimer.Tick += async (s, e) => await RunDetectCurrentAsync();
+            _tikTokLiveTimer = new System.Windows.Forms.Timer { Interval = 2 * 60 * 1000 };
+            _tikTokLiveTimer.Tick += async (s, e) => await CheckTikTokLiveAsync();
+            _tikTokPulseTimer = new System.Windows.Forms.Timer { Interval = 120 };
+            _tikTokPulseTimer.Tick += (s, e) => _tikTokCard.Invalidate();
+
+            Shown += async (s, e) =>
+            {
+                _licenseExpiryTimer.Start();
+                _catalogSyncTimer.Start();
+                _flowSyncTimer.Start();
+                _tikTokLiveTimer.Start();
+                await OpenInitialWorkspaceAsync();
+                await SyncCloudflareCatalogAsync(true);
+                await CheckTikTokLiveAsync();
+            };
+            FormClosed += (s, e) =>
+            {
+                foreach (var t in new[] { _licenseExpiryTimer, _catalogSyncTimer, _flowSyncTimer, _tikTokLiveTimer, _tikTokPulseTimer, _cfgDebounceTimer }) if (t != null) t.Stop();
+                if (_cfgWatcher != null) _cfgWatcher.EnableRaisingEvents = false;
+            };
+        }
+
         private AppConfig _cfg;
         private Panel _topBar;
         private Panel _sidebarContainer;
@@ -735,7 +804,7 @@ namespace DordaNo
         private string _activeRunnerSource;
         private RoundedButton _btnAppPlusRunnerBack;
         private string _pendingTutorialId;
-        private string _pendingPromptId;
+        private string _pendingPromptId = "";
         private bool _updatingAppSessionCombo;
         private Label _lblUserEmail;
         private Label _lblUserPlan;
@@ -770,8 +839,10 @@ namespace DordaNo
         private Label _appUpdateLabel;
         private RoundedButton _btnAppUpdateDownload;
         private Label _lblBrandHeader;
-        private string _pendingUpdateUrl;
-        private string _dismissedUpdateVersion;
+        private Label _lblSite;
+        private ToastNotifier _toastNotifier;
+        private string _pendingUpdateUrl = "";
+        private string _dismissedUpdateVersion = "";
         private bool _isDownloadingAppUpdate;
         private System.Windows.Forms.Timer _catalogSyncTimer;
         private bool _isSyncingCloudflareCatalog;
@@ -802,7 +873,7 @@ namespace DordaNo
         /// Frames are listed per CoreWebView2 instance.
         /// </summary>
         private Dictionary<CoreWebView2, List<CoreWebView2Frame>> _webViewFrames;
-        private List<CoreWebView2Frame> _drawerFrames;
+        private readonly List<CoreWebView2Frame> _drawerFrames = new List<CoreWebView2Frame>();
 
         /// <summary>
         /// Dragged videos are tracked by token string.
@@ -836,12 +907,12 @@ namespace DordaNo
 
         private bool _showingInternalPage;
 
-        private bool _sidebarVisible;
+        private bool _sidebarVisible = true;
         private bool _autoSidebarCollapsed;
         private bool _manualSidebarInCompact;
         private bool _isAutoAdjustingChrome;
-        private bool _workspaceExpanded;
-        private bool _sosmedExpanded;
-        private bool _risetExpanded;
+        private bool _workspaceExpanded = true;
+        private bool _sosmedExpanded = true;
+        private bool _risetExpanded = true;
     }
 }

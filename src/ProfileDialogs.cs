@@ -186,4 +186,76 @@ namespace DordaNo
             this.Controls.AddRange(new Control[] { lblTitle, tName, lblEmail, tEmail, lblTier, tTier, lblQuota, tQuota, btnDel, btnSave });
         }
     }
+
+    /// <summary>
+    /// Account dialogs of a workspace site: a new account (name and email) and the profile's own
+    /// edit dialog.
+    /// </summary>
+    public static class EditWorkspaceDialog
+    {
+        /// <summary>
+        /// Asks for a new account's name and email. On OK the typed values (trimmed, possibly
+        /// empty) go to onNameEmail; the caller decides what is accepted.
+        /// </summary>
+        public static DialogResult ShowForNewProfile(IWin32Window owner, AppConfig cfg, WorkspaceSite site, Action<string, string> onNameEmail)
+        {
+            using (Form dlg = new Form())
+            {
+                dlg.Text = "Tambah Akun " + site.Name;
+                dlg.Size = new Size(420, 240);
+                dlg.StartPosition = FormStartPosition.CenterParent;
+                dlg.FormBorderStyle = FormBorderStyle.FixedDialog;
+                dlg.MaximizeBox = false;
+                dlg.MinimizeBox = false;
+                dlg.BackColor = Color.FromArgb(20, 22, 30);
+                dlg.ForeColor = Color.White;
+                UiTheme.EnableDarkTitleBar(dlg.Handle);
+
+                Label lblName = new Label { Text = "Nama Akun:", Location = new Point(20, 18), AutoSize = true, ForeColor = UiTheme.TextMuted, Font = UiTheme.FontSmallBold };
+                TextBox tName = new TextBox { Text = site.Name + " " + (site.Profiles.Count + 1), MaxLength = 24, Location = new Point(20, 38), Size = new Size(362, 26), BackColor = UiTheme.BgCard, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Font = UiTheme.FontNormal };
+                Label lblEmail = new Label { Text = "Email Akun (opsional):", Location = new Point(20, 74), AutoSize = true, ForeColor = UiTheme.TextMuted, Font = UiTheme.FontSmallBold };
+                TextBox tEmail = new TextBox { Text = "", Location = new Point(20, 94), Size = new Size(362, 26), BackColor = UiTheme.BgCard, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Font = UiTheme.FontNormal };
+
+                RoundedButton btnCancel = new RoundedButton { Text = "Batal", FillColor = Color.FromArgb(39, 43, 56), HoverColor = Color.FromArgb(54, 60, 78), Location = new Point(164, 142), Size = new Size(92, 36), Font = UiTheme.FontSmallBold };
+                btnCancel.Click += (s, e) => { dlg.DialogResult = DialogResult.Cancel; dlg.Close(); };
+                RoundedButton btnAdd = new RoundedButton { Text = "Tambah Akun", FillColor = UiTheme.AccentPurpleBright, HoverColor = Color.FromArgb(157, 118, 252), Location = new Point(264, 142), Size = new Size(118, 36), Font = UiTheme.FontSmallBold };
+                btnAdd.Click += (s, e) => { dlg.DialogResult = DialogResult.OK; dlg.Close(); };
+
+                dlg.Controls.AddRange(new Control[] { lblName, tName, lblEmail, tEmail, btnCancel, btnAdd });
+                DialogResult result = dlg.ShowDialog(owner);
+                if (result == DialogResult.OK && onNameEmail != null) onNameEmail(tName.Text.Trim(), tEmail.Text.Trim());
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// The profile's edit dialog: OK keeps the edits, its delete request removes the account;
+        /// either is saved and reported through onSaved.
+        /// </summary>
+        public static DialogResult ShowForProfile(IWin32Window owner, AppConfig cfg, WorkspaceSite site, ProfileItem profile, Action onSaved)
+        {
+            using (EditProfileDialog dlg = new EditProfileDialog(profile))
+            {
+                DialogResult result = dlg.ShowDialog(owner);
+                if (result == DialogResult.Abort && dlg.DeleteRequested)
+                {
+                    site.Profiles.Remove(profile);
+                }
+                else if (result == DialogResult.OK)
+                {
+                    profile.Name = dlg.ProfileName;
+                    profile.Email = dlg.ProfileEmail;
+                    profile.TierBadge = dlg.TierBadge;
+                    profile.QuotaBadge = dlg.QuotaBadge;
+                }
+                else
+                {
+                    return result;
+                }
+                ConfigStore.Save(cfg);
+                if (onSaved != null) onSaved();
+                return result;
+            }
+        }
+    }
 }

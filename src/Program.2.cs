@@ -95,19 +95,19 @@ namespace DordaNo {
                         int.TryParse(payload["itemIndex"].ToString(), out itemIndex);
                     }
 
-                    await UpdateProjectScenePromptAsync(id, editType, menuKey, itemIndex, sceneKey, videoPrompt);
+                    await ApplyProjectEditorChangeAsync(id, editType, menuKey, itemIndex, sceneKey, videoPrompt);
                 } else if (action == "trigger_module_save") {
                     string scope = GetPayloadString(payload, "scope", "menu");
                     // includeOutput is true unless the key holds a real JSON boolean. A string
                     // such as "false" or a number still gives true, and only a bool false turns it
                     // off.
                     bool includeOutput = !(payload.ContainsKey("includeOutput") && payload["includeOutput"] is bool) || (bool)payload["includeOutput"];
-                    await TriggerModuleProjectSaveAsync(scope, includeOutput);
+                    await HandleAppPlusExportRequestAsync(scope, includeOutput);
                 } else if (action == "trigger_module_clear") {
-                    await TriggerModuleProjectClearAsync();
+                    await HandleAppPlusClearRequestAsync();
                 } else if (action == "import_json_dialog") {
                     string kind = GetPayloadString(payload, "kind", "");
-                    await ImportJsonFilesViaDialogAsync(kind);
+                    await OpenProjectFileByDialogForKindAsync(kind);
                 } else if (action == "import_json_text") {
                     string json = GetPayloadString(payload, "json", "");
                     string fileName = GetPayloadString(payload, "fileName", "");
@@ -132,7 +132,7 @@ namespace DordaNo {
                     await PushSavedStoresToDrawerAsync();
                 } else if (action == "open_saved_project") {
                     string id = GetPayloadString(payload, "id", "");
-                    await OpenSavedProjectInAppAsync(id);
+                    await TryLoadSavedStoreItemToActiveFormAsync(id);
                 } else if (action == "open_api_key_pool") {
                     using (ApiKeyPoolDialog dialog = new ApiKeyPoolDialog(_cfg)) {
                         dialog.ShowDialog(this);

@@ -21,6 +21,7 @@ namespace DordaNo
                     if (gate.ShowDialog() != DialogResult.OK) return;
                 }
             }
+            Application.Run(new MainForm());
         }
     }
 }

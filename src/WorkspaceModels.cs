@@ -12,6 +12,21 @@ namespace DordaNo
         public string TierBadge { get; set; }
         public string QuotaBadge { get; set; }
         public string CustomUrl { get; set; }
+        /// <summary>Credential JSON pasted into the page's auth field when the profile opens.</summary>
+        public string RawJson { get; set; }
+
+        /// <summary>
+        /// CustomUrl when it is a full URL; a relative CustomUrl ("", "/", "/path") is joined to the
+        /// site's Url.
+        /// </summary>
+        public string GetFullUrl(WorkspaceSite site)
+        {
+            string baseUrl = site != null ? (site.Url ?? "") : "";
+            string custom = CustomUrl ?? "";
+            if (custom.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase) || custom.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase)) return custom;
+            if (custom.Length == 0) return baseUrl;
+            return baseUrl.TrimEnd('/') + "/" + custom.TrimStart('/');
+        }
     }
 
     public class WorkspaceSite
@@ -24,11 +39,21 @@ namespace DordaNo
         public string BadgeColor { get; set; }
         public bool Expanded { get; set; }
         public List<ProfileItem> Profiles { get; set; }
+        /// <summary>"web", "app" or "internal".</summary>
+        public string EmbedMode { get; set; }
+        /// <summary>Account cap for the site; 0 or less means no cap.</summary>
+        public int MaxProfiles { get; set; }
+        /// <summary>Short text drawn in the sidebar badge when the site has no icon.</summary>
+        public string BadgeLabel { get; set; }
+
+        [System.Web.Script.Serialization.ScriptIgnore]
+        public bool HasProfiles { get { return Profiles != null && Profiles.Count > 0; } }
 
         public WorkspaceSite()
         {
             // Starts empty so a new site can be counted and added to without a null check.
             Profiles = new List<ProfileItem>();
+            EmbedMode = "web";
         }
     }
 
@@ -85,6 +110,12 @@ namespace DordaNo
         public string PromptText { get; set; }
         public string TutorialId { get; set; }
         public string CreatedAt { get; set; }
+        public string Description { get; set; }
+        public string TextPrompt { get; set; }
+        public string JsonText { get; set; }
+        public string FolderName { get; set; }
+        public bool SaveAndSend { get; set; }
+        public string ProjectName { get; set; }
     }
 
     // ── Tutorial & Online Shop models ────────────────────────────────────────
