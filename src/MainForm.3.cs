@@ -323,7 +323,7 @@ namespace DordaNo
                         // the session. Every other site hides it.
                         if (string.Equals(currentSite.Id, "flow", StringComparison.OrdinalIgnoreCase))
                         {
-                            RefreshAppPlusRunnerBar("Flow Suite", currentProfile.CustomUrl, currentProfile.Id);
+                            RefreshAppPlusRunnerBar("Flow Suite", currentProfile.GetFullUrl(currentSite), currentProfile.Id);
                         }
                         else
                         {
@@ -461,7 +461,7 @@ namespace DordaNo
             {
                 string limitMsg = site.EmbedMode == "internal"
                     ? "Anda sudah mencapai batas maksimal akun untuk '" + site.Name + "' pada paket looker trial saat ini. Klik Tambah Fitur, Aktivasi Lisensi, atau Beli Akun untuk menambah kuota akun."
-                    : "Anda sudah mencapai batas maksimal " + ConfigStore.GetVisualMaxAccounts(_cfg, site) +
+                    : "Anda sudah mencapai batas maksimal " + (_cfg.TrialMode ? _cfg.TrialMaxAccounts : ConfigStore.GetVisualMaxAccounts(_cfg, site)) +
                       (_cfg.TrialMode ? " akun" : " sub-akun") +
                       " untuk '" + site.Name + "'. Upgrade paket untuk menambah kapasitas akun!";
                 MessageBox.Show(
@@ -534,7 +534,7 @@ namespace DordaNo
                 // argument is evaluated before that happens.
                 RefreshAppPlusRunnerBar(
                     string.Equals(_activeAppPlusSessionId, "flow_kie", StringComparison.OrdinalIgnoreCase) ? CodeGenerWorkspace.WorkspaceTitle : "Flow Suite",
-                    targetProf.CustomUrl,
+                    targetProf.GetFullUrl(site),
                     targetProf.Id);
                 await LoadContentAndNavigateAsync(site, targetProf);
                 if (_webViews.TryGetValue(targetProf.Id, out WebView2 wv) && wv != null && wv.CoreWebView2 != null)

@@ -373,8 +373,7 @@ namespace DordaNo
 
             if (_webViews.Count == 0 && !string.IsNullOrEmpty(_activeSiteId))
             {
-                var cfg = ConfigStore.Load();
-                foreach (var s in cfg.Sites)
+                foreach (var s in _cfg.Sites)
                 {
                     if (s.Id == _activeSiteId)
                     {

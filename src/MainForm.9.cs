@@ -231,7 +231,9 @@ namespace DordaNo
             {
                 await context.owner.CheckWorkspaceTrafficErrorNoticeAsync(context.wv);
                 await Task.Delay(1200);
-                await context.owner.DetectFlowProfileEmailAsync(context.wv, capDetProf);
+                // The config is reloaded whenever its file changes, so the profile is looked up
+                // again by id and the detected values land in the config that is saved.
+                await context.owner.DetectFlowProfileEmailAsync(context.wv, context.owner.FindProfileById(capDetProf.Id) ?? capDetProf);
             }
         }
 

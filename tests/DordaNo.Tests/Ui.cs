@@ -16,6 +16,7 @@ namespace DordaNo.Tests
     {
         private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new System.Collections.Concurrent.BlockingCollection<Action>();
         private static Thread _uiThread;
+        private static readonly List<Exception> UiErrors = new List<Exception>();
 
         /// <summary>
         /// Mono's WinForms serves BeginInvoke and async continuations only on the first thread
@@ -30,6 +31,10 @@ namespace DordaNo.Tests
                     _uiThread = new Thread(() =>
                     {
                         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                        // An exception escaping a UI handler would show Mono's error dialog and
+                        // stall the run; it is kept and fails the test instead.
+                        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+                        Application.ThreadException += (s, e) => UiErrors.Add(e.Exception);
                         foreach (Action a in Work.GetConsumingEnumerable()) a();
                     }) { IsBackground = true };
                     _uiThread.SetApartmentState(ApartmentState.STA);
@@ -45,10 +50,17 @@ namespace DordaNo.Tests
                     catch (Exception ex) { error = ex; }
                     finally
                     {
-                        foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                        // Work the test started (awaits, posted events, an open that is still
+                        // behind its loading window) ends before the forms go.
+                        Pump(() => !Application.OpenForms.Cast<Form>().Any(f => f is LoadingForm), 5000);
+                        PumpFor(300);
+                        if (error == null && UiErrors.Count > 0) error = UiErrors[0];
+                        UiErrors.Clear();
+                        foreach (Form f in Application.OpenForms.Cast<Form>().Concat(Tracked).ToList())
                         {
-                            try { f.Dispose(); } catch { }
+                            try { f.Close(); f.Dispose(); } catch { }
                         }
+                        Tracked.Clear();
                         Application.DoEvents();
                         done.Set();
                     }
@@ -56,6 +68,27 @@ namespace DordaNo.Tests
                 done.Wait();
             }
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        private static readonly List<Form> Tracked = new List<Form>();
+
+        /// <summary>Disposes the form when the test body ends, shown or not.</summary>
+        public static T Track<T>(T form) where T : Form
+        {
+            Tracked.Add(form);
+            return form;
+        }
+
+        public static void MouseClick(Control c, int x, int y, MouseButtons button = MouseButtons.Left)
+        {
+            MethodInfo m = typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic);
+            m.Invoke(c, new object[] { new MouseEventArgs(button, 1, x, y, 0) });
+        }
+
+        public static void Tick(System.Windows.Forms.Timer timer)
+        {
+            MethodInfo m = typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.Instance | BindingFlags.NonPublic);
+            m.Invoke(timer, new object[] { EventArgs.Empty });
         }
 
         public static bool Pump(Func<bool> until, int timeoutMs = 8000)
@@ -118,6 +151,28 @@ namespace DordaNo.Tests
             return new DialogWatch(answer);
         }
 
+        public static DialogWatch OnDialogs(params Action<Form>[] answers)
+        {
+            return new DialogWatch(answers);
+        }
+
+        /// <summary>Closes a modal form (a MessageBox too) with the given result.</summary>
+        public static Action<Form> Answer(DialogResult result)
+        {
+            return f => f.DialogResult = result;
+        }
+
+        /// <summary>Fills the dialog's text boxes in order, then clicks the named button.</summary>
+        public static Action<Form> Fill(string button, params string[] texts)
+        {
+            return f =>
+            {
+                List<TextBox> boxes = All(f).OfType<TextBox>().ToList();
+                for (int i = 0; i < texts.Length; i++) if (texts[i] != null) boxes[i].Text = texts[i];
+                Click(All(f).OfType<Control>().First(c => c.Text == button && (c is ButtonBase)));
+            };
+        }
+
         public static IEnumerable<Control> All(Control root)
         {
             foreach (Control c in root.Controls)
@@ -127,31 +182,41 @@ namespace DordaNo.Tests
             }
         }
 
+        /// <summary>The form's title and control texts; for a MessageBox also its message.</summary>
         public static string TextOf(Form f)
         {
-            return string.Join("\n", new[] { f.Text }.Concat(All(f).Select(c => c.Text)).Where(s => !string.IsNullOrEmpty(s)));
+            FieldInfo message = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            string extra = message != null ? message.GetValue(f) as string : null;
+            return string.Join("\n", new[] { f.Text, extra }.Concat(All(f).Select(c => c.Text)).Where(s => !string.IsNullOrEmpty(s)));
         }
     }
 
+    /// <summary>
+    /// Answers modal forms (dialogs and MessageBoxes) in the order they open, one answer each,
+    /// and records each one's text. An answer that opens another modal form posts its click with
+    /// BeginInvoke: Mono's timer does not tick again while its handler runs.
+    /// </summary>
     public sealed class DialogWatch : IDisposable
     {
-        private readonly HashSet<Form> _before;
+        private readonly HashSet<Form> _handled;
+        private readonly Queue<Action<Form>> _answers;
         private readonly System.Windows.Forms.Timer _timer;
-        public Form Seen { get; private set; }
-        public string SeenText { get; private set; }
+        public readonly List<string> Texts = new List<string>();
+        public string SeenText { get { return Texts.Count > 0 ? Texts[0] : null; } }
 
-        public DialogWatch(Action<Form> answer)
+        public DialogWatch(params Action<Form>[] answers)
         {
-            _before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+            _handled = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+            _answers = new Queue<Action<Form>>(answers);
             _timer = new System.Windows.Forms.Timer { Interval = 30 };
             _timer.Tick += (s, e) =>
             {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !_before.Contains(x) && x.Visible && x.Modal);
-                if (f == null || Seen != null) return;
-                _timer.Stop();
-                Seen = f;
-                SeenText = Ui.TextOf(f);
-                answer(f);
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !_handled.Contains(x) && x.Visible && x.Modal);
+                if (f == null || _answers.Count == 0) return;
+                _handled.Add(f);
+                Texts.Add(Ui.TextOf(f));
+                _answers.Dequeue()(f);
+                if (_answers.Count == 0) _timer.Stop();
             };
             _timer.Start();
         }
