@@ -39,6 +39,15 @@ namespace DordaNo.Tests
 
         public static Dictionary<string, WebView2> Views(MainForm form) { return Ui.Get<Dictionary<string, WebView2>>(form, "_webViews"); }
 
+        /// <summary>The account's view once its CoreWebView2 is ready and its first load is posted.</summary>
+        public static WebView2 View(MainForm form, string profileId)
+        {
+            Xunit.Assert.True(Ui.Pump(() => Views(form).ContainsKey(profileId) && Views(form)[profileId].CoreWebView2 != null),
+                "views: " + string.Join(",", Views(form).Keys));
+            Ui.PumpFor(50);
+            return Views(form)[profileId];
+        }
+
         /// <summary>The sidebar's site rows, in the order the sidebar shows them.</summary>
         public static List<Panel> SiteRows(MainForm form)
         {

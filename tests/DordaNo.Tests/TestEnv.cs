@@ -91,3 +91,43 @@ namespace DordaNo.Tests
         }
     }
 }
+
+namespace DordaNo.Tests
+{
+    /// <summary>Serves one image over HTTP on this machine, as a web page's image link would.</summary>
+    public sealed class ImageServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        public string Url { get; private set; }
+
+        public ImageServer(byte[] png)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = "http://127.0.0.1:" + port + "/gambar.png";
+            _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            _listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (_listener.IsListening)
+                    {
+                        HttpListenerContext ctx = _listener.GetContext();
+                        ctx.Response.ContentType = "image/png";
+                        ctx.Response.OutputStream.Write(png, 0, png.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            try { _listener.Stop(); } catch { }
+        }
+    }
+}

@@ -68,14 +68,6 @@ namespace DordaNo.Tests
             });
         }
 
-        private static WebView2 OpenedView(MainForm form, string profileId)
-        {
-            Assert.True(Ui.Pump(() => Studio.Views(form).ContainsKey(profileId) && Studio.Views(form)[profileId].CoreWebView2 != null),
-                "views: " + string.Join(",", Studio.Views(form).Keys) + " site=" + Ui.Get<string>(form, "_activeSiteId") + " prof=" + Ui.Get<string>(form, "_activeProfileId") + " vis=" + form.Visible);
-            Ui.PumpFor(50);
-            return Studio.Views(form)[profileId];
-        }
-
         private static ToolStripMenuItem MenuItem(Control c, string text)
         {
             return c.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text);
@@ -90,7 +82,7 @@ namespace DordaNo.Tests
                 Func<int, HorizontalAccountPill> card = i => Ui.Get<Panel>(form, "_sidebarScroll").Controls.OfType<HorizontalAccountPill>().ElementAt(i);
 
                 MenuItem(card(1), "Buka Akun").PerformClick();
-                Assert.Equal("https://flow.google.com/", OpenedView(form, "flow_2").CoreWebView2.Source);
+                Assert.Equal("https://flow.google.com/", Studio.View(form, "flow_2").CoreWebView2.Source);
 
                 using (Ui.OnDialogs(Ui.Fill("Simpan Perubahan", "Akun Dua Baru")))
                 {
@@ -154,7 +146,7 @@ namespace DordaNo.Tests
             Ui.Run(() =>
             {
                 MainForm form = Studio.Open(c => { AddSecondFlowAccount(c); c.ActiveProfileId = "flow_2"; }, show: true);
-                WebView2 view = OpenedView(form, "flow_2");
+                WebView2 view = Studio.View(form, "flow_2");
                 Assert.Equal(Path.Combine(ConfigStore.ProfilesRootDir, "flow_2"), view.CoreWebView2.Environment.UserDataFolder);
 
                 var args = view.CoreWebView2.SimulateNewWindowRequested("https://accounts.google.com/signin");
@@ -170,7 +162,7 @@ namespace DordaNo.Tests
             Ui.Run(() =>
             {
                 MainForm form = Studio.Open(AddSecondFlowAccount, show: true);
-                OpenedView(form, "flow_1");
+                Studio.View(form, "flow_1");
                 Ui.MouseClick(Studio.Pills(form)[1], 12, 12);
                 Assert.Equal("flow_2", Ui.Get<string>(form, "_activeProfileId"));
                 Assert.Equal("Google (Flow)  ·  Akun Dua", Ui.Get<Label>(form, "_lblSite").Text);
@@ -209,7 +201,7 @@ namespace DordaNo.Tests
             Ui.Run(() =>
             {
                 MainForm form = Studio.Open(show: true);
-                WebView2 view = OpenedView(form, "flow_1");
+                WebView2 view = Studio.View(form, "flow_1");
                 Panel strip = Ui.Get<Panel>(form, "_accountStripBar");
                 int loads = 0;
                 view.CoreWebView2.NavigationCompleted += (s, e) => loads++;
@@ -261,7 +253,7 @@ namespace DordaNo.Tests
             Ui.Run(() =>
             {
                 MainForm form = Studio.Open(show: true);
-                WebView2 view = OpenedView(form, "flow_1");
+                WebView2 view = Studio.View(form, "flow_1");
                 Panel sidebar = Ui.Get<Panel>(form, "_sidebarContainer");
                 Ui.Click(Ui.Get<RoundedButton>(form, "_btnTopToggle"));
                 Assert.False(sidebar.Visible);
@@ -287,7 +279,7 @@ namespace DordaNo.Tests
             Ui.Run(() =>
             {
                 MainForm form = Studio.Open(show: true);
-                WebView2 view = OpenedView(form, "flow_1");
+                WebView2 view = Studio.View(form, "flow_1");
                 view.CoreWebView2.CookieManager.AddOrUpdateCookie("SID", "x", "flow.google.com", "/");
                 view.CoreWebView2.Navigate("https://shopee.co.id/verify/traffic/error");
                 Panel bar = null;
@@ -316,7 +308,7 @@ namespace DordaNo.Tests
             Ui.Run(() =>
             {
                 MainForm form = Studio.Open(show: true);
-                WebView2 view = OpenedView(form, "flow_1");
+                WebView2 view = Studio.View(form, "flow_1");
                 string answer = PageAnswer("budi.flow@gmail.com", "PRO", "1.250");
                 view.CoreWebView2.ScriptHandler = js => js.Contains(".credits-count") ? answer : null;
                 view.CoreWebView2.Reload();
@@ -338,14 +330,14 @@ namespace DordaNo.Tests
             Ui.Run(() =>
             {
                 MainForm form = Studio.Open(AddSecondFlowAccount, show: true);
-                WebView2 flowView = OpenedView(form, "flow_1");
+                WebView2 flowView = Studio.View(form, "flow_1");
                 Ui.MouseClick(Studio.Pills(form)[0], 12, 12);
                 ComboBox sessions = Ui.Get<ComboBox>(form, "_cmbAppPlusSession");
                 Assert.Equal(new[] { "Google (Flow) 1", "dua@gmail.com" }, sessions.Items.Cast<object>().Select(i => i.ToString()));
 
                 sessions.SelectedIndex = 1;
                 string key = "appplus_flow_2_" + System.Math.Abs("https://flow.google.com/".GetHashCode());
-                WebView2 tool = OpenedView(form, key);
+                WebView2 tool = Studio.View(form, key);
                 Assert.Equal(Path.Combine(ConfigStore.ProfilesRootDir, "flow_2"), tool.CoreWebView2.Environment.UserDataFolder);
                 Assert.Equal("https://flow.google.com/", tool.CoreWebView2.Source);
 
