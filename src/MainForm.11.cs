@@ -139,10 +139,8 @@ namespace DordaNo
                 await webView.EnsureCoreWebView2Async(env);
                 webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
                 webView.CoreWebView2.Settings.IsStatusBarEnabled = false;
-                webView.CoreWebView2.NewWindowRequested += delegate(object sender, CoreWebView2NewWindowRequestedEventArgs args)
-                {
-                    HandleWebViewPopup(title, env, args);
-                };
+                // Pages this tool opens in a new window stay in the studio: they open in App+ here.
+                webView.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
                 AttachCanvasContextMenuGuard(webView.CoreWebView2);
                 AttachAvatarCaptureHandlers(webView.CoreWebView2, title, targetUrl);
                 await CanvasHelper.AttachCleanerAsync(webView);

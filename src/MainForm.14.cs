@@ -547,9 +547,8 @@ namespace DordaNo
                             byte[] bytes;
                             string name;
                             string ext = form.GuessImageMimeAndExt(dataUrl.Substring(5, Math.Max(0, dataUrl.IndexOf(';') - 5)), null, "").Item2;
-                            if (!TryDecodeProjectAssetBytes(dataUrl, "avatar_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ext, out bytes, out name)) return;
-                            File.WriteAllBytes(Path.Combine(form.GetAvatarAssetsDir(), name), bytes);
-                            await form.OpenRightDrawerWithCapturedImageAsync(dataUrl, caption, name);
+                            if (!TryDecodeProjectAssetBytes(dataUrl, "gambar" + ext, out bytes, out name)) return;
+                            await form.OpenRightDrawerWithCapturedImageAsync(dataUrl, caption, form.KeepAvatarAsset(bytes, ext));
                         }
                         catch { }
                     }));

@@ -867,6 +867,8 @@ namespace DordaNo
                     appUrl = "https://studio.portal.example/app_plus_sync.html?session_id=" + Uri.EscapeDataString(sessId) + "&local_api=" + Uri.EscapeDataString("http://localhost/avatar_system") + "&v=5120&v=" + DateTime.Now.Ticks.ToString();
                 }
                                 else if (url == "JARVIS_STUDIO_APP_PLUS") appUrl = "https://studio.portal.example/app_plus.html?v=3.4.30" + apiParams + "&v=" + DateTime.Now.Ticks.ToString();
+                // A page address (a popup caught by OnNewWindowRequested) opens as it is.
+                else if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) appUrl = url;
                 else
                 {
                     string profileId = !string.IsNullOrEmpty(_activeProfileId) ? _activeProfileId : "flow_1";

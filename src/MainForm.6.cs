@@ -462,21 +462,10 @@ namespace DordaNo
             if ((GetAsyncKeyState(0x01) & 0x8000) == 0) return;
 
             _isAvatarFileDragging = true;
-            System.Windows.Forms.Timer dragWatch = new System.Windows.Forms.Timer();
-            dragWatch.Interval = 70;
-            int releasedTicks = 0;
-            // While DoDragDrop's modal loop runs, this timer resets the cursor once the left
-            // button has been up for two ticks in a row, about 140 ms at 70 ms. A press in between
-            // restarts the count.
-            dragWatch.Tick += (s, e) => {
-                if ((GetAsyncKeyState(0x01) & 0x8000) == 0) {
-                    releasedTicks++;
-                    if (releasedTicks >= 2) Cursor.Current = Cursors.Default;
-                } else {
-                    releasedTicks = 0;
-                }
-            };
-            dragWatch.Start();
+            // The watch releases a button that the drag loop missed, and stops once the drag ends.
+            AvatarDragWatch watch = new AvatarDragWatch { dragWatch = new System.Windows.Forms.Timer { Interval = 70 }, owner = this };
+            watch.dragWatch.Tick += watch.OnDragWatchTick;
+            watch.dragWatch.Start();
             try {
                 // This releases mouse capture held by this thread's window before the modal drag
                 // loop starts.
@@ -486,8 +475,8 @@ namespace DordaNo
             finally {
                 // The finally block always stops the watch timer and clears the drag flag, even
                 // when DoDragDrop throws. Otherwise every later drag would be refused.
-                dragWatch.Stop();
-                dragWatch.Dispose();
+                watch.dragWatch.Stop();
+                watch.dragWatch.Dispose();
                 _isAvatarFileDragging = false;
                 Cursor.Current = Cursors.Default;
             }

@@ -27,13 +27,16 @@ namespace DordaNo
             if (core == null) return;
             var frameList = new List<CoreWebView2Frame>();
             _webViewFrames[core] = frameList;
+            // One handler set per page: the bridge's messages, downloads, the context menu and the
+            // page's frame list.
+            var pageHandlers = new ef { bbx = this, core = core, frameList = frameList, sourceLabel = sourceLabel };
 
             try
             {
                 core.FrameCreated += (s, e) => {
                     try
                     {
-                        frameList.Add(e.Frame);
+                        pageHandlers.OnFrameCreated(s, e);
                         e.Frame.NavigationCompleted += (ns, ne) => { try { this.BeginInvoke((MethodInvoker)async delegate { try { await e.Frame.ExecuteScriptAsync("if(typeof initNativeBridge==='function'){initNativeBridge();} else if(!window.__jarvisNativeBridgeInitialized){ window.__jarvisNativeBridgeInitialized=true; window.chrome=window.chrome||{}; window.chrome.webview=window.chrome.webview||null; if(!window.chrome.webview){ window.__jarvisClipboardQueue=[]; window.__jarvisPendingJsonResults={}; window.jarvisNativeReceive=function(opType, data){ try{ if(window.__jarvisClipboardQueue && typeof data==='string'){ window.__jarvisClipboardQueue.push(data);} if(opType==='clipboardImage' && window.__jarvisClipboardQueue && typeof data==='string'){ window.__jarvisClipboardQueue.push('IMG:'+data);} }catch(ex){} try{ if(typeof window.dispatchEvent==='function'){ window.dispatchEvent(new CustomEvent('jarvis-native-message',{detail:data})); } }catch(ex2){} }; window.chrome.webview.addEventListener('message', function(event){ try{ window.jarvisNativeReceive('clipboard', String(event.data)); }catch(ex){} }); } if(window.WebView2 && window.WebView2.postMessage){ window.WebView2.postMessage('jarvis_ready'); } if(window.chrome && window.chrome.webview && window.chrome.webview.postMessage){ window.chrome.webview.postMessage('jarvis_ready'); } } else { if(typeof initNativeBridge==='function'){ initNativeBridge(); } }"); } catch {} }); } catch {} };
                     }
                     catch {}
@@ -54,6 +57,9 @@ namespace DordaNo
             try
             {
                 core.AddScriptToExecuteOnDocumentCreatedAsync(BlobBridgeScript);
+                core.WebMessageReceived += pageHandlers.OnWebMessageReceived;
+                core.DownloadStarting += pageHandlers.OnDownloadStarting;
+                core.ContextMenuRequested += pageHandlers.OnContextMenuRequested;
                 core.WebMessageReceived += async (so, me) => {
                     try
                     {
@@ -88,7 +94,6 @@ namespace DordaNo
             catch {}
 
             core.DownloadStarting += async (ds, de) => { try { var item = de.DownloadOperation; if (item == null) return; await this.HandleVideoDownloadStarting(de, sourceLabel); } catch (Exception ex) { try { de.Cancel = true; } catch {} try { BeginInvoke((MethodInvoker)delegate { try { LogMessage("WARN", "[Folder Capture] Gagal capture download video dari iframe: " + ex.Message); } catch {} }); } catch {} } };
-            core.ContextMenuRequested += (cs, ce) => { try { ce.Handled = true; } catch {} };
         }
         private string GuessMimeFromExtensionOrHeader(string ext, byte[] bytes)
         {
@@ -200,7 +205,11 @@ namespace DordaNo
                 }
             }
             catch {}
-            if (string.IsNullOrWhiteSpace(imgPath)) return;
+            if (string.IsNullOrWhiteSpace(imgPath))
+            {
+                await HandleAvatarDropDataAsync(data);
+                return;
+            }
     
             try
             {
@@ -212,6 +221,7 @@ namespace DordaNo
                     return;
                 }
     
+                KeepAvatarAsset(File.ReadAllBytes(imgPath), Path.GetExtension(imgPath));
                 await OpenRightDrawerWithCapturedImageAsync(dataUrl, Path.GetFileName(imgPath), Path.GetFileName(imgPath));
             }
             catch(Exception ex)
@@ -229,10 +239,11 @@ namespace DordaNo
                 using (var http = new WebClient())
                 {
                     var bytes = await http.DownloadDataTaskAsync(targetUrl);
-                    var mime = GuessImageMimeAndExt(http.ResponseHeaders != null ? http.ResponseHeaders[HttpResponseHeader.ContentType] : "", bytes, targetUrl).Item1;
+                    var type = GuessImageMimeAndExt(http.ResponseHeaders != null ? http.ResponseHeaders[HttpResponseHeader.ContentType] : "", bytes, targetUrl);
+                    var mime = type.Item1;
                     if (string.IsNullOrWhiteSpace(mime)) mime = "image/png";
                     string dataUrl = "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
-                    await OpenRightDrawerWithCapturedImageAsync(dataUrl, sourceHint, sourceHint);
+                    await OpenRightDrawerWithCapturedImageAsync(dataUrl, sourceHint, KeepAvatarAsset(bytes, type.Item2));
                 }
             }
             catch(Exception ex)
@@ -247,6 +258,74 @@ namespace DordaNo
             await ProcessImageDataUrlFromAvatarAsync(dataUrl, sourceHint, fileName);
         }
     
+        /// <summary>
+        /// Keeps an image under the avatar assets folder as avatar_&lt;time&gt;&lt;ext&gt; and gives its
+        /// file name.
+        /// </summary>
+        private string KeepAvatarAsset(byte[] bytes, string ext)
+        {
+            string name = "avatar_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + (string.IsNullOrEmpty(ext) ? ".png" : ext.ToLowerInvariant());
+            File.WriteAllBytes(Path.Combine(GetAvatarAssetsDir(), name), bytes);
+            return name;
+        }
+
+        /// <summary>
+        /// A GALERI drop that is not a file: a bitmap, the first image of dropped HTML, or a text
+        /// link, data URL or page-image drag token.
+        /// </summary>
+        private async Task HandleAvatarDropDataAsync(IDataObject data)
+        {
+            if (data == null) return;
+            try
+            {
+                if (data.GetDataPresent(DataFormats.Bitmap))
+                {
+                    Image img = data.GetData(DataFormats.Bitmap) as Image;
+                    if (img == null) return;
+                    byte[] png;
+                    using (MemoryStream ms = new MemoryStream())
+                    {
+                        img.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                        png = ms.ToArray();
+                    }
+                    string kept = KeepAvatarAsset(png, ".png");
+                    await OpenRightDrawerWithCapturedImageAsync("data:image/png;base64," + Convert.ToBase64String(png), "Drag & Drop", kept);
+                    return;
+                }
+
+                string text = "";
+                if (data.GetDataPresent(DataFormats.Html))
+                {
+                    Match m = Regex.Match((data.GetData(DataFormats.Html) as string) ?? "", "<img[^>]+src\\s*=\\s*[\"']([^\"']+)[\"']", RegexOptions.IgnoreCase);
+                    if (m.Success) text = WebUtility.HtmlDecode(m.Groups[1].Value);
+                }
+                if (string.IsNullOrEmpty(text) && data.GetDataPresent(DataFormats.UnicodeText)) text = (data.GetData(DataFormats.UnicodeText) as string) ?? "";
+                text = text.Trim();
+
+                PendingDraggedImage pending;
+                if (text.StartsWith("JARVIS_IMG_DROP:", StringComparison.Ordinal) && _draggedImgsByToken.TryGetValue(text.Substring("JARVIS_IMG_DROP:".Length).Trim(), out pending) && pending != null)
+                    text = pending.ImageUrl ?? "";
+                string cached;
+                if (text.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && _blobImageCache.TryGetValue(text, out cached)) text = cached;
+
+                if (text.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase))
+                {
+                    byte[] bytes; string name;
+                    string ext = GuessImageMimeAndExt(text.Substring(5, Math.Max(0, text.IndexOf(';') - 5)), null, "").Item2;
+                    if (!TryDecodeProjectAssetBytes(text, "gambar" + ext, out bytes, out name)) return;
+                    await OpenRightDrawerWithCapturedImageAsync(text, "Drag & Drop", KeepAvatarAsset(bytes, ext));
+                }
+                else if (text.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || text.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                {
+                    await DownloadUrlToAvatarAndOpenAsync(text, "Drag & Drop");
+                }
+            }
+            catch (Exception ex)
+            {
+                LogMessage("WARN", "[Folder Capture] Gambar drop tidak bisa dibaca: " + ex.Message);
+            }
+        }
+
         /// <summary>
         /// A dropped or typed link as a plain http(s) URL: quotes and the #fragment are dropped and
         /// a scheme-relative link gets https. Anything else gives "".
@@ -337,6 +416,15 @@ namespace DordaNo
     
         private async Task HandleTabToolsDropAsync(IDataObject data)
         {
+            // Videos (a video file, a page video's drag token or a link) go to Gabungkan Video.
+            string[] droppedFiles = data != null && data.GetDataPresent(DataFormats.FileDrop) ? data.GetData(DataFormats.FileDrop) as string[] : null;
+            string droppedText = data != null && data.GetDataPresent(DataFormats.UnicodeText) ? ((data.GetData(DataFormats.UnicodeText) as string) ?? "").Trim() : "";
+            if ((droppedFiles != null && Array.Exists(droppedFiles, IsSupportedVideoFile)) ||
+                (droppedFiles == null && (droppedText.StartsWith("JARVIS_VIDEO_DROP:", StringComparison.Ordinal) || droppedText.StartsWith("http", StringComparison.OrdinalIgnoreCase))))
+            {
+                await HandleExternalVideoDropToGabungkanDrawerAsync(data);
+                return;
+            }
             string imgPath = "";
             try
             {
@@ -463,14 +551,25 @@ namespace DordaNo
     
         private async Task<Tuple<byte[], string>> FetchVideoBytesFromWebViewAsync(CoreWebView2 sourceCore, string videoUrl)
         {
+            // The page fetches the video with its own session and posts it back in base64 chunks
+            // (jarvis_vid_chunk, or jarvis_vid_err), which its handlers gather under this id.
+            string sid = "vs_" + DateTime.Now.Ticks;
+            IncomingVideoStream stream = new IncomingVideoStream { MimeType = "video/mp4", Tcs = new TaskCompletionSource<byte[]>() };
+            _incomingVideoStreams[sid] = stream;
             try
             {
-                string js = "(async function(){try{const r=await fetch(" + JsString(videoUrl) + ",{credentials:'include'});if(!r.ok)return '{}';const b=await r.blob();const m=b.type||'video/mp4';return JSON.stringify({ok:true,mime:m,size:b.size});}catch(e){return '{}';}})();";
-                string meta = await EvalToStringAsync(sourceCore, js);
-                if (string.IsNullOrWhiteSpace(meta) || meta == "{}") return null;
-                return null;
+                string js = "(async function(){var sid=" + JsString(sid) + ";function post(o){o.sid=sid;window.chrome.webview.postMessage(JSON.stringify(o));}" +
+                    "try{const r=await fetch(" + JsString(videoUrl) + ",{credentials:'include'});if(!r.ok)throw new Error('HTTP '+r.status);const b=await r.blob();" +
+                    "const d=await new Promise(function(ok,no){var fr=new FileReader();fr.onload=function(){ok(String(fr.result).split(',')[1]||'');};fr.onerror=no;fr.readAsDataURL(b);});" +
+                    "var size=512*1024,total=Math.max(1,Math.ceil(d.length/size));for(var i=0;i<total;i++){post({action:'jarvis_vid_chunk',idx:i,total:total,mime:b.type||'video/mp4',chunk:d.substr(i*size,size)});}" +
+                    "}catch(e){post({action:'jarvis_vid_err',err:String(e&&e.message||e)});}})();";
+                await sourceCore.ExecuteScriptAsync(js);
+                if (await Task.WhenAny(stream.Tcs.Task, Task.Delay(60000)) != stream.Tcs.Task) return null;
+                byte[] bytes = await stream.Tcs.Task;
+                return Tuple.Create(bytes, stream.MimeType);
             }
             catch {}
+            finally { _incomingVideoStreams.Remove(sid); }
             return null;
         }
     

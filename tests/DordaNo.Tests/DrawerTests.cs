@@ -377,6 +377,8 @@ namespace DordaNo.Tests
                 PlayModule(launched, "animasi:detailing");
                 Assert.True(Ui.Pump(() => Last(drawer, "Project berhasil dimuat ke modul App+!") != null));
                 Assert.Contains(launched.CoreWebView2.ExecutedScripts, js => js.Contains("importJsonText") && js.Contains("Sepatu lari ringan"));
+                launched.CoreWebView2.SimulateWebMessage("{\"action\":\"jarvis_get_template_json\",\"reqId\":\"t1\"}");
+                Assert.True(Ui.Pump(() => launched.CoreWebView2.ExecutedScripts.Any(js => js.Contains("__jarvisBridgeTemplateJsonResult") && js.Contains("reqId:\"t1\"") && js.Contains("Sepatu lari ringan"))));
 
                 Post(drawer, new { action = "open_saved_project", id = id });
                 Assert.NotNull(Last(drawer, "Project dimuat ke form!"));

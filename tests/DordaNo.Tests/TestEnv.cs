@@ -99,6 +99,8 @@ namespace DordaNo.Tests
     {
         private readonly HttpListener _listener = new HttpListener();
         public string Url { get; private set; }
+        /// <summary>The Cookie header of the last request.</summary>
+        public string LastCookie { get; private set; }
 
         public ImageServer(byte[] png)
         {
@@ -116,6 +118,7 @@ namespace DordaNo.Tests
                     while (_listener.IsListening)
                     {
                         HttpListenerContext ctx = _listener.GetContext();
+                        LastCookie = ctx.Request.Headers["Cookie"];
                         ctx.Response.ContentType = "image/png";
                         ctx.Response.OutputStream.Write(png, 0, png.Length);
                         ctx.Response.Close();
