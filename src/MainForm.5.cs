@@ -340,7 +340,7 @@ namespace DordaNo
 
                                     string sourceKey = clickTitle;
                                     if (!string.IsNullOrEmpty(prompt)) sourceKey = "canvas|" + saveAutoSendId + "|" + prompt;
-                                    LaunchCanvasHereAsync(sourceKey, clickTitle, prompt, profileId);
+                                    LaunchCanvasHereAsync(sourceKey, clickTitle, "https://gemini.google.com/app?XHmWWd=" + Uri.EscapeDataString(prompt), profileId);
 
                                     // Highlight baris saja (tanpa teal/biru pulsa) - beri tanda bahwa tadi klik prompt ini
                                     _pendingPromptId = saveAutoSendId;
@@ -640,6 +640,9 @@ namespace DordaNo
                         _ = SyncRemoteDesktopConfigAsync();
                         PushAccessPermissionPreviewToInternalWeb();
                         PushResellerDataToInternalWeb();
+                        PushAppPlusToolsToInternalWeb();
+                        PushTutorialsToInternalWeb();
+                        PushShopModulesToInternalWeb();
                     };
                 }
             }
@@ -650,6 +653,8 @@ namespace DordaNo
         {
             Uri u;
             if (string.IsNullOrEmpty(source) || !Uri.TryCreate(source, UriKind.Absolute, out u)) return false;
+            // The studio's own pages (prompt-library.html, kelas.html, …) are files beside the exe.
+            if (u.IsFile) return string.Equals(Path.GetDirectoryName(u.LocalPath), AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
             bool web = u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp;
             if (!web) return false;
             string host = u.Host ?? "";

@@ -167,6 +167,14 @@ namespace DordaNo.Backend
                 return CatalogReply();
             }
 
+            // The member behind a session token and that member's extras: this server never
+            // issues a session (every licence check refuses), so no token is known here.
+            if (action == "whoAmI" || action == "getWorkspaceExtras")
+            {
+                if (GetStr(body, "token") == "") return JsonReply(200, Fail("token is required.", "MISSING_FIELDS"));
+                return JsonReply(200, Fail("Session not found: this stand-in backend issues no sessions.", "SESSION_NOT_FOUND"));
+            }
+
             Dictionary<string, object> reply = Fail("unknown action", "UNKNOWN_ACTION");
             reply["action"] = action;
             return JsonReply(200, reply);
