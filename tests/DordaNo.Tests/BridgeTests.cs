@@ -38,6 +38,12 @@ namespace DordaNo.Tests
             return frame;
         }
 
+        /// <summary>The id of the last video the page was asked to stream back in chunks.</summary>
+        private static string LastStreamId(WebView2 page)
+        {
+            return page.CoreWebView2.ExecutedScripts.Select(js => Regex.Match(js, "var sid=\"(vs_\\d+)\"")).Where(m => m.Success).Select(m => m.Groups[1].Value).LastOrDefault();
+        }
+
         private static void DropOn(Control tab, IDataObject data)
         {
             typeof(Control).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic)
@@ -168,7 +174,7 @@ namespace DordaNo.Tests
                     Assert.Equal("Kirim Video ke Gabungkan Video", videoMenu.MenuItems.Single().Label);
                     videoMenu.MenuItems[0].SimulateSelected();
                     string sid = null;
-                    Assert.True(Ui.Pump(() => (sid = page.CoreWebView2.ExecutedScripts.Select(js => Regex.Match(js, "var sid=\"(vs_\\d+)\"")).Where(m => m.Success).Select(m => m.Groups[1].Value).LastOrDefault()) != null));
+                    Assert.True(Ui.Pump(() => (sid = LastStreamId(page)) != null));
                     Send(page, new { action = "jarvis_vid_err", sid = sid, err = "diblokir halaman" });
                     Assert.True(Ui.Pump(() => merge.ExecutedScripts.Any(js => js.Contains(Convert.ToBase64String(Video)))));
                 }
@@ -248,7 +254,7 @@ namespace DordaNo.Tests
                 string token = Ui.Get<string>(form, "_lastDraggedVideoToken");
                 DrawerTests.Post(drawer, new { action = "resolve_flow_video_drop", token = token, url = "" }, 50);
                 string sid = null;
-                Assert.True(Ui.Pump(() => (sid = page.CoreWebView2.ExecutedScripts.Select(js => Regex.Match(js, "var sid=\"(vs_\\d+)\"")).Where(m => m.Success).Select(m => m.Groups[1].Value).LastOrDefault()) != null));
+                Assert.True(Ui.Pump(() => (sid = LastStreamId(page)) != null));
                 Assert.Contains(page.CoreWebView2.ExecutedScripts, js => js.Contains("fetch(\"https://flow.google.com/video/1\""));
                 string b64 = Convert.ToBase64String(Video);
                 Send(page, new { action = "jarvis_vid_chunk", sid = sid, idx = 1, total = 2, mime = "video/mp4", chunk = b64.Substring(10) }, 0);
@@ -262,7 +268,7 @@ namespace DordaNo.Tests
                 {
                     DrawerTests.Post(drawer, new { action = "resolve_flow_video_drop", token = "", url = server.Url }, 50);
                     string first = sid;
-                    Assert.True(Ui.Pump(() => (sid = page.CoreWebView2.ExecutedScripts.Select(js => Regex.Match(js, "var sid=\"(vs_\\d+)\"")).Where(m => m.Success).Select(m => m.Groups[1].Value).LastOrDefault()) != first));
+                    Assert.True(Ui.Pump(() => (sid = LastStreamId(page)) != first));
                     Send(page, new { action = "jarvis_vid_err", sid = sid, err = "tanpa izin" });
                     Assert.True(Ui.Pump(() => File.Exists(log) && File.ReadAllText(log).Contains("[Flow Video Transfer] Kirim URL fallback: Iframe Gabungkan Video tidak ditemukan."), 15000));
                     Assert.Equal("SID=halaman", server.LastCookie);
