@@ -313,7 +313,7 @@ namespace DordaNo
                     // The state is set before RebuildAccountStrip, which reads _activeProfileId
                     // and _showingInternalPage to choose the active pill. The rebuild also removes
                     // this clicked pill from the panel.
-                    pill.PillClicked += (s, e) =>
+                    pill.PillClicked += async (s, e) =>
                     {
                         _showingInternalPage = false;
                         _activeSiteId = currentSite.Id;
@@ -332,11 +332,15 @@ namespace DordaNo
                         RebuildAccountStrip();
                         UpdateUserBadgeFromConfig();
 
-                        // Only web and app embed modes with an existing WebView2 are brought
-                        // forward. Otherwise only the labels and the strip change.
+                        // Web and app embed modes with an existing WebView2 are brought
+                        // forward. An account that has no view yet is opened.
                         if ((currentSite.EmbedMode == "web" || currentSite.EmbedMode == "app") && _webViews.TryGetValue(currentProfile.Id, out WebView2 wv) && wv != null)
                         {
                             HideAllWebViews(); wv.Visible = true; wv.BringToFront();
+                        }
+                        else if (!_webViews.ContainsKey(currentProfile.Id))
+                        {
+                            await OpenProfileAsync(currentSite, currentProfile);
                         }
                     };
 
@@ -348,43 +352,21 @@ namespace DordaNo
                         });
                     };
 
-                    pill.DeleteClicked += (s, e) =>
+                    pill.DeleteClicked += async (s, e) =>
                     {
                         if (MessageBox.Show(this, "Hapus akun '" + currentProfile.Name + "' beserta history sesinya?", "Konfirmasi Hapus Akun", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                         {
-                            currentSite.Profiles.Remove(currentProfile);
                             try
                             {
                                 // The WebView2 user-data folder is named by the profile Id, which
                                 // is why a new profile's Id below is built to be distinct. Delete
-                                // failures are ignored, and the profile stays removed from the
-                                // config.
+                                // failures are ignored, and the profile is still removed.
                                 string userDir = Path.Combine(ConfigStore.ProfilesRootDir, currentProfile.Id);
                                 if (Directory.Exists(userDir)) Directory.Delete(userDir, true);
                             }
                             catch { }
 
-                            // If the deleted account was active, the first remaining profile
-                            // becomes active, or null when none is left.
-                            if (_activeProfileId == currentProfile.Id)
-                            {
-                                if (currentSite.HasProfiles && currentSite.Profiles.Count > 0)
-                                {
-                                    _activeProfileId = currentSite.Profiles[0].Id;
-                                }
-                                else
-                                {
-                                    _activeProfileId = null;
-                                }
-                            }
-
-                            ConfigStore.Save(_cfg);
-                            RebuildAccountStrip();
-
-                            if (_activeSiteId == currentSite.Id && _activeProfileId != null && _webViews.TryGetValue(_activeProfileId, out WebView2 wv) && wv != null)
-                            {
-                                HideAllWebViews(); wv.Visible = true; wv.BringToFront();
-                            }
+                            await RemoveProfileAsync(currentSite, currentProfile);
                         }
                     };
 

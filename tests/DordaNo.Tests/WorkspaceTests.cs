@@ -164,9 +164,11 @@ namespace DordaNo.Tests
                 MainForm form = Studio.Open(AddSecondFlowAccount, show: true);
                 Studio.View(form, "flow_1");
                 Ui.MouseClick(Studio.Pills(form)[1], 12, 12);
+                WebView2 secondView = Studio.View(form, "flow_2");
+                Assert.Equal(Path.Combine(ConfigStore.ProfilesRootDir, "flow_2"), secondView.CoreWebView2.Environment.UserDataFolder);
+                Assert.True(Ui.Pump(() => secondView.Visible && !Studio.Views(form)["flow_1"].Visible));
                 Assert.Equal("flow_2", Ui.Get<string>(form, "_activeProfileId"));
                 Assert.Equal("Google (Flow)  ·  Akun Dua", Ui.Get<Label>(form, "_lblSite").Text);
-                Assert.True(Ui.Get<Panel>(form, "_appPlusRunnerBar").Visible);
 
                 TextBox search = Ui.Get<TextBox>(form, "_txtSearchAccount");
                 search.Text = "DUA@";
@@ -186,7 +188,10 @@ namespace DordaNo.Tests
                 {
                     Ui.MouseClick(second, second.Width - 18, second.Height / 2);
                 }
+                Assert.True(Ui.Pump(() => Studio.Views(form)["flow_1"].Visible && !Application.OpenForms.OfType<LoadingForm>().Any()));
+                Assert.False(Studio.Views(form).ContainsKey("flow_2"));
                 Assert.Equal(new[] { "flow_1" }, Studio.Site(Studio.Saved(), "flow").Profiles.Select(p => p.Id));
+                Assert.Equal("flow_1", Studio.Saved().ActiveProfileId);
 
                 Ui.Click(Ui.Get<RoundedButton>(form, "_btnCollapseStrip"));
                 Panel strip = Ui.Get<Panel>(form, "_accountStripBar");
