@@ -122,12 +122,16 @@ namespace DordaNo
                 }
                 catch (Exception ex)
                 {
+                    // The failed view leaves the cache, so the next open starts it afresh.
+                    DisposeProfileWebView(profile.Id);
+                    _lblStatusOverlay.Visible = false;
                     MessageBox.Show(
                         "Gagal menginisialisasi WebView2:\n" + ex.Message,
                         "Jarvis AI Studio",
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Error
                     );
+                    return;
                 }
             }
 

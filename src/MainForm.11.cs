@@ -136,7 +136,16 @@ namespace DordaNo
                 // Popups raised from this view reuse the same environment, so they keep the
                 // session's profile.
                 CoreWebView2Environment env = await GetOrCreateProfileEnvAsync(sessionId);
-                await webView.EnsureCoreWebView2Async(env);
+                try
+                {
+                    await webView.EnsureCoreWebView2Async(env);
+                }
+                catch
+                {
+                    // A view that failed to start leaves the cache, so the next launch starts afresh.
+                    DisposeProfileWebView(profileKey);
+                    throw;
+                }
                 webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
                 webView.CoreWebView2.Settings.IsStatusBarEnabled = false;
                 // Pages this tool opens in a new window stay in the studio: they open in App+ here.
@@ -149,8 +158,9 @@ namespace DordaNo
 
                 webView.CoreWebView2.Navigate(targetUrl);
             }
-            else
+            else if (webView.CoreWebView2 != null)
             {
+                // A view still starting navigates to this same URL once its start completes.
                 webView.CoreWebView2.Navigate(targetUrl);
             }
 

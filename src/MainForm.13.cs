@@ -47,6 +47,9 @@ namespace DordaNo
             // Returns early only once the core exists. If an earlier initialisation failed, the
             // existing control is reused and initialisation runs again.
             if (_drawerWebView != null && _drawerWebView.CoreWebView2 != null) return;
+            // An open while the first initialisation still runs leaves the drawer to that one.
+            if (_drawerInitializing) return;
+            _drawerInitializing = true;
             if (_drawerWebView == null)
             {
                 _drawerWebView = new Microsoft.Web.WebView2.WinForms.WebView2
@@ -90,6 +93,10 @@ namespace DordaNo
             catch (Exception ex)
             {
                 MessageBox.Show("Gagal memuat panel kanan:\n" + ex.Message, "Jarvis AI Studio", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                _drawerInitializing = false;
             }
         }
         private void DrawerWebView_FrameCreated(object sender, CoreWebView2FrameCreatedEventArgs e)

@@ -91,7 +91,7 @@ namespace DordaNo
                 {
                     if (item != null && item.id == id)
                     {
-                        item.sizeBytes = updated.Length;
+                        item.sizeBytes = new FileInfo(path).Length;
                         break;
                     }
                 }

@@ -80,6 +80,11 @@ namespace DordaNo
                     {
                         string fr = await frame.ExecuteScriptAsync(script);
                         string rr = fr == null ? "" : fr.Trim('"');
+                        // As in the main document, "{}" is the async script's Promise, so success
+                        // then needs an import target in this frame.
+                        if (rr == "{}")
+                            rr = ((await frame.ExecuteScriptAsync(
+                                "!!(window.__jarvisProjectBridge || document.getElementById('import-project-file') || document.getElementById('project-import-input'))")) ?? "").Trim('"');
                         if (rr == "true") return true;
                     }
                     catch { }
@@ -191,7 +196,10 @@ namespace DordaNo
                             _pendingProjectJson = "";
                             return;
                         }
+                        // The timer waits while a flush runs, so flushes never overlap.
+                        _projectInjectTimer.Stop();
                         await FlushPendingProjectInjectionAsync();
+                        if (!string.IsNullOrEmpty(_pendingProjectJson)) _projectInjectTimer.Start();
                     };
                 }
                 _projectInjectTimer.Start();

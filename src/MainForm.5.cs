@@ -488,10 +488,10 @@ namespace DordaNo
                                                 if (!string.IsNullOrEmpty(savedTitle) &&
                                                     !savedTitle.StartsWith("__dupe__", StringComparison.OrdinalIgnoreCase))
                                                 {
-                                                    titleExpr = "\"" + ser.Serialize(savedTitle) + "\"";
+                                                    titleExpr = ser.Serialize(savedTitle);
                                                 }
                                                 if (!string.IsNullOrEmpty(projKey))
-                                                    pidExpr = "\"" + ser.Serialize(projKey) + "\"";
+                                                    pidExpr = ser.Serialize(projKey);
                                             }
                                         }
                                         string activePid = !string.IsNullOrEmpty(_activeProfileId) ? _activeProfileId : "flow_1";
@@ -550,10 +550,10 @@ namespace DordaNo
                                                 if (!string.IsNullOrEmpty(savedTitle) &&
                                                     !savedTitle.StartsWith("__dupe__", StringComparison.OrdinalIgnoreCase))
                                                 {
-                                                    titleExpr = "\"" + ser.Serialize(savedTitle) + "\"";
+                                                    titleExpr = ser.Serialize(savedTitle);
                                                 }
                                                 if (!string.IsNullOrEmpty(projKey))
-                                                    pidExpr = "\"" + ser.Serialize(projKey) + "\"";
+                                                    pidExpr = ser.Serialize(projKey);
                                             }
                                         }
                                         string activePid = !string.IsNullOrEmpty(_activeProfileId) ? _activeProfileId : "flow_1";

@@ -858,6 +858,7 @@ namespace DordaNo
         private RoundedButton _btnCloseDrawer;
         private WebView2 _drawerWebView;
         private bool _drawerReady;
+        private bool _drawerInitializing;
         private string _activeDrawerTab;
         private string _pendingAvatarImageUrl;
         private string _pendingAvatarSourceHint;

@@ -374,9 +374,15 @@ namespace DordaNo.Tests
                 Post(drawer, new { action = "open_saved_project", id = id }, 50);
                 WebView2 launched = Studio.View(form, Ui.Get<string>(form, "_activeProfileId"));
                 Assert.Equal("https://app.example/animasi-detailing", launched.CoreWebView2.Source);
-                PlayModule(launched, "animasi:detailing");
+                // The module's import input sits in a frame, whose async script answers "{}" (its
+                // Promise): the frame is asked for the input, and the project goes in there once.
+                Microsoft.Web.WebView2.Core.CoreWebView2Frame frame = launched.CoreWebView2.SimulateFrameCreated("modul");
+                frame.ScriptHandler = js => js.Contains("importJsonText") ? "{}" : js.StartsWith("!!(window.__jarvisProjectBridge") ? "true" : null;
                 Assert.True(Ui.Pump(() => Last(drawer, "Project berhasil dimuat ke modul App+!") != null));
                 Assert.Contains(launched.CoreWebView2.ExecutedScripts, js => js.Contains("importJsonText") && js.Contains("Sepatu lari ringan"));
+                Ui.PumpFor(1400);
+                Assert.Single(frame.ExecutedScripts, js => js.Contains("importJsonText") && js.Contains("Sepatu lari ringan"));
+                PlayModule(launched, "animasi:detailing");
                 launched.CoreWebView2.SimulateWebMessage("{\"action\":\"jarvis_get_template_json\",\"reqId\":\"t1\"}");
                 Assert.True(Ui.Pump(() => launched.CoreWebView2.ExecutedScripts.Any(js => js.Contains("__jarvisBridgeTemplateJsonResult") && js.Contains("reqId:\"t1\"") && js.Contains("Sepatu lari ringan"))));
 

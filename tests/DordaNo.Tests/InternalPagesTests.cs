@@ -156,11 +156,13 @@ namespace DordaNo.Tests
                     Assert.Equal("Judul Asli", ProfileAgentRunner.TitleAgentRequests.Single().TitleExpression);
                     Send(inner, new { action = "project_completed", title = "", id = "proj_abc" });
                     ProfileAgentRunner.TitleAgentRequest done = ProfileAgentRunner.TitleAgentRequests.Last();
-                    Assert.Contains("Proyek Sepatu", done.TitleExpression);
-                    Assert.Contains("proj_abc", done.ProjectIdExpression);
+                    // The agent gets each saved value as one JS string literal.
+                    Assert.Equal("\"Proyek Sepatu\"", done.TitleExpression);
+                    Assert.Equal("\"proj_abc\"", done.ProjectIdExpression);
                     Assert.Contains(inner.CoreWebView2.ExecutedScripts, js => js.Contains("updateProjectStatesFromHost(") && js.Contains("\"status\":\"completed\""));
                     Send(inner, new { action = "project_error", title = "Proyek Sepatu", id = "" });
                     Assert.Equal(3, ProfileAgentRunner.TitleAgentRequests.Count);
+                    Assert.Equal("\"Proyek Sepatu\"", ProfileAgentRunner.TitleAgentRequests.Last().TitleExpression);
                     Assert.Contains("\"state\":\"stop\"", inner.CoreWebView2.ExecutedScripts.Last(js => js.Contains("updateProjectStatesFromHost(")));
 
                     Send(inner, new { action = "toggle_mute", target = "prompts-json-optimasi" });
