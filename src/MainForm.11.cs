@@ -28,6 +28,8 @@ namespace DordaNo
             HideAllWebViews();
             // CoreWebView2 is used below, so the internal view must be initialized first.
             await EnsureInternalWebViewAsync();
+            // A view whose start is still running (or failed) has no core to navigate yet.
+            if (_internalWebView.CoreWebView2 == null) return;
 
             var flowSessions = new List<Dictionary<string, string>>();
             foreach (var d in _cfg.Sites)

@@ -30,6 +30,7 @@ namespace DordaNo
             HideAllWebViews();
             // CoreWebView2 must be initialized before Navigate or NavigateToString is called.
             await EnsureInternalWebViewAsync();
+            if (_internalWebView.CoreWebView2 == null) return;
             string uiPath = System.IO.Path.Combine(
                 AppDomain.CurrentDomain.BaseDirectory,
                 "kelas.html"
@@ -71,6 +72,7 @@ namespace DordaNo
             _sidebarContainer.Visible = true;
             HideAllWebViews();
             await EnsureInternalWebViewAsync();
+            if (_internalWebView.CoreWebView2 == null) return;
             string uiPath = System.IO.Path.Combine(
                 AppDomain.CurrentDomain.BaseDirectory,
                 "reseller-panel.html"
@@ -113,6 +115,7 @@ namespace DordaNo
             _sidebarContainer.Visible = true;
             HideAllWebViews();
             await EnsureInternalWebViewAsync();
+            if (_internalWebView.CoreWebView2 == null) return;
             string uiPath = System.IO.Path.Combine(
                 AppDomain.CurrentDomain.BaseDirectory,
                 "prompt-library.html"
@@ -154,6 +157,7 @@ namespace DordaNo
             _sidebarContainer.Visible = true;
             HideAllWebViews();
             await EnsureInternalWebViewAsync();
+            if (_internalWebView.CoreWebView2 == null) return;
 
             string uiPath = System.IO.Path.Combine(
                 AppDomain.CurrentDomain.BaseDirectory,
@@ -193,6 +197,7 @@ namespace DordaNo
             _sidebarContainer.Visible = true;
             HideAllWebViews();
             await EnsureInternalWebViewAsync();
+            if (_internalWebView.CoreWebView2 == null) return;
 
             // TrimEnd is needed because GetParent on a path with a trailing backslash returns that
             // same folder. For example, "C:\App\bin\" becomes "C:\App\bin", whose parent is
