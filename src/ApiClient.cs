@@ -415,7 +415,7 @@ namespace DordaNo
         {
             if (dict == null || !dict.ContainsKey(key) || dict[key] == null) return fallback;
             double val;
-            return double.TryParse(dict[key].ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out val) ? val : fallback;
+            return double.TryParse(Convert.ToString(dict[key], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out val) ? val : fallback;
         }
 
         private static int GetInt(Dictionary<string, object> dict, string key, int fallback)

@@ -30,13 +30,15 @@ namespace DordaNo
             }
         }
 
-        /// <summary>Folder data lokal sejajar dengan Jarvis-AI-Studio.exe (layout standar distribusi).</summary>
+        /// <summary>Folder data lokal sejajar dengan Jarvis-AI-Studio.exe (layout standar distribusi);
+        /// null bila folder itu tidak bisa dibuat (mis. folder instalasi read-only), sehingga hanya LocalData dipakai.</summary>
         public static string AppLocalDataFile
         {
             get
             {
                 string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
-                if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+                try { if (!Directory.Exists(dir)) Directory.CreateDirectory(dir); }
+                catch { return null; }
                 return Path.Combine(dir, "studio_config.json");
             }
         }
@@ -116,8 +118,10 @@ namespace DordaNo
 
             if (cfg == null || cfg.ConfigVersion < 3)
             {
+                // File yang ada tetapi gagal dibaca (terkunci / JSON rusak) tidak ditimpa default.
+                bool unreadable = cfg == null && (File.Exists(appLocalFile) || File.Exists(localAppFile));
                 cfg = CreateDefault();
-                SaveToPaths(cfg, appLocalFile, localAppFile);
+                if (!unreadable) SaveToPaths(cfg, appLocalFile, localAppFile);
             }
             else if (EnsureDefaults(cfg) || (cfg == secondary && primary != null))
             {

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -40,6 +42,22 @@ namespace DordaNo.Tests
             Assert.Equal("capcut_1", cfg.Sites[1].Profiles.Single().Id);
             Assert.Equal(wa, cfg.WhatsAppNumber);
             Assert.Contains(cfg.Prompts, p => p.Id == "p_lokal");
+        }
+
+        [Fact]
+        public void CatalogFractionsKeepTheirValueUnderACommaDecimalCulture()
+        {
+            CultureInfo before = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("id-ID");
+            try
+            {
+                AppConfig cfg = ConfigStore.CreateDefault();
+                var data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>("{\"ResellerCommissionPercent\":12.5,\"ResellerPromoPrice\":199000.5}");
+                ConfigStore.MergeCatalogPlansIntoConfig(cfg, data);
+                Assert.Equal(12.5, cfg.ResellerCommissionPercent);
+                Assert.Equal(199000.5, cfg.ResellerPromoPrice);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = before; }
         }
     }
 }

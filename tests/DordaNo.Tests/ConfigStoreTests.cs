@@ -83,5 +83,21 @@ namespace DordaNo.Tests
             Assert.Equal("", again.ProductionApiUrl);
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void UnreadableConfigFilesAreNotOverwrittenWithDefaults()
+        {
+            string dir = TestEnv.TempDir();
+            string primary = Path.Combine(dir, "primary.json");
+            string secondary = Path.Combine(dir, "secondary.json");
+            string broken = "{\"ConfigVersion\":3,\"UserEmail\":\"saved@mail.example\" \"Sites\":[";
+            File.WriteAllText(primary, broken);
+            File.WriteAllText(secondary, broken);
+
+            Assert.NotNull(ConfigStore.LoadFromPaths(primary, secondary));
+            Assert.Equal(broken, File.ReadAllText(primary));
+            Assert.Equal(broken, File.ReadAllText(secondary));
+            Directory.Delete(dir, true);
+        }
     }
 }
