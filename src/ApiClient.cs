@@ -107,6 +107,7 @@ namespace DordaNo
             }
             catch (WebException ex)
             {
+                if (ex.Response != null) ex.Response.Close();
                 res.Message = "Gagal terhubung ke server galveTro (" + ex.Status + "). Periksa koneksi internet Anda.";
                 return res;
             }

@@ -139,13 +139,16 @@ namespace DordaNo
             // Flow" as its key.
             if (string.IsNullOrWhiteSpace(apiKey)) apiKey = "Auto-Link Flow";
 
-            // Id comes from the local clock's tick count.
+            // Id comes from the local clock's tick count. The project number is the first one no
+            // other entry holds, so deleting an earlier key never gives two entries one project.
+            int projectNo = _cfg.ApiKeys.Count + 1;
+            while (_cfg.ApiKeys.Exists(k => k.ProjectId == "jalraro-flow-" + projectNo)) projectNo++;
             var entry = new ApiKeyEntry
             {
                 Id = "key_" + DateTime.Now.Ticks,
                 Email = email.Trim(),
                 Key = apiKey.Trim(),
-                ProjectId = "jalraro-flow-" + (_cfg.ApiKeys.Count + 1),
+                ProjectId = "jalraro-flow-" + projectNo,
                 Status = "Siap Pakai",
                 LastUsed = "Baru Saja"
             };
@@ -365,6 +368,7 @@ namespace DordaNo
                     if (string.IsNullOrWhiteSpace(cName)) return;
                     string cUrl = SimpleInputDialog.Prompt("Site Kustom", "URL Website (contoh: https://contoh.com):", "https://");
                     if (string.IsNullOrWhiteSpace(cUrl)) return;
+                    cUrl = cUrl.Trim();
                     if (!cUrl.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase) && !cUrl.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
                         cUrl = "https://" + cUrl;
 
@@ -456,9 +460,11 @@ namespace DordaNo
             pForm.Controls.AddRange(new Control[] { lbl, txtInput, btnOk, btnCancel });
 
             // A modal form is hidden, not disposed, by Close(), so txtInput can still be read
-            // here. Closing with the title bar X also gives Cancel, which returns null. The
-            // returned text is not trimmed.
-            return pForm.ShowDialog() == DialogResult.OK ? txtInput.Text : null;
+            // here; the form is disposed once it has been read. Closing with the title bar X also
+            // gives Cancel, which returns null. The returned text is not trimmed.
+            string result = pForm.ShowDialog() == DialogResult.OK ? txtInput.Text : null;
+            pForm.Dispose();
+            return result;
         }
     }
 }
