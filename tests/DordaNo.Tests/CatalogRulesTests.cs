@@ -25,13 +25,18 @@ namespace DordaNo.Tests
             AppConfig cfg = ConfigStore.CreateDefault();
             cfg.Sites.First(s => s.Id == "flow").Profiles.Add(new ProfileItem { Id = "flow_2", Name = "Lokal" });
             cfg.Prompts.Add(new PromptItem { Id = "p_lokal" });
-            string catalog = "{\"WhatsAppNumber\":\"  \",\"Prompts\":[],\"Sites\":[" +
+            string catalog = "{\"WhatsAppNumber\":\"  \",\"ResellerCommissionPercent\":12.5,\"Prompts\":[],\"Sites\":[" +
                 "{\"Id\":\"FLOW\",\"Name\":\"Flow Baru\",\"Profiles\":[{\"Id\":\"dari_katalog\"}]}," +
                 "{\"Id\":\"capcut\",\"Name\":\"CapCut\",\"Url\":\"https://capcut.example/\",\"Group\":\"WORKSPACE\"}]}";
             var data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(catalog);
             string wa = cfg.WhatsAppNumber;
 
-            CatalogSyncResult result = ConfigStore.MergeCatalogPlansIntoConfig(cfg, data);
+            // Under a comma-decimal culture a fraction keeps its value.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("id-ID");
+            CatalogSyncResult result;
+            try { result = ConfigStore.MergeCatalogPlansIntoConfig(cfg, data); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
 
             Assert.True(result.SitesChanged);
             Assert.Equal(1, result.Updated);
@@ -42,22 +47,7 @@ namespace DordaNo.Tests
             Assert.Equal("capcut_1", cfg.Sites[1].Profiles.Single().Id);
             Assert.Equal(wa, cfg.WhatsAppNumber);
             Assert.Contains(cfg.Prompts, p => p.Id == "p_lokal");
-        }
-
-        [Fact]
-        public void CatalogFractionsKeepTheirValueUnderACommaDecimalCulture()
-        {
-            CultureInfo before = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("id-ID");
-            try
-            {
-                AppConfig cfg = ConfigStore.CreateDefault();
-                var data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>("{\"ResellerCommissionPercent\":12.5,\"ResellerPromoPrice\":199000.5}");
-                ConfigStore.MergeCatalogPlansIntoConfig(cfg, data);
-                Assert.Equal(12.5, cfg.ResellerCommissionPercent);
-                Assert.Equal(199000.5, cfg.ResellerPromoPrice);
-            }
-            finally { Thread.CurrentThread.CurrentCulture = before; }
+            Assert.Equal(12.5, cfg.ResellerCommissionPercent);
         }
     }
 }

@@ -81,19 +81,11 @@ namespace DordaNo.Tests
             Assert.Contains(again.Sites[0].Profiles, p => p.Id == "p_x" && p.Name == "Akun X");
             Assert.StartsWith("WIN-", again.DeviceId);
             Assert.Equal("", again.ProductionApiUrl);
-            Directory.Delete(dir, true);
-        }
 
-        [Fact]
-        public void UnreadableConfigFilesAreNotOverwrittenWithDefaults()
-        {
-            string dir = TestEnv.TempDir();
-            string primary = Path.Combine(dir, "primary.json");
-            string secondary = Path.Combine(dir, "secondary.json");
+            // Files that exist but can't be read are not overwritten with the defaults.
             string broken = "{\"ConfigVersion\":3,\"UserEmail\":\"saved@mail.example\" \"Sites\":[";
             File.WriteAllText(primary, broken);
             File.WriteAllText(secondary, broken);
-
             Assert.NotNull(ConfigStore.LoadFromPaths(primary, secondary));
             Assert.Equal(broken, File.ReadAllText(primary));
             Assert.Equal(broken, File.ReadAllText(secondary));
