@@ -107,6 +107,7 @@ namespace DordaNo
             }
             catch (WebException ex)
             {
+                if (ex.Response != null) ex.Response.Close();
                 res.Message = "Gagal terhubung ke server galveTro (" + ex.Status + "). Periksa koneksi internet Anda.";
                 return res;
             }
@@ -415,7 +416,7 @@ namespace DordaNo
         {
             if (dict == null || !dict.ContainsKey(key) || dict[key] == null) return fallback;
             double val;
-            return double.TryParse(dict[key].ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out val) ? val : fallback;
+            return double.TryParse(Convert.ToString(dict[key], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out val) ? val : fallback;
         }
 
         private static int GetInt(Dictionary<string, object> dict, string key, int fallback)

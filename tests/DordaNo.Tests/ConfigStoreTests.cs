@@ -81,6 +81,14 @@ namespace DordaNo.Tests
             Assert.Contains(again.Sites[0].Profiles, p => p.Id == "p_x" && p.Name == "Akun X");
             Assert.StartsWith("WIN-", again.DeviceId);
             Assert.Equal("", again.ProductionApiUrl);
+
+            // Files that exist but can't be read are not overwritten with the defaults.
+            string broken = "{\"ConfigVersion\":3,\"UserEmail\":\"saved@mail.example\" \"Sites\":[";
+            File.WriteAllText(primary, broken);
+            File.WriteAllText(secondary, broken);
+            Assert.NotNull(ConfigStore.LoadFromPaths(primary, secondary));
+            Assert.Equal(broken, File.ReadAllText(primary));
+            Assert.Equal(broken, File.ReadAllText(secondary));
             Directory.Delete(dir, true);
         }
     }
