@@ -101,8 +101,8 @@ namespace DordaNo
                 else { using (Pen p = new Pen(Color.FromArgb(82, 91, 114), 1.5f)) g.DrawEllipse(p, like); }
                 // A null Title or Description is drawn as empty text. Text starts at x = 50, past
                 // the circle's right edge at 38, with a 16 px right margin.
-                TextRenderer.DrawText(g, Title ?? "", new Font("Segoe UI", 9.6f, FontStyle.Bold), new Rectangle(50, 14, Width - 66, 22), Color.White, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
-                TextRenderer.DrawText(g, Description ?? "", new Font("Segoe UI", 8.2f, FontStyle.Regular), new Rectangle(50, 38, Width - 66, 20), Color.FromArgb(156, 163, 175), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+                using (Font font = new Font("Segoe UI", 9.6f, FontStyle.Bold)) TextRenderer.DrawText(g, Title ?? "", font, new Rectangle(50, 14, Width - 66, 22), Color.White, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                using (Font font = new Font("Segoe UI", 8.2f, FontStyle.Regular)) TextRenderer.DrawText(g, Description ?? "", font, new Rectangle(50, 38, Width - 66, 20), Color.FromArgb(156, 163, 175), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
                 base.OnPaint(e);
             }
         }

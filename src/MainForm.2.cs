@@ -196,7 +196,7 @@ try {
                         var js = @"
 (function(){
   const link = document.getElementById('tt-link') || document.querySelector('a[href*=""tiktok.com""]');
-  if(link) link.textContent = '@" + _cfg.SocialHandle + @"';
+  if(link) link.textContent = '@' + " + new JavaScriptSerializer().Serialize(_cfg.SocialHandle) + @";
 })()";
                         await _internalWebView.ExecuteScriptAsync(js);
                     }
@@ -342,8 +342,11 @@ try {
                     e.Graphics.DrawEllipse(pen, avatarR);
                 }
 
-                TextRenderer.DrawText(e.Graphics, "👤", new Font("Segoe UI", 9.5f), avatarR, Color.FromArgb(180, 192, 210),
-                    TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (var avatarFont = new Font("Segoe UI", 9.5f))
+                {
+                    TextRenderer.DrawText(e.Graphics, "👤", avatarFont, avatarR, Color.FromArgb(180, 192, 210),
+                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                }
                 UiTheme.DrawChevron(e.Graphics, _userCard.Width - 16, _userCard.Height / 2f, true, UiTheme.TextMuted);
             };
             _userPill.Controls.Add(_userCard);

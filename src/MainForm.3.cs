@@ -15,7 +15,8 @@ namespace DordaNo
         private void BuildAccountStripChrome()
         {
             // Every child is recreated on each call, and fields such as _btnCollapseStrip are
-            // reassigned each time.
+            // reassigned each time. Controls.Clear does not dispose, so the old ones are disposed.
+            foreach (Control old in new System.Collections.ArrayList(_accountStripBar.Controls)) old.Dispose();
             _accountStripBar.Controls.Clear();
             // Collapsed, the 48 px width holds only the toggle. Expanded, it holds five 32 px nav
             // buttons at x 4, 38, 72, 106 and 140, plus the toggle at 176, ending at 208.
@@ -175,7 +176,7 @@ namespace DordaNo
                         using (var b = new SolidBrush(Color.FromArgb(22, 26, 38))) e.Graphics.FillPath(b, path);
                         using (var p = new Pen(Color.FromArgb(40, 48, 68), 1)) e.Graphics.DrawPath(p, path);
                     }
-                    TextRenderer.DrawText(e.Graphics, "🔍", new Font("Segoe UI", 8.5f), new Rectangle(8, 0, 20, _acctSearchBox.Height), UiTheme.TextDim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using (var font = new Font("Segoe UI", 8.5f)) TextRenderer.DrawText(e.Graphics, "🔍", font, new Rectangle(8, 0, 20, _acctSearchBox.Height), UiTheme.TextDim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 };
                 _acctLeftWrap.Controls.Add(_acctSearchBox);
 
@@ -276,6 +277,7 @@ namespace DordaNo
         {
             if (_accountStripCollapsed || _accountPillsFlow == null) return;
             _accountPillsFlow.SuspendLayout();
+            foreach (Control old in new System.Collections.ArrayList(_accountPillsFlow.Controls)) old.Dispose();
             _accountPillsFlow.Controls.Clear();
 
             var site = GetActiveSite();
@@ -312,7 +314,7 @@ namespace DordaNo
 
                     // The state is set before RebuildAccountStrip, which reads _activeProfileId
                     // and _showingInternalPage to choose the active pill. The rebuild also removes
-                    // this clicked pill from the panel.
+                    // and disposes this clicked pill.
                     pill.PillClicked += async (s, e) =>
                     {
                         _showingInternalPage = false;
@@ -464,7 +466,7 @@ namespace DordaNo
                 Id = site.Id + "_user_" + DateTime.Now.Ticks.ToString(),
                 Name = newProfName,
                 Email = email,
-                CustomUrl = (isAppMode && site.Id == "flow" ? AppPaths.FlowLabsFlowToolUrl : (isAppMode ? (site.Url.EndsWith("/") ? "" : "/") : site.Url))
+                CustomUrl = (isAppMode && site.Id == "flow" ? AppPaths.FlowLabsFlowToolUrl : (isAppMode ? site.Url + (site.Url.EndsWith("/") ? "" : "/") : site.Url))
             };
             
             site.Profiles.Add(newProf);
@@ -497,7 +499,8 @@ namespace DordaNo
                 // A session of "flow_kie" goes to the Kie site's "flow_kie_1". Anything else goes
                 // to the flow site's "flow_1". If either the site or the profile is missing,
                 // nothing happens.
-                if (string.Equals(_activeAppPlusSessionId, "flow_kie", StringComparison.OrdinalIgnoreCase))
+                bool isKie = string.Equals(_activeAppPlusSessionId, "flow_kie", StringComparison.OrdinalIgnoreCase);
+                if (isKie)
                 {
                     site = CodeGenerWorkspace.FindKieSite(_cfg);
                     targetProf = site != null ? site.Profiles.Find(p => p.Id == "flow_kie_1") : null;
@@ -512,10 +515,10 @@ namespace DordaNo
                 _activeProfileId = targetProf.Id;
                 _showingInternalPage = false;
                 _lblSite.Text = site.Name + "  ·  " + targetProf.Name;
-                // This call overwrites _activeAppPlusSessionId with targetProf.Id. The title
-                // argument is evaluated before that happens.
+                // This call overwrites _activeAppPlusSessionId with targetProf.Id, so the title
+                // and the script below read the session test kept in isKie.
                 RefreshAppPlusRunnerBar(
-                    string.Equals(_activeAppPlusSessionId, "flow_kie", StringComparison.OrdinalIgnoreCase) ? CodeGenerWorkspace.WorkspaceTitle : "Flow Suite",
+                    isKie ? CodeGenerWorkspace.WorkspaceTitle : "Flow Suite",
                     targetProf.GetFullUrl(site),
                     targetProf.Id);
                 await LoadContentAndNavigateAsync(site, targetProf);
@@ -524,7 +527,7 @@ namespace DordaNo
                     // The script runs half a second after activation, and only when CoreWebView2
                     // already exists.
                     await System.Threading.Tasks.Task.Delay(500);
-                    string injectJs = string.Equals(_activeAppPlusSessionId, "flow_kie", StringComparison.OrdinalIgnoreCase)
+                    string injectJs = isKie
                         ? CodeGenerWorkspace.BuildInjectJs()
                         : AppPlusToolInjector.BuildInjectJs(this._cfg);
                     await wv.CoreWebView2.ExecuteScriptAsync(injectJs);

@@ -216,6 +216,8 @@ namespace DordaNo
         private void RebuildSidebarList()
         {
             _sidebarScroll.SuspendLayout();
+            // Controls.Clear does not dispose, so the old rows and their menus are disposed here.
+            foreach (Control old in new System.Collections.ArrayList(_sidebarScroll.Controls)) { old.ContextMenuStrip?.Dispose(); old.Dispose(); }
             _sidebarScroll.Controls.Clear();
             int y = 6;
             int fullW = 240;

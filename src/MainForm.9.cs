@@ -74,17 +74,17 @@ namespace DordaNo
 
                     // This falls back to "S" when the site has no name to take an initial from.
                     y = ((!string.IsNullOrEmpty(capSite.Name)) ? capSite.Name.Substring(0, 1).ToUpperInvariant() : "S");
-                    TextRenderer.DrawText(d, y, new Font("Segoe UI", 8.2f, FontStyle.Bold), w, badgeCol, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using (Font font = new Font("Segoe UI", 8.2f, FontStyle.Bold)) TextRenderer.DrawText(d, y, font, w, badgeCol, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
 
                 Color z = ((!highlightRow) ? Color.White : Color.FromArgb(118, 152, 255));
                 // The name is clipped 108 px short of the row width, leaving room for the count
                 // and the dots or chevron.
-                TextRenderer.DrawText(d, capSite.Name, new Font("Segoe UI", 9.2f, FontStyle.Bold), new Rectangle(44, 0, row.Width - 108, row.Height), z, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                using (Font font = new Font("Segoe UI", 9.2f, FontStyle.Bold)) TextRenderer.DrawText(d, capSite.Name, font, new Rectangle(44, 0, row.Width - 108, row.Height), z, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
                 // The count badge is 24 px wide and moves 12 px further left when the menu dots
                 // are shown. For a 240 px row it starts at x 186 without dots and 174 with them.
                 int num = ((!showThreeDots) ? (row.Width - 54) : (row.Width - 66));
-                TextRenderer.DrawText(d, capSite.Profiles.Count.ToString(), new Font("Segoe UI", 8.8f, FontStyle.Bold), new Rectangle(num, 0, 24, row.Height), badgeCol, TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                using (Font font = new Font("Segoe UI", 8.8f, FontStyle.Bold)) TextRenderer.DrawText(d, capSite.Profiles.Count.ToString(), font, new Rectangle(num, 0, 24, row.Height), badgeCol, TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
                 SolidBrush a;
                 if (showThreeDots)
                 {
@@ -101,7 +101,7 @@ namespace DordaNo
                         }
                     }
 
-                    TextRenderer.DrawText(d, "⋮", new Font("Segoe UI", 9.5f, FontStyle.Bold), dotsRect, UiTheme.TextMuted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using (Font font = new Font("Segoe UI", 9.5f, FontStyle.Bold)) TextRenderer.DrawText(d, "⋮", font, dotsRect, UiTheme.TextMuted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
                 else if (capSite.Group != "WORKSPACE" || !ajp.IsProfileBarLayout())
                 {

@@ -21,8 +21,10 @@ namespace DordaNo.Tests
             Ui.Run(() =>
             {
                 MainForm form = Studio.Open();
-                Ui.MouseClick(Studio.SiteRows(form)[1], 60, 20);
+                Panel tiktokRow = Studio.SiteRows(form)[1];
+                Ui.MouseClick(tiktokRow, 60, 20);
                 Assert.True(Studio.Site(Studio.Saved(), "tiktok").Expanded);
+                Assert.True(tiktokRow.IsDisposed);
                 Assert.StartsWith("Belum ada akun di TikTok.", Ui.Get<Label>(form, "_lblStatusOverlay").Text);
 
                 Ui.MouseClick(Studio.SiteRows(form)[0], 60, 20);
@@ -55,6 +57,7 @@ namespace DordaNo.Tests
                 Assert.Contains(Studio.Cfg(form).Sites, s => s.Id == added.Id);
 
                 Panel row = Studio.SiteRows(form)[1];
+                ContextMenuStrip menu = row.ContextMenuStrip;
                 Ui.MouseClick(row, 219, 21);
                 Assert.True(row.ContextMenuStrip.Visible);
                 row.ContextMenuStrip.Close();
@@ -65,6 +68,7 @@ namespace DordaNo.Tests
                     Assert.Contains("Hapus site '" + added.Name + "'", watch.SeenText);
                 }
                 Assert.DoesNotContain(Studio.Saved().Sites, s => s.Id == added.Id);
+                Assert.True(row.IsDisposed && menu.IsDisposed);
             });
         }
 
@@ -113,7 +117,7 @@ namespace DordaNo.Tests
         {
             Ui.Run(() =>
             {
-                MainForm form = Studio.Open(c => { c.TrialMode = true; c.TrialMaxAccounts = 1; });
+                MainForm form = Studio.Open(c => { c.TrialMode = true; c.TrialMaxAccounts = 1; Studio.Site(c, "tiktok").EmbedMode = "app"; Studio.Site(c, "tiktok").Url = "https://www.tiktok.com"; });
                 RoundedButton add = Ui.Get<RoundedButton>(form, "_btnAddAkun");
                 using (DialogWatch watch = Ui.OnDialogs(Ui.Fill("Tambah Akun", "", ""), Ui.Answer(DialogResult.OK)))
                 {
@@ -137,6 +141,14 @@ namespace DordaNo.Tests
                 Assert.Equal("baru@mail.example", added.Email);
                 Assert.StartsWith("flow_user_", added.Id);
                 Assert.Contains(Studio.Pills(form), p => p.ProfileName == "Akun Baru");
+
+                // An app-mode site's account starts at the site's own URL.
+                Ui.MouseClick(Studio.SiteRows(form)[1], 60, 20);
+                using (Ui.OnDialogs(Ui.Fill("Tambah Akun", "Akun TikTok", "")))
+                {
+                    Ui.Click(add);
+                }
+                Assert.Equal("https://www.tiktok.com/", Studio.Site(Studio.Saved(), "tiktok").Profiles[0].CustomUrl);
             });
         }
 
@@ -334,7 +346,7 @@ namespace DordaNo.Tests
         {
             Ui.Run(() =>
             {
-                MainForm form = Studio.Open(AddSecondFlowAccount, show: true);
+                MainForm form = Studio.Open(c => { AddSecondFlowAccount(c); c.Sites.Add(new WorkspaceSite { Id = "kie", Name = "Kie", Url = "https://kie.ai/", Group = "WORKSPACE", Profiles = { new ProfileItem { Id = "flow_kie_1", Name = "Kie 1" } } }); }, show: true);
                 WebView2 flowView = Studio.View(form, "flow_1");
                 Ui.MouseClick(Studio.Pills(form)[0], 12, 12);
                 ComboBox sessions = Ui.Get<ComboBox>(form, "_cmbAppPlusSession");
@@ -360,6 +372,14 @@ namespace DordaNo.Tests
                 Ui.Click(Studio.Button(bar, "App+"));
                 Assert.True(Ui.Pump(() => flowView.CoreWebView2.ExecutedScripts.Any(js => js.Contains("__jarvisAppPlusTools"))));
                 Assert.Equal("flow_1", Ui.Get<string>(form, "_activeProfileId"));
+
+                // From a Kie session the button goes back to the Kie workspace with its own script.
+                System.Threading.Tasks.Task t = (System.Threading.Tasks.Task)Ui.Call(form, "LaunchCanvasHereAsync", "app", "Kie", "https://kie.ai/tool", "flow_kie");
+                Assert.True(Ui.Pump(() => t.IsCompleted));
+                Ui.Click(Studio.Button(bar, "App+"));
+                WebView2 kieView = Studio.View(form, "flow_kie_1");
+                Assert.True(Ui.Pump(() => kieView.CoreWebView2.ExecutedScripts.Any(js => js.Contains("initNativeBridge"))));
+                Assert.DoesNotContain(kieView.CoreWebView2.ExecutedScripts, js => js.Contains("__jarvisAppPlusTools"));
             });
         }
     }
