@@ -43,6 +43,8 @@ namespace DordaNo
                 "inp.value='';inp.files=dt.files;" +
                 "inp.dispatchEvent(new Event('change',{bubbles:true}));return true;}catch(e){return false;}" +
                 "})(" + rawJs + "," + fnJs + ");";
+            // True when the document holds the project bridge or an import input.
+            const string targetCheck = "!!(window.__jarvisProjectBridge || document.getElementById('import-project-file') || document.getElementById('project-import-input'))";
 
             try
             {
@@ -54,8 +56,7 @@ namespace DordaNo
                 // or import input actually exists before reporting success.
                 if (res == "true" || res == "{}") {
                     try {
-                        string chk = await wv.CoreWebView2.ExecuteScriptAsync(
-                            "!!(window.__jarvisProjectBridge || document.getElementById('import-project-file') || document.getElementById('project-import-input'))");
+                        string chk = await wv.CoreWebView2.ExecuteScriptAsync(targetCheck);
                         string c = chk == null ? "" : chk.Trim('"');
                         if (c == "true") return true;
                     } catch { }
@@ -83,8 +84,7 @@ namespace DordaNo
                         // As in the main document, "{}" is the async script's Promise, so success
                         // then needs an import target in this frame.
                         if (rr == "{}")
-                            rr = ((await frame.ExecuteScriptAsync(
-                                "!!(window.__jarvisProjectBridge || document.getElementById('import-project-file') || document.getElementById('project-import-input'))")) ?? "").Trim('"');
+                            rr = ((await frame.ExecuteScriptAsync(targetCheck)) ?? "").Trim('"');
                         if (rr == "true") return true;
                     }
                     catch { }
