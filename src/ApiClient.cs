@@ -47,7 +47,7 @@ namespace DordaNo
             {
                 // This sets the protocol for the whole process, replacing earlier values. .NET
                 // Framework 4.5 does not enable TLS 1.2 by default.
-                try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; } catch { }
+                try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 // 10485760 is 10 × 1024 × 1024 characters. The same limit applies to reading the
                 // response.
@@ -258,7 +258,7 @@ namespace DordaNo
 
                 try
                 {
-                    try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; } catch { }
+                    try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
                     serializer.MaxJsonLength = 10485760;
 
@@ -310,7 +310,7 @@ namespace DordaNo
 
                 try
                 {
-                    try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; } catch { }
+                    try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
                     serializer.MaxJsonLength = 10485760;
                     // The tick count makes every request URL distinct, so a cached earlier catalog
@@ -457,20 +457,20 @@ namespace DordaNo
 
             // Blank or whitespace-only catalog strings never clear a stored value. GetStr turns
             // them into the empty fallback, and the empty result is skipped.
-            string bn = GetStr(data, "BrandName", "");
-            if (!string.IsNullOrEmpty(bn)) cfg.BrandName = bn;
-            string vt = GetStr(data, "VersionText", "");
-            if (!string.IsNullOrEmpty(vt)) cfg.VersionText = vt;
-            string sub = GetStr(data, "Subtitle", "");
-            if (!string.IsNullOrEmpty(sub)) cfg.Subtitle = sub;
-            string st = GetStr(data, "StudioUrl", "");
-            if (!string.IsNullOrEmpty(st)) cfg.StudioUrl = st;
-            string wa = GetStr(data, "WhatsAppNumber", "");
-            if (!string.IsNullOrEmpty(wa)) cfg.WhatsAppNumber = wa;
-            string soc = GetStr(data, "SocialHandle", "");
-            if (!string.IsNullOrEmpty(soc)) cfg.SocialHandle = soc;
-            int oc = GetInt(data, "OnlineCount", 0);
-            if (oc > 0) cfg.OnlineCount = oc;
+            string brandName = GetStr(data, "BrandName", "");
+            if (!string.IsNullOrEmpty(brandName)) cfg.BrandName = brandName;
+            string versionText = GetStr(data, "VersionText", "");
+            if (!string.IsNullOrEmpty(versionText)) cfg.VersionText = versionText;
+            string subtitle = GetStr(data, "Subtitle", "");
+            if (!string.IsNullOrEmpty(subtitle)) cfg.Subtitle = subtitle;
+            string studioUrl = GetStr(data, "StudioUrl", "");
+            if (!string.IsNullOrEmpty(studioUrl)) cfg.StudioUrl = studioUrl;
+            string whatsAppNumber = GetStr(data, "WhatsAppNumber", "");
+            if (!string.IsNullOrEmpty(whatsAppNumber)) cfg.WhatsAppNumber = whatsAppNumber;
+            string socialHandle = GetStr(data, "SocialHandle", "");
+            if (!string.IsNullOrEmpty(socialHandle)) cfg.SocialHandle = socialHandle;
+            int onlineCount = GetInt(data, "OnlineCount", 0);
+            if (onlineCount > 0) cfg.OnlineCount = onlineCount;
 
             if (cfg.Landing == null) cfg.Landing = new LandingPageConfig();
             // The out value always ends up as the URL in effect: the catalog's when it gives one,
@@ -478,11 +478,11 @@ namespace DordaNo
             downloadFileUrl = GetStr(data, "DownloadFileUrl", "");
             if (!string.IsNullOrEmpty(downloadFileUrl)) cfg.Landing.DownloadFileUrl = downloadFileUrl;
             else downloadFileUrl = cfg.Landing.DownloadFileUrl ?? "";
-            string apk = GetStr(data, "DownloadApkUrl", "");
-            if (!string.IsNullOrEmpty(apk)) cfg.Landing.DownloadApkUrl = apk;
+            string apkUrl = GetStr(data, "DownloadApkUrl", "");
+            if (!string.IsNullOrEmpty(apkUrl)) cfg.Landing.DownloadApkUrl = apkUrl;
             latestDesktopVersion = GetStr(data, "LatestDesktopVersion", "");
             // When the catalog has no LatestDesktopVersion, VersionText stands in for it.
-            if (string.IsNullOrEmpty(latestDesktopVersion)) latestDesktopVersion = vt;
+            if (string.IsNullOrEmpty(latestDesktopVersion)) latestDesktopVersion = versionText;
             if (!string.IsNullOrEmpty(latestDesktopVersion)) cfg.Landing.LatestDesktopVersion = latestDesktopVersion;
             string apkVer = GetStr(data, "LatestAndroidVersion", "");
             if (!string.IsNullOrEmpty(apkVer)) cfg.Landing.LatestAndroidVersion = apkVer;
@@ -568,22 +568,22 @@ namespace DordaNo
                     // first entry with that Id wins.
                     if (src == null || string.IsNullOrEmpty(src.Id) || seen.Contains(src.Id)) continue;
                     seen.Add(src.Id);
-                    WorkspaceSite ex;
-                    if (byId.TryGetValue(src.Id, out ex))
+                    WorkspaceSite existing;
+                    if (byId.TryGetValue(src.Id, out existing))
                     {
-                        if (!string.IsNullOrEmpty(src.Name)) ex.Name = src.Name;
-                        if (!string.IsNullOrEmpty(src.Url)) ex.Url = src.Url;
-                        if (!string.IsNullOrEmpty(src.Group)) ex.Group = src.Group;
-                        if (!string.IsNullOrEmpty(src.IconFile)) ex.IconFile = src.IconFile;
-                        if (!string.IsNullOrEmpty(src.BadgeColor)) ex.BadgeColor = src.BadgeColor;
+                        if (!string.IsNullOrEmpty(src.Name)) existing.Name = src.Name;
+                        if (!string.IsNullOrEmpty(src.Url)) existing.Url = src.Url;
+                        if (!string.IsNullOrEmpty(src.Group)) existing.Group = src.Group;
+                        if (!string.IsNullOrEmpty(src.IconFile)) existing.IconFile = src.IconFile;
+                        if (!string.IsNullOrEmpty(src.BadgeColor)) existing.BadgeColor = src.BadgeColor;
                         // Profiles are taken from the catalog only when the local site has none. A
                         // non-empty local profile list is never replaced.
-                        if (ex.Profiles == null || ex.Profiles.Count == 0)
+                        if (existing.Profiles == null || existing.Profiles.Count == 0)
                         {
-                            if (src.Profiles != null && src.Profiles.Count > 0) ex.Profiles = src.Profiles;
-                            else ex.Profiles = new List<ProfileItem> { new ProfileItem { Id = ex.Id + "_1", Name = ex.Name + " 1" } };
+                            if (src.Profiles != null && src.Profiles.Count > 0) existing.Profiles = src.Profiles;
+                            else existing.Profiles = new List<ProfileItem> { new ProfileItem { Id = existing.Id + "_1", Name = existing.Name + " 1" } };
                         }
-                        merged.Add(ex);
+                        merged.Add(existing);
                     }
                     else
                     {

@@ -111,7 +111,7 @@ namespace DordaNo
                 // The result is "null" when the script produces no value.
                 if (string.IsNullOrEmpty(res) || res == "null") return;
 
-                var js = new System.Web.Script.Serialization.JavaScriptSerializer();
+                var js = new JavaScriptSerializer();
                 // The first pass unwraps the quoted string into the inner JSON object text.
                 string inner = js.Deserialize<string>(res);
                 if (string.IsNullOrEmpty(inner)) return;

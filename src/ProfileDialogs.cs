@@ -38,7 +38,7 @@ namespace DordaNo
             {
                 Text = "Anda akan menambahkan profil " + siteName + ". Beri nama akun:",
                 Font = new Font("Segoe UI", 8.8f),
-                ForeColor = Color.FromArgb(156, 163, 175),
+                ForeColor = UiTheme.TextMuted,
                 Location = new Point(22, 54),
                 Size = new Size(380, 22)
             };
@@ -105,8 +105,8 @@ namespace DordaNo
             RoundedButton btnAdd = new RoundedButton
             {
                 Text = "Tambah Akun",
-                FillColor = Color.FromArgb(139, 92, 246),
-                HoverColor = Color.FromArgb(157, 118, 252),
+                FillColor = UiTheme.AccentPurple,
+                HoverColor = UiTheme.AccentPurpleBright,
                 ForeColor = Color.White,
                 Font = UiTheme.FontSmallBold,
                 Location = new Point(282, 152),
@@ -171,7 +171,7 @@ namespace DordaNo
                 }
             };
 
-            RoundedButton btnSave = new RoundedButton { Text = "Simpan Perubahan", FillColor = UiTheme.AccentPurpleBright, HoverColor = Color.FromArgb(157, 118, 252), Location = new Point(164, 206), Size = new Size(218, 36), Font = UiTheme.FontNormalBold };
+            RoundedButton btnSave = new RoundedButton { Text = "Simpan Perubahan", FillColor = UiTheme.AccentPurpleBright, HoverColor = UiTheme.AccentPurpleBright, Location = new Point(164, 206), Size = new Size(218, 36), Font = UiTheme.FontNormalBold };
             btnSave.Click += (s, e) =>
             {
                 if (string.IsNullOrWhiteSpace(tName.Text)) return;
@@ -218,7 +218,7 @@ namespace DordaNo
 
                 RoundedButton btnCancel = new RoundedButton { Text = "Batal", FillColor = Color.FromArgb(39, 43, 56), HoverColor = Color.FromArgb(54, 60, 78), Location = new Point(164, 142), Size = new Size(92, 36), Font = UiTheme.FontSmallBold };
                 btnCancel.Click += (s, e) => { dlg.DialogResult = DialogResult.Cancel; dlg.Close(); };
-                RoundedButton btnAdd = new RoundedButton { Text = "Tambah Akun", FillColor = UiTheme.AccentPurpleBright, HoverColor = Color.FromArgb(157, 118, 252), Location = new Point(264, 142), Size = new Size(118, 36), Font = UiTheme.FontSmallBold };
+                RoundedButton btnAdd = new RoundedButton { Text = "Tambah Akun", FillColor = UiTheme.AccentPurpleBright, HoverColor = UiTheme.AccentPurpleBright, Location = new Point(264, 142), Size = new Size(118, 36), Font = UiTheme.FontSmallBold };
                 btnAdd.Click += (s, e) => { dlg.DialogResult = DialogResult.OK; dlg.Close(); };
 
                 dlg.Controls.AddRange(new Control[] { lblName, tName, lblEmail, tEmail, btnCancel, btnAdd });

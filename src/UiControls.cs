@@ -273,7 +273,7 @@ namespace DordaNo
             {
                 Text = "Site Referensi",
                 Font = new Font("Segoe UI", 8.8f),
-                ForeColor = Color.FromArgb(156, 163, 175),
+                ForeColor = UiTheme.TextMuted,
                 Location = new Point(22, 56),
                 Size = new Size(380, 20)
             };
@@ -341,8 +341,8 @@ namespace DordaNo
             RoundedButton btnAdd = new RoundedButton
             {
                 Text = "Tambah Site",
-                FillColor = Color.FromArgb(139, 92, 246),
-                HoverColor = Color.FromArgb(157, 118, 252),
+                FillColor = UiTheme.AccentPurple,
+                HoverColor = UiTheme.AccentPurpleBright,
                 ForeColor = Color.White,
                 Font = UiTheme.FontSmallBold,
                 Location = new Point(286, 174),
@@ -369,14 +369,14 @@ namespace DordaNo
                     string cUrl = SimpleInputDialog.Prompt("Site Kustom", "URL Website (contoh: https://contoh.com):", "https://");
                     if (string.IsNullOrWhiteSpace(cUrl)) return;
                     cUrl = cUrl.Trim();
-                    if (!cUrl.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase) && !cUrl.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+                    if (!cUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !cUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                         cUrl = "https://" + cUrl;
 
                     // The "site_" prefix plus the tick count keeps custom Ids apart from the fixed
                     // catalogue Ids.
                     SiteId = "site_" + DateTime.Now.Ticks;
                     SiteName = cName.Trim();
-                    SiteUrl = cUrl.Trim();
+                    SiteUrl = cUrl;
                     SiteIcon = "";
                     SiteBadgeColor = "#60A5FA";
                 }
@@ -441,7 +441,7 @@ namespace DordaNo
             {
                 Text = "OK",
                 FillColor = UiTheme.AccentPurpleBright,
-                HoverColor = Color.FromArgb(157, 118, 252),
+                HoverColor = UiTheme.AccentPurpleBright,
                 Location = new Point(286, 84),
                 Size = new Size(100, 32)
             };

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace DordaNo
 {
-    public class WorkspaceLayoutDialog : System.Windows.Forms.Form
+    public class WorkspaceLayoutDialog : Form
     {
         private LayoutOptionCard _cardSidebar;
         private LayoutOptionCard _cardProfileBar;
@@ -50,7 +50,7 @@ namespace DordaNo
             RoundedButton btnCancel = new RoundedButton { Text = "Batal", FillColor = Color.FromArgb(37, 42, 56), HoverColor = Color.FromArgb(52, 58, 78), ForeColor = Color.White, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Location = new Point(226, 272), Size = new Size(88, 36), CornerRadius = 9 };
             btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
             Controls.Add(btnCancel);
-            RoundedButton btnSave = new RoundedButton { Text = "Simpan Tata Letak", FillColor = Color.FromArgb(139, 92, 246), HoverColor = Color.FromArgb(157, 118, 252), ForeColor = Color.White, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Location = new Point(324, 272), Size = new Size(148, 36), CornerRadius = 9 };
+            RoundedButton btnSave = new RoundedButton { Text = "Simpan Tata Letak", FillColor = UiTheme.AccentPurple, HoverColor = UiTheme.AccentPurpleBright, ForeColor = Color.White, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Location = new Point(324, 272), Size = new Size(148, 36), CornerRadius = 9 };
             // SelectedMode changes as soon as a card is clicked, even if the dialog is later
             // cancelled, so callers should read it only after DialogResult.OK.
             btnSave.Click += (s, e) => { DialogResult = DialogResult.OK; Close(); };
@@ -96,9 +96,9 @@ namespace DordaNo
                 }
                 // The 20 px indicator circle is centred vertically, so a 74 px card puts it at y =
                 // 27.
-                Rectangle like = new Rectangle(18, (Height - 20) / 2, 20, 20);
-                if (IsSelected) { using (SolidBrush b = new SolidBrush(Color.FromArgb(139, 92, 246))) g.FillEllipse(b, like); using (Pen white = new Pen(Color.White, 2f)) { white.StartCap = LineCap.Round; white.EndCap = LineCap.Round; white.LineJoin = LineJoin.Round; g.DrawLines(white, new PointF[] { new PointF(like.X + 5.2f, like.Y + 10.2f), new PointF(like.X + 8.6f, like.Y + 13.6f), new PointF(like.X + 14.8f, like.Y + 6.8f) }); } }
-                else { using (Pen p = new Pen(Color.FromArgb(82, 91, 114), 1.5f)) g.DrawEllipse(p, like); }
+                Rectangle indicator = new Rectangle(18, (Height - 20) / 2, 20, 20);
+                if (IsSelected) { using (SolidBrush b = new SolidBrush(Color.FromArgb(139, 92, 246))) g.FillEllipse(b, indicator); using (Pen white = new Pen(Color.White, 2f)) { white.StartCap = LineCap.Round; white.EndCap = LineCap.Round; white.LineJoin = LineJoin.Round; g.DrawLines(white, new PointF[] { new PointF(indicator.X + 5.2f, indicator.Y + 10.2f), new PointF(indicator.X + 8.6f, indicator.Y + 13.6f), new PointF(indicator.X + 14.8f, indicator.Y + 6.8f) }); } }
+                else { using (Pen p = new Pen(Color.FromArgb(82, 91, 114), 1.5f)) g.DrawEllipse(p, indicator); }
                 // A null Title or Description is drawn as empty text. Text starts at x = 50, past
                 // the circle's right edge at 38, with a 16 px right margin.
                 using (Font font = new Font("Segoe UI", 9.6f, FontStyle.Bold)) TextRenderer.DrawText(g, Title ?? "", font, new Rectangle(50, 14, Width - 66, 22), Color.White, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
