@@ -91,7 +91,7 @@ namespace DordaNo
                     // One context and handler set per profile view: popups open on this
                     // environment, and each navigation runs the traffic check and Flow detection.
                     var context = new WebViewProfileContext { wv = wv, owner = this, profile = profile };
-                    var handlers = new WebViewEventHandlers { context = context, env = env, capDetProf = profile };
+                    var handlers = new WebViewEventHandlers { context = context, env = env, profile = profile };
                     wv.CoreWebView2.NewWindowRequested += handlers.OnNewWindowRequested;
 
                     AttachAvatarCaptureHandlers(
@@ -296,10 +296,10 @@ namespace DordaNo
             {
                 using (WebClient wc = new WebClient())
                 {
-                    wc.DownloadProgressChanged += delegate(object dpS, DownloadProgressChangedEventArgs we)
+                    wc.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
                     {
                         if (_btnAppUpdateDownload != null && !IsDisposed)
-                            _btnAppUpdateDownload.Text = "⏳ Mengunduh " + we.ProgressPercentage + "%";
+                            _btnAppUpdateDownload.Text = "⏳ Mengunduh " + e.ProgressPercentage + "%";
                     };
 
                     await wc.DownloadFileTaskAsync(new Uri(url), installerPath);

@@ -32,10 +32,10 @@ namespace DordaNo
             if (_internalWebView.CoreWebView2 == null) return;
 
             var flowSessions = new List<Dictionary<string, string>>();
-            foreach (var d in _cfg.Sites)
+            foreach (var site in _cfg.Sites)
             {
-                if (d.Id != "flow") continue;
-                foreach (var p in d.Profiles)
+                if (site.Id != "flow") continue;
+                foreach (var p in site.Profiles)
                 {
                     var item = new Dictionary<string, string>();
                     item["id"] = p.Id;
@@ -48,10 +48,10 @@ namespace DordaNo
             // A placeholder session keeps the page's session list from ever being empty.
             if (flowSessions.Count == 0)
             {
-                var d = new Dictionary<string, string>();
-                d["id"] = "flow_1";
-                d["label"] = "Google (Flow) 1";
-                flowSessions.Add(d);
+                var placeholder = new Dictionary<string, string>();
+                placeholder["id"] = "flow_1";
+                placeholder["label"] = "Google (Flow) 1";
+                flowSessions.Add(placeholder);
             }
 
             var filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app-plus.html");

@@ -19,7 +19,7 @@ namespace DordaNo
             _cfg = ConfigStore.Load();
             // The catalog sync is started but not awaited, so navigation does not wait for it and
             // its failures are not observed here.
-            var catSync = SyncCloudflareCatalogAsync(silent: true);
+            _ = SyncCloudflareCatalogAsync(silent: true);
             _pendingTutorialId = targetTutorialId ?? "";
             SetActiveTopView("kelas");
             _showingInternalPage = true;
@@ -105,7 +105,7 @@ namespace DordaNo
         public async System.Threading.Tasks.Task OpenPromptLibraryInAppAsync(string targetPromptId)
         {
             _cfg = ConfigStore.Load();
-            var catSync = SyncCloudflareCatalogAsync(silent: true);
+            _ = SyncCloudflareCatalogAsync(silent: true);
             _pendingPromptId = targetPromptId ?? "";
             SetActiveTopView("prompt");
             _showingInternalPage = true;
@@ -165,7 +165,7 @@ namespace DordaNo
             );
             // Here the sync starts only after the internal web view is ready, unlike the other
             // pages.
-            var catSync = SyncCloudflareCatalogAsync(silent: true);
+            _ = SyncCloudflareCatalogAsync(silent: true);
             if (System.IO.File.Exists(uiPath))
             {
                 string email = System.Uri.EscapeDataString(_cfg.UserEmail ?? "");

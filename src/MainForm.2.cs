@@ -48,7 +48,7 @@ namespace DordaNo
             // always appended.
             _lblBrandHeader = new Label
             {
-                Text = (_cfg.BrandName ?? "Jarvis AI Studio") + " v5.5.13",
+                Text = (_cfg.BrandName ?? "Jarvis AI Studio") + " v" + ConfigStore.CurrentAppVersion,
                 Font = new Font("Segoe UI", 10.5f, FontStyle.Bold),
                 ForeColor = Color.White,
                 Location = new Point(12, 10),
@@ -615,8 +615,6 @@ try {
             {
                 _tabAvatar.TabColor = UiTheme.AccentPink;
                 _tabAvatar.Invalidate();
-                // Both the raw screen coordinates and the point converted to tab-client
-                // coordinates are passed on.
                 await HandleTabAvatarDropAsync(e.Data);
             };
             _rightTabStrip.Controls.Add(_tabAvatar);

@@ -126,7 +126,7 @@ namespace DordaNo
                 // pills can be drawn into it.
                 _accountStripCollapsed = !_accountStripCollapsed;
                 _accountStripBar.Height = _accountStripCollapsed ? 30 : 58;
-                BuildAccountStripChrome(); // Rebuild top bar
+                BuildAccountStripChrome(); // Rebuild the strip's chrome
                 RebuildAccountStrip(); // Redraw pills
             };
             rightWrap.Controls.Add(_btnCollapseStrip);
@@ -549,8 +549,7 @@ namespace DordaNo
             };
             btnReload.Click += (s, e) =>
             {
-                var wv = GetCurrentWebView()
-                    ;
+                var wv = GetCurrentWebView();
                 if (wv?.CoreWebView2 != null) wv.CoreWebView2.Reload();
             };
             _appPlusRunnerBar.Controls.Add(btnReload);
@@ -569,8 +568,7 @@ namespace DordaNo
             };
             btnHome.Click += (s, e) =>
             {
-                var wv = GetCurrentWebView()
-                    ;
+                var wv = GetCurrentWebView();
                 if (wv?.CoreWebView2 != null && !string.IsNullOrEmpty(_activeAppPlusInitialUrl))
                 {
                     wv.CoreWebView2.Navigate(_activeAppPlusInitialUrl);
@@ -810,7 +808,7 @@ namespace DordaNo
             // example, (20,24,36) and (26,31,46) get one, while lighter fills get a transparent
             // border.
             bool autoBorder = fill.R < 35 && fill.G < 35 && fill.B < 50;
-            var btn = new RoundedButton
+            return new RoundedButton
             {
                 Text = text,
                 FillColor = fill,
@@ -822,7 +820,6 @@ namespace DordaNo
                 CornerRadius = 9,
                 Margin = new Padding(0, 0, 7, 0)
             };
-            return btn;
         }
     }
 }

@@ -20,12 +20,12 @@ namespace DordaNo
             _isAutoAdjustingChrome = true;
             try
             {
-                int fw = ClientSize.Width;
-                if (fw <= 0) return;
+                int formW = ClientSize.Width;
+                if (formW <= 0) return;
 
                 if (!_showingInternalPage && _sidebarContainer != null)
                 {
-                    if (fw < 960)
+                    if (formW < 960)
                     {
                         if (_sidebarVisible && !_manualSidebarInCompact)
                         {
@@ -46,9 +46,9 @@ namespace DordaNo
                     }
                 }
 
-                int cw = (_centerColumn != null && _centerColumn.ClientSize.Width > 0)
+                int centerW = (_centerColumn != null && _centerColumn.ClientSize.Width > 0)
                     ? _centerColumn.ClientSize.Width
-                    : Math.Max(360, fw - (_sidebarVisible && _sidebarContainer != null ? _sidebarContainer.Width : 0));
+                    : Math.Max(360, formW - (_sidebarVisible && _sidebarContainer != null ? _sidebarContainer.Width : 0));
 
                 if (_userPill != null)
                 {
@@ -57,13 +57,13 @@ namespace DordaNo
                     int lblW = 156;
                     Padding target = new Padding(6, 7, 14, 7);
 
-                    if (cw < 540)
+                    if (centerW < 540)
                     {
                         pillW = 66;
                         showEmailLbl = false;
                         target = new Padding(4, 7, 8, 7);
                     }
-                    else if (cw < 780)
+                    else if (centerW < 780)
                     {
                         pillW = 166;
                         lblW = 88;
@@ -82,7 +82,7 @@ namespace DordaNo
                 if (_navFlow != null && _btnTopToggle != null && _btnTopPrompt != null && _btnTopAppPlus != null && _btnTopKelas != null && _btnTopShop != null && _btnTopReseller != null)
                 {
                     int pillW = _userPill != null ? _userPill.Width : 0;
-                    int availableNav = cw - pillW - 16;
+                    int availableNav = centerW - pillW - 16;
 
                     _navFlow.SuspendLayout();
                     if (availableNav >= 565)
@@ -120,7 +120,7 @@ namespace DordaNo
 
                 if (!_accountStripCollapsed && _acctLeftWrap != null && _acctSearchBox != null && _txtSearchAccount != null && _btnAddAkun != null)
                 {
-                    if (cw < 620)
+                    if (centerW < 620)
                     {
                         if (_acctLeftWrap.Width != 178) _acctLeftWrap.Width = 178;
                         _acctSearchBox.Size = new Size(98, 36);
@@ -144,7 +144,7 @@ namespace DordaNo
 
                 if (_rightDrawer != null)
                 {
-                    int prefW = Math.Min(370, Math.Max(260, cw - 60));
+                    int prefW = Math.Min(370, Math.Max(260, centerW - 60));
                     if (_rightDrawer.Width != prefW) _rightDrawer.Width = prefW;
                 }
             }
@@ -168,16 +168,16 @@ namespace DordaNo
             if (popup == null || popup.IsDisposed || IsDisposed) return;
             try
             {
-                Rectangle wa = Screen.FromControl(this).WorkingArea;
+                Rectangle workArea = Screen.FromControl(this).WorkingArea;
                 if (WindowState == FormWindowState.Maximized) WindowState = FormWindowState.Normal;
                 if (popup.WindowState == FormWindowState.Maximized) popup.WindowState = FormWindowState.Normal;
 
                 int minMain = Math.Max(460, MinimumSize.Width);
-                int leftW = Math.Max(minMain, Math.Min(wa.Width - 460, (int)Math.Round(wa.Width * leftRatio)));
-                int rightW = wa.Width - leftW;
+                int leftW = Math.Max(minMain, Math.Min(workArea.Width - 460, (int)Math.Round(workArea.Width * leftRatio)));
+                int rightW = workArea.Width - leftW;
 
-                SetBounds(wa.Left, wa.Top, leftW, wa.Height);
-                popup.SetBounds(wa.Left + leftW, wa.Top, rightW, wa.Height);
+                SetBounds(workArea.Left, workArea.Top, leftW, workArea.Height);
+                popup.SetBounds(workArea.Left + leftW, workArea.Top, rightW, workArea.Height);
 
                 ApplyResponsiveChromeLayout();
             }
@@ -188,11 +188,11 @@ namespace DordaNo
 
         private void OpenWorkspaceLayoutDialog()
         {
-            using (WorkspaceLayoutDialog wd = new WorkspaceLayoutDialog(_cfg.WorkspaceLayoutMode))
+            using (WorkspaceLayoutDialog dialog = new WorkspaceLayoutDialog(_cfg.WorkspaceLayoutMode))
             {
-                if (wd.ShowDialog(this) == DialogResult.OK)
+                if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    _cfg.WorkspaceLayoutMode = wd.SelectedMode;
+                    _cfg.WorkspaceLayoutMode = dialog.SelectedMode;
                     if (!IsProfileBarLayout())
                     {
                         _accountStripBar.Visible = false;
@@ -243,12 +243,12 @@ namespace DordaNo
                 {
                     var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var st in _cfg.Sites) { if (st.Group == "WORKSPACE") ids.Add(st.Id); }
-                    using (var ad = new AddSiteDialog(ids, _cfg.WhatsAppNumber))
+                    using (var dialog = new AddSiteDialog(ids, _cfg.WhatsAppNumber))
                     {
-                        if (ad.ShowDialog(this) == DialogResult.OK)
+                        if (dialog.ShowDialog(this) == DialogResult.OK)
                         {
-                            var ns = new WorkspaceSite { Id = ad.SiteId, Name = ad.SiteName, Url = ad.SiteUrl, Group = "WORKSPACE", IconFile = ad.SiteIcon ?? "", BadgeColor = ad.SiteBadgeColor ?? "#60A5FA", Expanded = false };
-                            _cfg.Sites.Add(ns);
+                            var newSite = new WorkspaceSite { Id = dialog.SiteId, Name = dialog.SiteName, Url = dialog.SiteUrl, Group = "WORKSPACE", IconFile = dialog.SiteIcon ?? "", BadgeColor = dialog.SiteBadgeColor ?? "#60A5FA", Expanded = false };
+                            _cfg.Sites.Add(newSite);
                             ConfigStore.Save(_cfg);
                             RebuildSidebarList();
                         }
@@ -299,18 +299,17 @@ namespace DordaNo
             bool showThreeDots = (site.Group == "WORKSPACE" && site.Id != "flow");
 
             Panel row = new Panel { Location = new Point(10, y), Size = new Size(fullW, 42), BackColor = Color.Transparent, Cursor = Cursors.Hand };
-            var capSite = site;
             ContextMenuStrip siteMenu = null;
             Rectangle dotsRect = new Rectangle(fullW - 34, 8, 26, 26);
-            // One bn per row paints it and takes its clicks and its menu's "+ Tambah Akun".
-            var rowState = new bn { ajp = this, capSite = capSite, row = row, highlightRow = highlightRow, iconImg = iconImg, badgeCol = badgeCol, showThreeDots = showThreeDots, dotsRect = dotsRect };
+            // One SiteRow per row paints it and takes its clicks and its menu's "+ Tambah Akun".
+            var rowState = new SiteRow { owner = this, site = site, row = row, highlightRow = highlightRow, iconImg = iconImg, badgeCol = badgeCol, showThreeDots = showThreeDots, dotsRect = dotsRect };
             if (showThreeDots)
             {
                 siteMenu = new ContextMenuStrip();
                 var itemAdd = new ToolStripMenuItem("+ Tambah Akun " + site.Name);
                 itemAdd.Click += rowState.OnAddProfileClick;
                 var itemDelete = new ToolStripMenuItem("Hapus Site '" + site.Name + "' dari Workspace");
-                itemDelete.Click += async (s, e) => await OpenSiteOptionsAsync(capSite);
+                itemDelete.Click += async (s, e) => await OpenSiteOptionsAsync(site);
                 siteMenu.Items.Add(itemAdd);
                 siteMenu.Items.Add(itemDelete);
                 row.ContextMenuStrip = siteMenu;
@@ -326,8 +325,6 @@ namespace DordaNo
                 foreach (var prof in site.Profiles)
                 {
                     bool isProfileActive = prof.Id == _activeProfileId && !_showingInternalPage;
-                    string pName = prof.Name;
-                    var capProf = prof;
 
                     bool hasEmail = !string.IsNullOrEmpty(prof.Email);
                     bool hasTierQuota = !string.IsNullOrEmpty(prof.TierBadge) || !string.IsNullOrEmpty(prof.QuotaBadge);
@@ -335,7 +332,7 @@ namespace DordaNo
 
                     var profCard = new HorizontalAccountPill
                     {
-                        ProfileName = pName,
+                        ProfileName = prof.Name,
                         ProfileEmail = prof.Email,
                         TierBadge = prof.TierBadge,
                         QuotaBadge = prof.QuotaBadge,
@@ -344,7 +341,7 @@ namespace DordaNo
                         Size = new Size(fullW - 10, cardH)
                     };
                     // The card and its menu share one ProfileMenuActions: open, edit, remove.
-                    var actions = new ProfileMenuActions { siteRow = rowState, capProf = capProf };
+                    var actions = new ProfileMenuActions { siteRow = rowState, profile = prof };
                     var profMenu = new ContextMenuStrip();
                     var miOpen = new ToolStripMenuItem("Buka Akun");
                     miOpen.Click += actions.OnOpenClick;
@@ -410,7 +407,6 @@ namespace DordaNo
         {
             _activeSiteId = site.Id;
             _activeProfileId = profile.Id;
-            var capProfile = profile;
 
             _accountStripCollapsed = false;
             if (_accountStripBar != null) _accountStripBar.Height = 52;
@@ -421,9 +417,9 @@ namespace DordaNo
                 loading.Show(this);
                 await Task.Delay(420);
                 try { await LoadContentAndNavigateAsync(site, profile); } catch { }
-                if (!string.IsNullOrEmpty(capProfile.RawJson))
+                if (!string.IsNullOrEmpty(profile.RawJson))
                 {
-                    string safeRaw = new JavaScriptSerializer().Serialize(capProfile.RawJson);
+                    string safeRaw = new JavaScriptSerializer().Serialize(profile.RawJson);
                     string fillCode = "setTimeout(function(){var raw=" + safeRaw + ";var r=document.querySelector('textarea')||document.querySelector('input[placeholder*=\"authorization\"],input[placeholder*=\"Auth\"],input[placeholder*=\"credential\"]');if(r){r.value=raw;r.dispatchEvent(new Event('input',{bubbles:true}));}},1500);";
                     var fillView = GetCurrentWebView();
                     if (fillView != null && fillView.CoreWebView2 != null) await fillView.CoreWebView2.ExecuteScriptAsync(fillCode);
@@ -627,7 +623,7 @@ namespace DordaNo
             try
             {
                 if (string.IsNullOrEmpty(remoteVersion)) return;
-                if (ApiClient.CompareSemVer("5.5.13", remoteVersion) >= 0)
+                if (ApiClient.CompareSemVer(ConfigStore.CurrentAppVersion, remoteVersion) >= 0)
                 {
                     HideUpdateNoticeBar();
                     return;
@@ -651,12 +647,12 @@ namespace DordaNo
             catch { }
         }
 
-        private static string install_vbs_js_safe(string installDir)
+        private static string GetLauncherScriptPath(string installDir)
         {
-            string js_path = Path.Combine(installDir, "assets", "desktop-app", "native-packager", "src", "ps1Launcher.js");
-            string vbs_path = Path.Combine(installDir, "assets", "run-hidden.vbs");
-            if (File.Exists(js_path)) return js_path;
-            if (File.Exists(vbs_path)) return vbs_path;
+            string jsPath = Path.Combine(installDir, "assets", "desktop-app", "native-packager", "src", "ps1Launcher.js");
+            string vbsPath = Path.Combine(installDir, "assets", "run-hidden.vbs");
+            if (File.Exists(jsPath)) return jsPath;
+            if (File.Exists(vbsPath)) return vbsPath;
             return Path.Combine(installDir, "run.ps1");
         }
     }

@@ -24,7 +24,7 @@ namespace DordaNo
                     var ser = new JavaScriptSerializer(); ser.MaxJsonLength = 10 * 1024 * 1024;
                     var src = _cfg.Tutorials ?? new List<TutorialItem>();
                     var prompts = _cfg.Prompts ?? new List<PromptItem>();
-                    var out_ = new List<TutorialItem>();
+                    var tutorials = new List<TutorialItem>();
                     foreach (var t in src)
                     {
                         string pid = t.PromptId;
@@ -43,7 +43,7 @@ namespace DordaNo
                         }
                         // A new item is built, so the fallback PromptId never gets written back
                         // into _cfg.Tutorials.
-                        out_.Add(new TutorialItem {
+                        tutorials.Add(new TutorialItem {
                             Id = t.Id, StepOrder = t.StepOrder, Title = t.Title, Kategori = t.Kategori,
                             DurationText = t.DurationText, DurationSeconds = t.DurationSeconds,
                             ThumbnailUrl = t.ThumbnailUrl, VideoUrl = t.VideoUrl, Summary = t.Summary,
@@ -51,7 +51,7 @@ namespace DordaNo
                             CreatedAt = t.CreatedAt
                         });
                     }
-                    string jsonArr = ser.Serialize(out_);
+                    string jsonArr = ser.Serialize(tutorials);
                     // The pending id is serialized before it is cleared, so the page opens that
                     // tutorial on this push only. Later pushes send "". It is cleared even if the
                     // script then fails.
@@ -210,7 +210,7 @@ namespace DordaNo
             _accountStripBar.Visible = IsProfileBarLayout();
             _sidebarVisible = true;
             _sidebarContainer.Visible = true;
-            // PERSISTENT: hide all, show active profile's webview (keep in memory)
+            // Hide all views, then show the active profile's view; views stay in memory.
             HideAllWebViews();
             if (!string.IsNullOrEmpty(_activeProfileId) && _webViews.TryGetValue(_activeProfileId, out var wv))
             {
@@ -459,7 +459,7 @@ namespace DordaNo
             if (_isAvatarFileDragging) return;
             // The high bit of GetAsyncKeyState for the left mouse button is set only while it is
             // held. A drag is never started after the button was released.
-            if ((GetAsyncKeyState(0x01) & 0x8000) == 0) return;
+            if ((GetAsyncKeyState(VK_LBUTTON) & 0x8000) == 0) return;
 
             _isAvatarFileDragging = true;
             // The watch releases a button that the drag loop missed, and stops once the drag ends.
@@ -499,29 +499,28 @@ namespace DordaNo
         {
             if (string.IsNullOrEmpty(id)) return;
             try {
-                var it = FindSavedStoreItem(kind, id);
-                if (it == null) return;
-                string srcPath = Path.Combine(GetSavedStoreDir(kind), it.storedFile ?? "");
+                var item = FindSavedStoreItem(kind, id);
+                if (item == null) return;
+                string srcPath = Path.Combine(GetSavedStoreDir(kind), item.storedFile ?? "");
                 if (!File.Exists(srcPath)) return;
                 string cacheDir = Path.Combine(GetAvatarAssetsDir(), "drag_cache");
                 if (!Directory.Exists(cacheDir)) Directory.CreateDirectory(cacheDir);
                 // For example, "my scene(1).json" becomes "my_scene_1_.json". Same-named items
                 // overwrite each other's cache copy.
-                string safeName = Regex.Replace(Path.GetFileName(it.fileName ?? srcPath), "[^a-zA-Z0-9_\\-\\.]", "_");
+                string safeName = Regex.Replace(Path.GetFileName(item.fileName ?? srcPath), "[^a-zA-Z0-9_\\-\\.]", "_");
                 if (!safeName.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
                     safeName += ".json";
                 string cachePath = Path.Combine(cacheDir, safeName);
                 // The drop target receives the cache copy, never the stored file itself.
                 File.Copy(srcPath, cachePath, true);
-                var d = new DataObject(DataFormats.FileDrop, new string[] { cachePath });
-                RunNativeDragDrop(d);
+                RunNativeDragDrop(new DataObject(DataFormats.FileDrop, new string[] { cachePath }));
             } catch { }
         }
 
         private void StartAvatarFileDrag(string dataUrl, string itemName)
         {
             if (string.IsNullOrEmpty(dataUrl) || _isAvatarFileDragging) return;
-            if ((GetAsyncKeyState(0x01) & 0x8000) == 0) return;
+            if ((GetAsyncKeyState(VK_LBUTTON) & 0x8000) == 0) return;
             try {
                 string cacheDir = Path.Combine(GetAvatarAssetsDir(), "drag_cache");
                 if (!Directory.Exists(cacheDir)) Directory.CreateDirectory(cacheDir);
@@ -564,8 +563,7 @@ namespace DordaNo
                         }
                     }
                 } catch { }
-                var d = new DataObject(DataFormats.FileDrop, new string[] { outPath });
-                RunNativeDragDrop(d);
+                RunNativeDragDrop(new DataObject(DataFormats.FileDrop, new string[] { outPath }));
             }
             catch {
                 _isAvatarFileDragging = false;

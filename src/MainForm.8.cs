@@ -21,7 +21,6 @@ namespace DordaNo
             await HandleTabAvatarDropAsync(e.Data);
         }
 
-        // PREMIUM BUTTON HANDLERS 
         private async void BtnMenu_Click(object s, EventArgs e) => await ToggleRightDrawerAsync("AISTUDIO");
 
         private async void BtnTools_Click(object s, EventArgs e) => await ToggleRightDrawerAsync("TOOLS");

@@ -10,102 +10,73 @@ namespace DordaNo
 {
     public partial class MainForm : Form
     {
-        private sealed partial class bn
+        private sealed partial class SiteRow
         {
             public void PaintRow(object s, PaintEventArgs e)
             {
-                Graphics d = e.Graphics;
-                d.SmoothingMode = SmoothingMode.AntiAlias;
-                d.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                Rectangle f;
-                SolidBrush h;
+                Graphics g = e.Graphics;
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 if (highlightRow)
                 {
                     // Width and height are reduced by 1 so the 1 px border path stays inside the
                     // row bounds.
-                    f = new Rectangle(0, 0, row.Width - 1, row.Height - 1);
-                    using (GraphicsPath g = UiTheme.CreateRoundRect(f, 10))
+                    Rectangle rowRect = new Rectangle(0, 0, row.Width - 1, row.Height - 1);
+                    using (GraphicsPath rowPath = UiTheme.CreateRoundRect(rowRect, 10))
                     {
-                        h = new SolidBrush(Color.FromArgb(18, 25, 44));
-                        try
+                        using (SolidBrush brush = new SolidBrush(Color.FromArgb(18, 25, 44)))
                         {
-                            d.FillPath(h, g);
-                        }
-                        finally
-                        {
-                            if (h != null)
-                            {
-                                ((IDisposable)h).Dispose();
-                            }
+                            g.FillPath(brush, rowPath);
                         }
 
                         using (Pen p = new Pen(Color.FromArgb(30, 46, 82), 1f))
                         {
-                            d.DrawPath(p, g);
+                            g.DrawPath(p, rowPath);
                         }
                     }
                 }
 
-                Rectangle w;
-                string y;
                 if (iconImg != null)
                 {
-                    // The 22 px icon is centred vertically, so a 40 px row gives y = 9.
-                    d.DrawImage(iconImg, new Rectangle(12, (row.Height - 22) / 2, 22, 22));
+                    // The 22 px icon is centred vertically, so a 42 px row gives y = 10.
+                    g.DrawImage(iconImg, new Rectangle(12, (row.Height - 22) / 2, 22, 22));
                 }
                 else
                 {
-                    w = new Rectangle(12, (row.Height - 22) / 2, 22, 22);
-                    using (GraphicsPath x = UiTheme.CreateRoundRect(w, 6))
+                    Rectangle badgeRect = new Rectangle(12, (row.Height - 22) / 2, 22, 22);
+                    using (GraphicsPath badgePath = UiTheme.CreateRoundRect(badgeRect, 6))
                     {
-                        h = new SolidBrush(Color.FromArgb(26, 32, 48));
-                        try
+                        using (SolidBrush brush = new SolidBrush(Color.FromArgb(26, 32, 48)))
                         {
-                            d.FillPath(h, x);
-                        }
-                        finally
-                        {
-                            if (h != null)
-                            {
-                                ((IDisposable)h).Dispose();
-                            }
+                            g.FillPath(brush, badgePath);
                         }
                     }
 
                     // This falls back to "S" when the site has no name to take an initial from.
-                    y = ((!string.IsNullOrEmpty(capSite.Name)) ? capSite.Name.Substring(0, 1).ToUpperInvariant() : "S");
-                    using (Font font = new Font("Segoe UI", 8.2f, FontStyle.Bold)) TextRenderer.DrawText(d, y, font, w, badgeCol, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    string initial = !string.IsNullOrEmpty(site.Name) ? site.Name.Substring(0, 1).ToUpperInvariant() : "S";
+                    using (Font font = new Font("Segoe UI", 8.2f, FontStyle.Bold)) TextRenderer.DrawText(g, initial, font, badgeRect, badgeCol, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
 
-                Color z = ((!highlightRow) ? Color.White : Color.FromArgb(118, 152, 255));
+                Color nameColor = highlightRow ? Color.FromArgb(118, 152, 255) : Color.White;
                 // The name is clipped 108 px short of the row width, leaving room for the count
                 // and the dots or chevron.
-                using (Font font = new Font("Segoe UI", 9.2f, FontStyle.Bold)) TextRenderer.DrawText(d, capSite.Name, font, new Rectangle(44, 0, row.Width - 108, row.Height), z, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                using (Font font = new Font("Segoe UI", 9.2f, FontStyle.Bold)) TextRenderer.DrawText(g, site.Name, font, new Rectangle(44, 0, row.Width - 108, row.Height), nameColor, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
                 // The count badge is 24 px wide and moves 12 px further left when the menu dots
                 // are shown. For a 240 px row it starts at x 186 without dots and 174 with them.
-                int num = ((!showThreeDots) ? (row.Width - 54) : (row.Width - 66));
-                using (Font font = new Font("Segoe UI", 8.8f, FontStyle.Bold)) TextRenderer.DrawText(d, capSite.Profiles.Count.ToString(), font, new Rectangle(num, 0, 24, row.Height), badgeCol, TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
-                SolidBrush a;
+                int countX = showThreeDots ? row.Width - 66 : row.Width - 54;
+                using (Font font = new Font("Segoe UI", 8.8f, FontStyle.Bold)) TextRenderer.DrawText(g, site.Profiles.Count.ToString(), font, new Rectangle(countX, 0, 24, row.Height), badgeCol, TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
                 if (showThreeDots)
                 {
-                    a = new SolidBrush(Color.FromArgb(24, 28, 40));
-                    try
+                    using (SolidBrush dotsBrush = new SolidBrush(Color.FromArgb(24, 28, 40)))
                     {
-                        d.FillEllipse(a, dotsRect);
-                    }
-                    finally
-                    {
-                        if (a != null)
-                        {
-                            ((IDisposable)a).Dispose();
-                        }
+                        g.FillEllipse(dotsBrush, dotsRect);
                     }
 
-                    using (Font font = new Font("Segoe UI", 9.5f, FontStyle.Bold)) TextRenderer.DrawText(d, "⋮", font, dotsRect, UiTheme.TextMuted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using (Font font = new Font("Segoe UI", 9.5f, FontStyle.Bold)) TextRenderer.DrawText(g, "⋮", font, dotsRect, UiTheme.TextMuted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
-                else if (capSite.Group != "WORKSPACE" || !ajp.IsProfileBarLayout())
+                else if (site.Group != "WORKSPACE" || !owner.IsProfileBarLayout())
                 {
-                    UiTheme.DrawChevron(d, row.Width - 16, (float)row.Height / 2f, capSite.Expanded, UiTheme.TextMuted);
+                    UiTheme.DrawChevron(g, row.Width - 16, row.Height / 2f, site.Expanded, UiTheme.TextMuted);
                 }
             }
 
@@ -129,49 +100,49 @@ namespace DordaNo
 
                 // The active site and layout flags must be set before saving and rebuilding, so
                 // the rebuilt sidebar and account strip reflect this site.
-                ajp._activeSiteId = capSite.Id;
-                ajp._showingInternalPage = false;
-                ajp._accountStripBar.Visible = ajp.IsProfileBarLayout();
+                owner._activeSiteId = site.Id;
+                owner._showingInternalPage = false;
+                owner._accountStripBar.Visible = owner.IsProfileBarLayout();
                 // A WORKSPACE row in profile-bar layout is always kept collapsed; every other row
                 // toggles.
-                if (capSite.Group != "WORKSPACE" || !ajp.IsProfileBarLayout())
+                if (site.Group != "WORKSPACE" || !owner.IsProfileBarLayout())
                 {
-                    capSite.Expanded = !capSite.Expanded;
+                    site.Expanded = !site.Expanded;
                 }
                 else
                 {
-                    capSite.Expanded = false;
+                    site.Expanded = false;
                 }
 
-                ConfigStore.Save(ajp._cfg);
-                ajp.RebuildSidebarList();
-                ajp.RebuildAccountStrip();
-                if (capSite.Profiles.Count > 0)
+                ConfigStore.Save(owner._cfg);
+                owner.RebuildSidebarList();
+                owner.RebuildAccountStrip();
+                if (site.Profiles.Count > 0)
                 {
                     // This falls back to the first profile when none matches the active profile
                     // id.
-                    ProfileItem target = capSite.Profiles[0];
-                    foreach (ProfileItem profileItem in capSite.Profiles)
+                    ProfileItem target = site.Profiles[0];
+                    foreach (ProfileItem profileItem in site.Profiles)
                     {
-                        if (profileItem.Id == ajp._activeProfileId)
+                        if (profileItem.Id == owner._activeProfileId)
                         {
                             target = profileItem;
                             break;
                         }
                     }
 
-                    await ajp.OpenProfileAsync(capSite, target);
+                    await owner.OpenProfileAsync(site, target);
                 }
                 else
                 {
                     // A site with no profiles shows the overlay instead of opening a browser.
-                    ajp.ShowEmptySiteOverlay(capSite);
+                    owner.ShowEmptySiteOverlay(site);
                 }
             }
 
             public async void OnAddProfileClick(object s, EventArgs e)
             {
-                await ajp.PromptAddProfileForSiteAsync(capSite);
+                await owner.PromptAddProfileForSiteAsync(site);
             }
         }
 
@@ -180,23 +151,23 @@ namespace DordaNo
         /// </summary>
         private sealed class ProfileMenuActions
         {
-            public bn siteRow;
+            public SiteRow siteRow;
 
-            public ProfileItem capProf;
+            public ProfileItem profile;
 
             public async void OnOpenClick(object s, EventArgs e)
             {
-                await siteRow.ajp.OpenProfileAsync(siteRow.capSite, capProf);
+                await siteRow.owner.OpenProfileAsync(siteRow.site, profile);
             }
 
             public async void OnEditClick(object s, EventArgs e)
             {
-                await siteRow.ajp.OpenProfileOptionsAsync(siteRow.capSite, capProf);
+                await siteRow.owner.OpenProfileOptionsAsync(siteRow.site, profile);
             }
 
             public async void OnRemoveClick(object s, EventArgs e)
             {
-                await siteRow.ajp.ConfirmRemoveProfileAsync(siteRow.capSite, capProf);
+                await siteRow.owner.ConfirmRemoveProfileAsync(siteRow.site, profile);
             }
         }
 
@@ -215,7 +186,7 @@ namespace DordaNo
 
             public CoreWebView2Environment env;
 
-            public ProfileItem capDetProf;
+            public ProfileItem profile;
 
             public void OnNewWindowRequested(object sender, CoreWebView2NewWindowRequestedEventArgs args)
             {
@@ -233,18 +204,18 @@ namespace DordaNo
                 await Task.Delay(1200);
                 // The config is reloaded whenever its file changes, so the profile is looked up
                 // again by id and the detected values land in the config that is saved.
-                await context.owner.DetectFlowProfileEmailAsync(context.wv, context.owner.FindProfileById(capDetProf.Id) ?? capDetProf);
+                await context.owner.DetectFlowProfileEmailAsync(context.wv, context.owner.FindProfileById(profile.Id) ?? profile);
             }
         }
 
         /// <summary>
         /// The state of one sidebar site row, filled in by AddSiteBlock.
         /// </summary>
-        private sealed partial class bn
+        private sealed partial class SiteRow
         {
-            public MainForm ajp;
+            public MainForm owner;
 
-            public WorkspaceSite capSite;
+            public WorkspaceSite site;
 
             public Panel row;
 

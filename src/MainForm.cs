@@ -734,7 +734,7 @@ namespace DordaNo
                 if (site.Profiles.Exists(p => p.Id == _activeProfileId)) _activeSiteId = site.Id;
             }
 
-            Text = (_cfg.BrandName ?? "Jarvis AI Studio") + " v5.5.13";
+            Text = (_cfg.BrandName ?? "Jarvis AI Studio") + " v" + ConfigStore.CurrentAppVersion;
             Size = new System.Drawing.Size(1366, 820);
             MinimumSize = new System.Drawing.Size(900, 600);
             StartPosition = FormStartPosition.CenterScreen;
