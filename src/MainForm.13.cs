@@ -52,10 +52,10 @@ namespace DordaNo
             _drawerInitializing = true;
             if (_drawerWebView == null)
             {
-                _drawerWebView = new Microsoft.Web.WebView2.WinForms.WebView2
+                _drawerWebView = new WebView2
                 {
                     Dock = DockStyle.Fill,
-                    DefaultBackgroundColor = System.Drawing.Color.White
+                    DefaultBackgroundColor = Color.White
                 };
                 _rightDrawer.Controls.Clear();
                 _rightDrawer.Controls.Add(_drawerWebView);

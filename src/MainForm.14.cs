@@ -15,17 +15,17 @@ namespace DordaNo
 {
     public partial class MainForm : Form
     {
-        private sealed partial class ef
+        private sealed partial class PageHandlers
         {
             /// <summary>
             /// Dispatches page messages by their "action" field. Unknown actions and messages
             /// without an action are ignored.
             /// </summary>
-            public void OnWebMessageReceived(object ws, CoreWebView2WebMessageReceivedEventArgs we)
+            public void OnWebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs args)
             {
                 try
                 {
-                    string raw = we.TryGetWebMessageAsString();
+                    string raw = args.TryGetWebMessageAsString();
                     if (string.IsNullOrEmpty(raw)) return;
                     // Cheap substring filter so messages without the "jarvis_" marker are dropped
                     // before any JSON parsing.
@@ -47,15 +47,15 @@ namespace DordaNo
                             // Bounded by wiping everything once it holds more than 25 entries, not
                             // by evicting the oldest. Clearing happens before the insert, so the
                             // new entry always survives.
-                            if (bbx._blobImageCache.Count > 25) bbx._blobImageCache.Clear();
-                            bbx._blobImageCache[src] = dataUrl;
+                            if (form._blobImageCache.Count > 25) form._blobImageCache.Clear();
+                            form._blobImageCache[src] = dataUrl;
                         }
                     }
                     else if ("jarvis_start_web_img_drag".Equals(action))
                     {
                         string dataUrl = (payload.ContainsKey("dataUrl") && payload["dataUrl"] != null) ? payload["dataUrl"].ToString() : "";
                         string fileBaseName = (payload.ContainsKey("name") && payload["name"] != null) ? payload["name"].ToString() : "jarvis_image";
-                        bbx.StartAvatarFileDrag(dataUrl, fileBaseName);
+                        form.StartAvatarFileDrag(dataUrl, fileBaseName);
                     }
                     else if ("jarvis_cache_ctx_img".Equals(action))
                     {
@@ -63,9 +63,9 @@ namespace DordaNo
                         string pageUrl = (payload.ContainsKey("pageUrl") && payload["pageUrl"] != null) ? payload["pageUrl"].ToString() : "";
                         if (!string.IsNullOrEmpty(url))
                         {
-                            bbx._lastDraggedImgCore = core;
-                            bbx._lastDraggedImgUrl = url;
-                            bbx._lastDraggedImgPageUrl = pageUrl;
+                            form._lastDraggedImgCore = core;
+                            form._lastDraggedImgUrl = url;
+                            form._lastDraggedImgPageUrl = pageUrl;
                         }
                     }
                     else if ("jarvis_start_web_img_url_drag".Equals(action))
@@ -77,18 +77,18 @@ namespace DordaNo
                             // Tick count plus a running number keeps tokens distinct. The number
                             // is read before the clear on the next line, so it can repeat after a
                             // wipe, but the ticks still differ.
-                            string token = "img_" + DateTime.Now.Ticks + "_" + (bbx._draggedImgsByToken.Count + 1);
-                            if (bbx._draggedImgsByToken.Count > 25) bbx._draggedImgsByToken.Clear();
-                            bbx._draggedImgsByToken[token] = new MainForm.PendingDraggedImage { SourceCore = core, ImageUrl = url, PageUrl = pageUrl };
-                            bbx._lastDraggedImgCore = core;
-                            bbx._lastDraggedImgUrl = url;
-                            bbx._lastDraggedImgPageUrl = pageUrl;
+                            string token = "img_" + DateTime.Now.Ticks + "_" + (form._draggedImgsByToken.Count + 1);
+                            if (form._draggedImgsByToken.Count > 25) form._draggedImgsByToken.Clear();
+                            form._draggedImgsByToken[token] = new PendingDraggedImage { SourceCore = core, ImageUrl = url, PageUrl = pageUrl };
+                            form._lastDraggedImgCore = core;
+                            form._lastDraggedImgUrl = url;
+                            form._lastDraggedImgPageUrl = pageUrl;
                             // The token is put in both text formats so a drop target reading
                             // either one can look up the pending image.
                             DataObject dragData = new DataObject();
                             dragData.SetData(DataFormats.UnicodeText, "JARVIS_IMG_DROP:" + token);
                             dragData.SetData(DataFormats.Text, "JARVIS_IMG_DROP:" + token);
-                            bbx.RunNativeDragDrop(dragData);
+                            form.RunNativeDragDrop(dragData);
                         }
                     }
                     else if ("jarvis_get_template_json".Equals(action))
@@ -96,10 +96,10 @@ namespace DordaNo
                         string reqId = (payload.ContainsKey("reqId") && payload["reqId"] != null) ? payload["reqId"].ToString() : "";
                         // Falls back to the project JSON and then to an empty string, so the page
                         // always gets a reply for its reqId.
-                        string tpl = string.IsNullOrEmpty(bbx._pendingTemplateJson) ? (bbx._pendingProjectJson ?? "") : bbx._pendingTemplateJson;
+                        string tpl = string.IsNullOrEmpty(form._pendingTemplateJson) ? (form._pendingProjectJson ?? "") : form._pendingTemplateJson;
                         // Posted through BeginInvoke so the scripts run after this handler has
                         // returned, on the form's thread.
-                        bbx.BeginInvoke(new MethodInvoker(async delegate
+                        form.BeginInvoke(new MethodInvoker(async delegate
                         {
                             try
                             {
@@ -109,7 +109,7 @@ namespace DordaNo
                                 string script = "window.postMessage({type:'__jarvisBridgeTemplateJsonResult',reqId:" + ser.Serialize(reqId) + ",templateJson:" + ser.Serialize(tpl) + "},'*');";
                                 await core.ExecuteScriptAsync(script);
                                 List<CoreWebView2Frame> list = null;
-                                if (bbx._webViewFrames.TryGetValue(core, out list))
+                                if (form._webViewFrames.TryGetValue(core, out list))
                                 {
                                     // The frame list is copied under its lock, so the awaits below
                                     // walk a snapshot while other code adds or removes frames.
@@ -137,9 +137,9 @@ namespace DordaNo
                         string dropId = (payload.ContainsKey("dropId") && payload["dropId"] != null) ? payload["dropId"].ToString() : "";
                         if (!string.IsNullOrEmpty(iUrl) && !string.IsNullOrEmpty(dropId))
                         {
-                            bbx.BeginInvoke(new MethodInvoker(async delegate
+                            form.BeginInvoke(new MethodInvoker(async delegate
                             {
-                                await bbx.HandleDropWebImgToInputAsync(core, iUrl, dropId);
+                                await form.HandleDropWebImgToInputAsync(core, iUrl, dropId);
                             }));
                         }
                     }
@@ -150,14 +150,14 @@ namespace DordaNo
                         string pageUrl = (payload.ContainsKey("pageUrl") && payload["pageUrl"] != null) ? payload["pageUrl"].ToString() : "";
                         if (!string.IsNullOrEmpty(vUrl))
                         {
-                            string vToken = "vid_" + DateTime.Now.Ticks + "_" + (bbx._draggedVideosByToken.Count + 1);
-                            if (bbx._draggedVideosByToken.Count > 25) bbx._draggedVideosByToken.Clear();
-                            bbx._draggedVideosByToken[vToken] = new MainForm.PendingDraggedVideo { SourceCore = core, VideoUrl = vUrl, Title = title, PageUrl = pageUrl };
-                            bbx._lastDraggedVideoToken = vToken;
+                            string vToken = "vid_" + DateTime.Now.Ticks + "_" + (form._draggedVideosByToken.Count + 1);
+                            if (form._draggedVideosByToken.Count > 25) form._draggedVideosByToken.Clear();
+                            form._draggedVideosByToken[vToken] = new PendingDraggedVideo { SourceCore = core, VideoUrl = vUrl, Title = title, PageUrl = pageUrl };
+                            form._lastDraggedVideoToken = vToken;
                             DataObject dragData = new DataObject();
                             dragData.SetData(DataFormats.UnicodeText, "JARVIS_VIDEO_DROP:" + vToken);
                             dragData.SetData(DataFormats.Text, "JARVIS_VIDEO_DROP:" + vToken);
-                            bbx.RunNativeDragDrop(dragData);
+                            form.RunNativeDragDrop(dragData);
                         }
                     }
                     else if ("jarvis_cache_ctx_video".Equals(action))
@@ -169,11 +169,11 @@ namespace DordaNo
                         // reappear in the next context menu.
                         if (string.IsNullOrEmpty(vUrl))
                         {
-                            bbx._ctxVideoByCore.Remove(core);
+                            form._ctxVideoByCore.Remove(core);
                         }
                         else
                         {
-                            bbx._ctxVideoByCore[core] = new MainForm.PendingDraggedVideo { SourceCore = core, VideoUrl = vUrl, Title = title, PageUrl = pageUrl };
+                            form._ctxVideoByCore[core] = new PendingDraggedVideo { SourceCore = core, VideoUrl = vUrl, Title = title, PageUrl = pageUrl };
                         }
                     }
                     else if ("jarvis_vid_chunk".Equals(action))
@@ -188,7 +188,7 @@ namespace DordaNo
                         IncomingVideoStream stream;
                         // Only streams already registered under this sid are filled. Chunks for an
                         // unknown or finished sid are ignored.
-                        if (bbx._incomingVideoStreams.TryGetValue(sid, out stream) && stream != null)
+                        if (form._incomingVideoStreams.TryGetValue(sid, out stream) && stream != null)
                         {
                             if (stream.Chunks == null || stream.Chunks.Length != total)
                             {
@@ -208,7 +208,7 @@ namespace DordaNo
                             {
                                 // Removed before decoding, so late or repeated chunks for this sid
                                 // find nothing and are ignored.
-                                bbx._incomingVideoStreams.Remove(sid);
+                                form._incomingVideoStreams.Remove(sid);
                                 try
                                 {
                                     // Chunks are joined before decoding, so they need not be split
@@ -232,9 +232,9 @@ namespace DordaNo
                         string sid = (payload.ContainsKey("sid") && payload["sid"] != null) ? payload["sid"].ToString() : "";
                         string err = (payload.ContainsKey("err") && payload["err"] != null) ? payload["err"].ToString() : "Gagal membaca video";
                         IncomingVideoStream stream;
-                        if (bbx._incomingVideoStreams.TryGetValue(sid, out stream) && stream != null)
+                        if (form._incomingVideoStreams.TryGetValue(sid, out stream) && stream != null)
                         {
-                            bbx._incomingVideoStreams.Remove(sid);
+                            form._incomingVideoStreams.Remove(sid);
                             // Faults the waiting task with the page's message, or with the default
                             // text when none was sent.
                             stream.Tcs.TrySetException(new Exception(err));
@@ -260,13 +260,12 @@ namespace DordaNo
 
                     // The JSON check runs before the image check, so a JSON download is never
                     // renamed as an avatar image.
-                    bool isJsonDl = bbx.IsJsonDownload(download.origPath, mimeType, srcUri);
-                    if (isJsonDl)
+                    if (form.IsJsonDownload(download.origPath, mimeType, srcUri))
                     {
-                        ek jsonDownload = new ek();
-                        jsonDownload.bcm = download;
-                        jsonDownload.bcn = this;
-                        string tempDir = Path.Combine(bbx.GetSavedStoreDir("project"), "_incoming");
+                        JsonDownload jsonDownload = new JsonDownload();
+                        jsonDownload.download = download;
+                        jsonDownload.owner = this;
+                        string tempDir = Path.Combine(form.GetSavedStoreDir("project"), "_incoming");
                         if (!Directory.Exists(tempDir)) Directory.CreateDirectory(tempDir);
                         // The millisecond timestamp keeps names distinct. Two downloads in the
                         // same millisecond would get the same path.
@@ -287,7 +286,7 @@ namespace DordaNo
 
                     // Anything that is neither an image by extension or MIME type nor a data:image
                     // URI keeps the browser's default download handling.
-                    if (!bbx.IsImageExtensionOrMime(download.origPath, mimeType) &&
+                    if (!form.IsImageExtensionOrMime(download.origPath, mimeType) &&
                         !srcUri.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase))
                     {
                         return;
@@ -297,14 +296,14 @@ namespace DordaNo
                     // GetFileName can throw on invalid path characters. The name then stays empty.
                     try { download.origFileName = Path.GetFileName(download.origPath); } catch { }
 
-                    string ext = bbx.GuessImageExtension(download.origPath, mimeType);
+                    string ext = form.GuessImageExtension(download.origPath, mimeType);
                     // The prefix of a data: URI overrides the guessed extension for PNG and WebP
                     // only.
                     if (srcUri.StartsWith("data:image/png", StringComparison.OrdinalIgnoreCase)) ext = ".png";
                     else if (srcUri.StartsWith("data:image/webp", StringComparison.OrdinalIgnoreCase)) ext = ".webp";
 
                     string fileName = "avatar_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ext;
-                    download.destPath = Path.Combine(bbx.GetAvatarAssetsDir(), fileName);
+                    download.destPath = Path.Combine(form.GetAvatarAssetsDir(), fileName);
 
                     args.ResultFilePath = download.destPath;
                     args.Handled = true;
@@ -327,23 +326,22 @@ namespace DordaNo
             {
                 try
                 {
-                    el videoMenu = new el();
-                    videoMenu.bcq = this;
+                    VideoMenuAction videoMenu = new VideoMenuAction();
+                    videoMenu.owner = this;
                     if (args.ContextMenuTarget != null && args.ContextMenuTarget.Kind == CoreWebView2ContextMenuTargetKind.Image && !string.IsNullOrEmpty(args.ContextMenuTarget.SourceUri))
                     {
-                        em imageMenu = new em();
-                        imageMenu.bct = videoMenu;
-                        imageMenu.bcu = this;
+                        SaveImageMenuAction imageMenu = new SaveImageMenuAction();
+                        imageMenu.owner = this;
                         imageMenu.imgUri = args.ContextMenuTarget.SourceUri;
                         CoreWebView2ContextMenuItem saveMenuItem = core.Environment.CreateContextMenuItem("Simpan Gambar ke GALERI", null, CoreWebView2ContextMenuItemKind.Command);
-                        saveMenuItem.CustomItemSelected += imageMenu.bcv;
+                        saveMenuItem.CustomItemSelected += imageMenu.OnCustomItemSelected;
                         args.MenuItems.Insert(0, saveMenuItem);
                     }
 
-                    PendingDraggedVideo packetV = null;
+                    PendingDraggedVideo cachedVideo = null;
                     // The video cached for this view by "jarvis_cache_ctx_video" fills in what the
                     // native menu target lacks.
-                    bbx._ctxVideoByCore.TryGetValue(core, out packetV);
+                    form._ctxVideoByCore.TryGetValue(core, out cachedVideo);
 
                     videoMenu.vidMenuUrl = "";
                     videoMenu.vidMenuTitle = "flow_video";
@@ -356,17 +354,17 @@ namespace DordaNo
                         videoMenu.vidMenuUrl = args.ContextMenuTarget.SourceUri;
                     }
 
-                    if (packetV != null && !string.IsNullOrEmpty(packetV.VideoUrl))
+                    if (cachedVideo != null && !string.IsNullOrEmpty(cachedVideo.VideoUrl))
                     {
-                        if (string.IsNullOrEmpty(videoMenu.vidMenuUrl)) videoMenu.vidMenuUrl = packetV.VideoUrl;
-                        if (!string.IsNullOrEmpty(packetV.Title)) videoMenu.vidMenuTitle = packetV.Title;
-                        videoMenu.vidMenuPage = packetV.PageUrl ?? "";
+                        if (string.IsNullOrEmpty(videoMenu.vidMenuUrl)) videoMenu.vidMenuUrl = cachedVideo.VideoUrl;
+                        if (!string.IsNullOrEmpty(cachedVideo.Title)) videoMenu.vidMenuTitle = cachedVideo.Title;
+                        videoMenu.vidMenuPage = cachedVideo.PageUrl ?? "";
                     }
 
                     if (!string.IsNullOrEmpty(videoMenu.vidMenuUrl))
                     {
                         CoreWebView2ContextMenuItem sendVideoItem = core.Environment.CreateContextMenuItem("Kirim Video ke Gabungkan Video", null, CoreWebView2ContextMenuItemKind.Command);
-                        sendVideoItem.CustomItemSelected += videoMenu.bcr;
+                        sendVideoItem.CustomItemSelected += videoMenu.OnCustomItemSelected;
                         // Inserted at index 0 after the image item, so when both exist this entry
                         // sits above "save image".
                         args.MenuItems.Insert(0, sendVideoItem);
@@ -381,15 +379,15 @@ namespace DordaNo
             /// </summary>
             internal sealed class FrameDestroyedHandler
             {
-                public ef owner;
+                public PageHandlers owner;
 
-                public CoreWebView2Frame fr;
+                public CoreWebView2Frame frame;
 
-                public void OnDestroyed(object ds, object de)
+                public void OnDestroyed(object sender, object args)
                 {
                     lock (owner.frameList)
                     {
-                        owner.frameList.Remove(fr);
+                        owner.frameList.Remove(frame);
                     }
                 }
             }
@@ -399,7 +397,7 @@ namespace DordaNo
             /// </summary>
             internal sealed class ImageDownload
             {
-                public ef owner;
+                public PageHandlers owner;
 
                 public string origPath;
 
@@ -415,7 +413,7 @@ namespace DordaNo
                     // the form's thread.
                     if (op.State == CoreWebView2DownloadState.Completed)
                     {
-                        owner.bbx.BeginInvoke(new MethodInvoker(ShowDownloadedImage));
+                        owner.form.BeginInvoke(new MethodInvoker(ShowDownloadedImage));
                     }
                 }
 
@@ -426,13 +424,13 @@ namespace DordaNo
                         // Missing or zero-length files are skipped without opening the drawer.
                         if (File.Exists(destPath) && new FileInfo(destPath).Length > 0)
                         {
-                            string url = owner.bbx.ConvertImageFileToOptimizedDataUrl(destPath);
+                            string url = owner.form.ConvertImageFileToOptimizedDataUrl(destPath);
                             if (!string.IsNullOrEmpty(url))
                             {
                                 // The caption falls back to fixed text when the owner has no
                                 // source label.
                                 string cap = !string.IsNullOrEmpty(owner.sourceLabel) ? owner.sourceLabel : "Hasil Download";
-                                await owner.bbx.OpenRightDrawerWithCapturedImageAsync(url, cap, origFileName);
+                                await owner.form.OpenRightDrawerWithCapturedImageAsync(url, cap, origFileName);
                             }
                         }
                     }
@@ -440,15 +438,15 @@ namespace DordaNo
                 }
             }
 
-            internal sealed partial class ek
+            /// <summary>
+            /// Tracks one redirected JSON download and hands it on to IngestDownloadedJson once
+            /// WebView2 reports completion.
+            /// </summary>
+            internal sealed partial class JsonDownload
             {
-                /// <summary>
-                /// Tracks one redirected JSON download and hands it on to bcp once WebView2 reports
-                /// completion.
-                /// </summary>
-                public ImageDownload bcm;
+                public ImageDownload download;
 
-                public ef bcn;
+                public PageHandlers owner;
 
                 public string tempJsonPath;
 
@@ -458,7 +456,7 @@ namespace DordaNo
                 {
                     if (jOp.State == CoreWebView2DownloadState.Completed)
                     {
-                        bcn.bbx.BeginInvoke(new MethodInvoker(bcp));
+                        owner.form.BeginInvoke(new MethodInvoker(IngestDownloadedJson));
                     }
                 }
             }
@@ -468,9 +466,9 @@ namespace DordaNo
         /// The page a set of handlers belongs to: the form, the CoreWebView2, its frame list (the
         /// same list kept in _webViewFrames) and the caption for images it downloads.
         /// </summary>
-        private sealed partial class ef
+        private sealed partial class PageHandlers
         {
-            public MainForm bbx;
+            public MainForm form;
 
             public CoreWebView2 core;
 
@@ -490,16 +488,16 @@ namespace DordaNo
                 }
                 FrameDestroyedHandler destroyed = new FrameDestroyedHandler();
                 destroyed.owner = this;
-                destroyed.fr = args.Frame;
+                destroyed.frame = args.Frame;
                 args.Frame.Destroyed += destroyed.OnDestroyed;
             }
 
             /// <summary>
             /// "Kirim Video ke Gabungkan Video": sends the menu's video to the merge drawer.
             /// </summary>
-            internal sealed class el
+            internal sealed class VideoMenuAction
             {
-                public ef bcq;
+                public PageHandlers owner;
 
                 public string vidMenuUrl;
 
@@ -507,11 +505,11 @@ namespace DordaNo
 
                 public string vidMenuPage;
 
-                public void bcr(object sender, object args)
+                public void OnCustomItemSelected(object sender, object args)
                 {
-                    bcq.bbx.BeginInvoke(new MethodInvoker(async delegate
+                    owner.form.BeginInvoke(new MethodInvoker(async delegate
                     {
-                        await bcq.bbx.TransferFlowVideoToGabungkanAsync(bcq.core, vidMenuUrl, vidMenuTitle, vidMenuPage);
+                        await owner.form.TransferFlowVideoToGabungkanAsync(owner.core, vidMenuUrl, vidMenuTitle, vidMenuPage);
                     }));
                 }
             }
@@ -520,22 +518,20 @@ namespace DordaNo
             /// "Simpan Gambar ke GALERI": keeps the menu's image under the avatar assets folder and
             /// shows it in the GALERI drawer. A blob: image is taken from the page's blob cache.
             /// </summary>
-            internal sealed class em
+            internal sealed class SaveImageMenuAction
             {
-                public el bct;
-
-                public ef bcu;
+                public PageHandlers owner;
 
                 public string imgUri;
 
-                public void bcv(object sender, object args)
+                public void OnCustomItemSelected(object sender, object args)
                 {
-                    bcu.bbx.BeginInvoke(new MethodInvoker(async delegate
+                    owner.form.BeginInvoke(new MethodInvoker(async delegate
                     {
                         try
                         {
-                            MainForm form = bcu.bbx;
-                            string caption = !string.IsNullOrEmpty(bcu.sourceLabel) ? bcu.sourceLabel : "Gambar Web";
+                            MainForm form = owner.form;
+                            string caption = !string.IsNullOrEmpty(owner.sourceLabel) ? owner.sourceLabel : "Gambar Web";
                             string dataUrl = imgUri ?? "";
                             string cached;
                             if (dataUrl.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && form._blobImageCache.TryGetValue(dataUrl, out cached)) dataUrl = cached;
@@ -555,25 +551,25 @@ namespace DordaNo
                 }
             }
 
-            internal sealed partial class ek
+            internal sealed partial class JsonDownload
             {
                 /// <summary>
                 /// Saves the finished JSON download into the store under its original file name,
                 /// then removes the temporary copy.
                 /// </summary>
-                public async void bcp()
+                public async void IngestDownloadedJson()
                 {
                     try
                     {
                         if (!File.Exists(tempJsonPath)) return;
                         string raw = File.ReadAllText(tempJsonPath);
-                        string name = Path.GetFileName(bcm.origPath ?? "");
-                        await bcn.bbx.IngestRawJsonAsync(raw, name, "", bcn.sourceLabel ?? "", "", "", true);
+                        string name = Path.GetFileName(download.origPath ?? "");
+                        await owner.form.IngestRawJsonAsync(raw, name, "", owner.sourceLabel ?? "", "", "", true);
                         File.Delete(tempJsonPath);
                     }
                     catch { }
                 }
             }
         }
-    };
+    }
 }

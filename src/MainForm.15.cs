@@ -131,7 +131,7 @@ namespace DordaNo
                     return;
                 }
 
-                CoreWebView2Frame targetFrame = await OpenAndFindGabungkanVideoFrameAsync();
+                await OpenAndFindGabungkanVideoFrameAsync();
             }
             catch { }
         }

@@ -115,19 +115,13 @@ namespace DordaNo
             WebView2 currentView = GetCurrentWebView();
             if (currentView != null) candidates.Add(currentView);
             // The lock is held only while the popup list is copied. The awaits below run after it
-            // is released, because a Monitor lock cannot be held across an await.
-            bool lockTaken = false;
-            try
+            // is released, because a lock cannot be held across an await.
+            lock (_appPlusPopups)
             {
-                Monitor.Enter(_appPlusPopups, ref lockTaken);
                 for (int i = _appPlusPopups.Count - 1; i >= 0; i--)
                 {
                     if (_appPlusPopups[i] != null && !_appPlusPopups[i].IsDisposed) candidates.Add(_appPlusPopups[i]);
                 }
-            }
-            finally
-            {
-                if (lockTaken) Monitor.Exit(_appPlusPopups);
             }
             foreach (WebView2 view in candidates)
             {

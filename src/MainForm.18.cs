@@ -24,12 +24,12 @@ namespace DordaNo
         public async Task<bool> TryInjectProjectIntoWebViewAsync(WebView2 wv, string rawJson, string fileName)
         {
             if (wv == null || wv.CoreWebView2 == null || string.IsNullOrEmpty(rawJson)) return false;
-            var js = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+            var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             // Serializing to a JSON string literal lets the project text be passed as a JS
             // argument with quotes and newlines escaped. MaxJsonLength is raised so large projects
             // do not exceed the serializer's length limit.
-            string rawJs = js.Serialize(rawJson);
-            string fnJs = js.Serialize(fileName ?? "project.json");
+            string rawJs = serializer.Serialize(rawJson);
+            string fnJs = serializer.Serialize(fileName ?? "project.json");
 
             // Urutan: bridge resmi -> fallback file-bridge
             string script =
@@ -100,7 +100,7 @@ namespace DordaNo
         /// </summary>
         public async Task ResolveAndLaunchAppModuleAsync(string mode, string appUrl, string appTitle, string sessionId, string injectJson, string fileName)
         {
-            // UPDATE 25: kalau template punya appUrl/appTitle sendiri (string), itu PRIORITAS mutlak.
+            // Kalau template punya appUrl/appTitle sendiri (string), itu PRIORITAS mutlak.
             // JANGAN diganti tombol App+ pertama / cocokin mode — itu bikin salah modul.
             try
             {

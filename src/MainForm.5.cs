@@ -274,22 +274,21 @@ namespace DordaNo
                             else if (action == "copy_only")
                             {
                                 string copyText = (msg.ContainsKey("copyText") && msg["copyText"] != null) ? msg["copyText"].ToString().Trim() : "";
-                                string saveAutoSendId = (msg.ContainsKey("id") && msg["id"] != null) ? msg["id"].ToString().Trim() : "";
+                                string promptId = (msg.ContainsKey("id") && msg["id"] != null) ? msg["id"].ToString().Trim() : "";
                                 if (!string.IsNullOrEmpty(copyText))
                                 {
                                     try { Clipboard.SetText(copyText); } catch { }
                                 }
                                 // Tunggu 1.5s agar clipboard OS stabil, baru simpan ID agar PushPromptsToInternalWeb
                                 // nanti memicu highlight baris (teal) dan active project (hijau) di app plus.
-                                string hlId = saveAutoSendId;
                                 Task.Delay(1500).ContinueWith(delegate(Task t)
                                 {
                                     try
                                     {
-                                        if (!string.IsNullOrEmpty(hlId) && string.IsNullOrEmpty(_pendingPromptId))
+                                        if (!string.IsNullOrEmpty(promptId) && string.IsNullOrEmpty(_pendingPromptId))
                                         {
-                                            _pendingPromptId = hlId;
-                                            var inv = (System.Windows.Forms.MethodInvoker)delegate
+                                            _pendingPromptId = promptId;
+                                            MethodInvoker inv = delegate
                                             {
                                                 PushPromptsToInternalWeb();
                                             };
@@ -307,7 +306,7 @@ namespace DordaNo
                                     try { Clipboard.SetText(copyText); } catch { }
                                 }
 
-                                string saveAutoSendId = (msg.ContainsKey("id") && msg["id"] != null) ? msg["id"].ToString().Trim() : "";
+                                string promptId = (msg.ContainsKey("id") && msg["id"] != null) ? msg["id"].ToString().Trim() : "";
                                 string profileId = !string.IsNullOrEmpty(_activeProfileId) ? _activeProfileId : "flow_1";
 
                                 // Jika klik berasal dari Prompt Library (kelas.html, canvas, app+, dll),
@@ -339,11 +338,11 @@ namespace DordaNo
                                     if (string.IsNullOrEmpty(clickTitle)) clickTitle = "Canvas";
 
                                     string sourceKey = clickTitle;
-                                    if (!string.IsNullOrEmpty(prompt)) sourceKey = "canvas|" + saveAutoSendId + "|" + prompt;
+                                    if (!string.IsNullOrEmpty(prompt)) sourceKey = "canvas|" + promptId + "|" + prompt;
                                     LaunchCanvasHereAsync(sourceKey, clickTitle, "https://gemini.google.com/app?XHmWWd=" + Uri.EscapeDataString(prompt), profileId);
 
                                     // Highlight baris saja (tanpa teal/biru pulsa) - beri tanda bahwa tadi klik prompt ini
-                                    _pendingPromptId = saveAutoSendId;
+                                    _pendingPromptId = promptId;
                                     PushPromptsToInternalWeb();
                                     SetActiveTopView("app");
                                 }
@@ -353,14 +352,14 @@ namespace DordaNo
                                     try
                                     {
                                         string profileFolder = Path.Combine(ConfigStore.ProfilesRootDir, profileId);
-                                        string activeProjectProject = SharedProjectState.ResolveActiveProjectPath(profileFolder);
-                                        if (!string.IsNullOrWhiteSpace(activeProjectProject) && Directory.Exists(activeProjectProject))
-                                            activePromptProjectId = Path.GetFileName(activeProjectProject.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                                        string activeProjectPath = SharedProjectState.ResolveActiveProjectPath(profileFolder);
+                                        if (!string.IsNullOrWhiteSpace(activeProjectPath) && Directory.Exists(activeProjectPath))
+                                            activePromptProjectId = Path.GetFileName(activeProjectPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                                     }
                                     catch { }
 
-                                    bool promptProjectChanged = !string.IsNullOrWhiteSpace(activePromptProjectId) && activePromptProjectId.StartsWith("local_", StringComparison.OrdinalIgnoreCase);
-                                    bool writeActiveStateOnce = !promptProjectChanged && !string.IsNullOrWhiteSpace(activePromptProjectId);
+                                    bool activeProjectIsLocal = !string.IsNullOrWhiteSpace(activePromptProjectId) && activePromptProjectId.StartsWith("local_", StringComparison.OrdinalIgnoreCase);
+                                    bool writeActiveStateOnce = !activeProjectIsLocal && !string.IsNullOrWhiteSpace(activePromptProjectId);
                                     string activeProjectTitle = "";
                                     try
                                     {
@@ -368,7 +367,7 @@ namespace DordaNo
                                         string activeProjectPath = SharedProjectState.ResolveActiveProjectPath(profileFolder);
                                         if (!string.IsNullOrEmpty(activeProjectPath) && Directory.Exists(activeProjectPath))
                                         {
-                                            string promptJsonPath = Path.Combine(activeProjectPath, "flow_prompts.json");
+                                            string promptJsonPath = Path.Combine(activeProjectPath, SharedProjectState.PromptsFileName);
                                             if (File.Exists(promptJsonPath))
                                             {
                                                 string promptJsonText = File.ReadAllText(promptJsonPath);
@@ -396,7 +395,7 @@ namespace DordaNo
                                     {
                                         Id = "fifo_" + DateTime.Now.ToString("yyyyMMddHHmmss"),
                                         Timestamp = DateTime.Now,
-                                        PromptClickId = saveAutoSendId,
+                                        PromptClickId = promptId,
                                         ProfileId = profileId,
                                         DefaultProfile = defaultProfile,
                                         Title = pTitle,
@@ -408,12 +407,12 @@ namespace DordaNo
                                         InitialActiveProjectTitle = activeProjectTitle
                                     };
 
-                                    if (activePromptFifo == null)
-                                        activePromptFifo = new List<PromptFifoItem>();
+                                    if (_activePromptFifo == null)
+                                        _activePromptFifo = new List<PromptFifoItem>();
 
-                                    activePromptFifo.Add(fifo);
+                                    _activePromptFifo.Add(fifo);
 
-                                    _ = TriggerPromptDelayedAsync(fifo, saveAutoSendId, writeActiveStateOnce, pTitle, pDesc, jsonText, textOnlyPrompt, zipName);
+                                    _ = TriggerPromptDelayedAsync(fifo, promptId, writeActiveStateOnce, pTitle, pDesc, jsonText, textOnlyPrompt, zipName);
                                 }
                             }
                             else if (action == "project_started")
@@ -424,7 +423,7 @@ namespace DordaNo
                                     ? msg["restoreOriginal"].ToString().Trim() : "";
                                 Console.WriteLine("[Jarvis] project_started title='" + projTitle + "' id='" + projId + "' restore='" + restoreOriginal + "'");
 
-                                // FIFO full-cleanup: project_started berarti Flow berhasil mengarahkan URL ke
+                                // project_started berarti Flow berhasil mengarahkan URL ke
                                 // project baru → restore judul asli sekarang (rename tertunda dari fase generate,
                                 // sehingga popup Cocok memakai judul benar dan title-matching Flow tidak gagal).
                                 if (!string.IsNullOrEmpty(restoreOriginal) && !restoreOriginal.StartsWith("__dupe__", StringComparison.OrdinalIgnoreCase))
@@ -458,7 +457,7 @@ namespace DordaNo
                                 if (!string.IsNullOrEmpty(projTitle))
                                     SetActiveProjectsTriggerState("stop", projTitle, null, projId);
 
-                                // FIFO full-cleanup: progress 100% berarti generate selesai → rename project
+                                // Progress 100% berarti generate selesai → rename project
                                 // ke judul asli sekarang (menyusul rename duplikat __dupe__ di phase generate).
                                 try
                                 {
@@ -470,7 +469,7 @@ namespace DordaNo
 
                                     if (!string.IsNullOrEmpty(folder))
                                     {
-                                        string jsonPath = Path.Combine(folder, "flow_prompts.json");
+                                        string jsonPath = Path.Combine(folder, SharedProjectState.PromptsFileName);
                                         string titleExpr = "document.title";
                                         string pidExpr = "null";
                                         if (File.Exists(jsonPath))
@@ -520,7 +519,7 @@ namespace DordaNo
                                 if (!string.IsNullOrEmpty(projTitle))
                                     SetActiveProjectsTriggerState("stop", projTitle, null, projId);
 
-                                // FIFO full-cleanup: project_error (sama persis dgn stop) → trigger restore judul asli
+                                // project_error (sama persis dgn stop) → trigger restore judul asli
                                 // dari flow_prompts.json (rename tertunda) agar title workspace tidak nyangkut duplikat.
                                 try
                                 {
@@ -532,7 +531,7 @@ namespace DordaNo
 
                                     if (!string.IsNullOrEmpty(folder))
                                     {
-                                        string jsonPath = Path.Combine(folder, "flow_prompts.json");
+                                        string jsonPath = Path.Combine(folder, SharedProjectState.PromptsFileName);
                                         string titleExpr = "document.title";
                                         string pidExpr = "null";
                                         if (File.Exists(jsonPath))
@@ -1047,22 +1046,22 @@ namespace DordaNo
             return null;
         }
 
-        private bool SaleBelongsToMember(ResellerSaleItem s, ResellerMemberItem res, string memberEmail)
+        private bool SaleBelongsToMember(ResellerSaleItem sale, ResellerMemberItem reseller, string memberEmail)
         {
-            if (s == null) return false;
-            if (res != null && !string.IsNullOrEmpty(res.ReferralCode) && string.Equals((s.ResellerCode ?? "").Trim(), res.ReferralCode.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (sale == null) return false;
+            if (reseller != null && !string.IsNullOrEmpty(reseller.ReferralCode) && string.Equals((sale.ResellerCode ?? "").Trim(), reseller.ReferralCode.Trim(), StringComparison.OrdinalIgnoreCase))
                 return true;
-            if (!string.IsNullOrEmpty(memberEmail) && string.Equals((s.ResellerEmail ?? "").Trim(), memberEmail.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(memberEmail) && string.Equals((sale.ResellerEmail ?? "").Trim(), memberEmail.Trim(), StringComparison.OrdinalIgnoreCase))
                 return true;
             return false;
         }
 
-        private bool PayoutBelongsToMember(ResellerPayoutItem p, ResellerMemberItem res, string memberEmail)
+        private bool PayoutBelongsToMember(ResellerPayoutItem payout, ResellerMemberItem reseller, string memberEmail)
         {
-            if (p == null) return false;
-            if (res != null && !string.IsNullOrEmpty(res.ReferralCode) && string.Equals((p.ResellerCode ?? "").Trim(), res.ReferralCode.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (payout == null) return false;
+            if (reseller != null && !string.IsNullOrEmpty(reseller.ReferralCode) && string.Equals((payout.ResellerCode ?? "").Trim(), reseller.ReferralCode.Trim(), StringComparison.OrdinalIgnoreCase))
                 return true;
-            if (!string.IsNullOrEmpty(memberEmail) && string.Equals((p.ResellerEmail ?? "").Trim(), memberEmail.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(memberEmail) && string.Equals((payout.ResellerEmail ?? "").Trim(), memberEmail.Trim(), StringComparison.OrdinalIgnoreCase))
                 return true;
             return false;
         }
@@ -1207,8 +1206,8 @@ namespace DordaNo
             if (_cfg == null) _cfg = ConfigStore.Load();
             if (_cfg.ResellerPayouts == null) _cfg.ResellerPayouts = new List<ResellerPayoutItem>();
 
-            ResellerMemberItem res = FindResellerForActiveMember();
-            if (res == null)
+            ResellerMemberItem reseller = FindResellerForActiveMember();
+            if (reseller == null)
             {
                 PostResellerActionResult("reseller_payout_result", false, "Aktifkan profil Reseller Anda terlebih dahulu.");
                 return;
@@ -1222,7 +1221,7 @@ namespace DordaNo
 
             string method = (msg.ContainsKey("method") && msg["method"] != null) ? msg["method"].ToString().Trim() : "";
             string accountNumber = (msg.ContainsKey("account_number") && msg["account_number"] != null) ? msg["account_number"].ToString().Trim() : "";
-            string accountName = (msg.ContainsKey("account_name") && msg["account_name"] != null) ? msg["account_name"].ToString().Trim() : res.Name;
+            string accountName = (msg.ContainsKey("account_name") && msg["account_name"] != null) ? msg["account_name"].ToString().Trim() : reseller.Name;
 
             int minWithdraw = _cfg.ResellerMinWithdraw > 0 ? _cfg.ResellerMinWithdraw : 50000;
             if (amount < minWithdraw)
@@ -1242,7 +1241,7 @@ namespace DordaNo
             {
                 foreach (ResellerSaleItem s in _cfg.ResellerSales)
                 {
-                    if (SaleBelongsToMember(s, res, memberEmail) && !string.Equals((s.Status ?? "").Trim(), "Dibatalkan", StringComparison.OrdinalIgnoreCase))
+                    if (SaleBelongsToMember(s, reseller, memberEmail) && !string.Equals((s.Status ?? "").Trim(), "Dibatalkan", StringComparison.OrdinalIgnoreCase))
                     {
                         totalEarned += s.CommissionAmount;
                     }
@@ -1252,7 +1251,7 @@ namespace DordaNo
             double totalWithdrawn = 0;
             foreach (ResellerPayoutItem p in _cfg.ResellerPayouts)
             {
-                if (PayoutBelongsToMember(p, res, memberEmail) && !string.Equals((p.Status ?? "").Trim(), "Ditolak", StringComparison.OrdinalIgnoreCase))
+                if (PayoutBelongsToMember(p, reseller, memberEmail) && !string.Equals((p.Status ?? "").Trim(), "Ditolak", StringComparison.OrdinalIgnoreCase))
                 {
                     totalWithdrawn += p.Amount;
                 }
@@ -1269,8 +1268,8 @@ namespace DordaNo
             {
                 Id = "pay_" + DateTime.Now.ToString("yyyyMMddHHmmss"),
                 Date = DateTime.Now.ToString("yyyy-MM-dd"),
-                ResellerCode = res.ReferralCode,
-                ResellerEmail = res.Email,
+                ResellerCode = reseller.ReferralCode,
+                ResellerEmail = reseller.Email,
                 Amount = amount,
                 Method = method,
                 AccountNumber = accountNumber,
@@ -1333,7 +1332,7 @@ namespace DordaNo
             public string InitialActiveProjectTitle { get; set; }
         }
 
-        private List<PromptFifoItem> activePromptFifo;
+        private List<PromptFifoItem> _activePromptFifo;
 
         // Toggled by the internal pages' mute buttons ("toggle_mute").
         private bool SilentTrimMode { get; set; }
@@ -1365,7 +1364,7 @@ namespace DordaNo
                 ShowActiveOrHome();
                 PutTextInEditor(!string.IsNullOrEmpty(textOnlyPrompt) ? textOnlyPrompt : jsonText, true);
             }
-            if (activePromptFifo != null) activePromptFifo.Remove(fifo);
+            if (_activePromptFifo != null) _activePromptFifo.Remove(fifo);
             _pendingPromptId = promptId ?? "";
             PushPromptsToInternalWeb();
         }

@@ -29,7 +29,7 @@ namespace DordaNo
             _webViewFrames[core] = frameList;
             // One handler set per page: the bridge's messages, downloads, the context menu and the
             // page's frame list.
-            var pageHandlers = new ef { bbx = this, core = core, frameList = frameList, sourceLabel = sourceLabel };
+            var pageHandlers = new PageHandlers { form = this, core = core, frameList = frameList, sourceLabel = sourceLabel };
 
             try
             {
@@ -65,9 +65,9 @@ namespace DordaNo
                     {
                         string raw = me.WebMessageAsJson;
                         if (string.IsNullOrEmpty(raw)) return;
-                        var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
-                        MainForm.BlobMessage msg = null;
-                        try { msg = ser.Deserialize<MainForm.BlobMessage>(raw); } catch { msg = null; }
+                        var ser = new JavaScriptSerializer();
+                        BlobMessage msg = null;
+                        try { msg = ser.Deserialize<BlobMessage>(raw); } catch { msg = null; }
                         if (msg == null) return;
                         if (msg.type == "NATIVE_FILE_PICK") { await HandleNativeFilePickAsync(core, msg); return; }
                         if (msg.type == "NATIVE_JSON_PICK") { await HandleNativeJsonPickAsync(core, msg); return; }
@@ -133,7 +133,7 @@ namespace DordaNo
                         double scale = 1.0;
                         if (w > maxSide || h > maxSide)
                         {
-                            scale = Math.Min((double)maxSide / (double)w, (double)maxSide / (double)h);
+                            scale = Math.Min((double)maxSide / w, (double)maxSide / h);
                             w = Math.Max(1, (int)(w * scale));
                             h = Math.Max(1, (int)(h * scale));
                         }
@@ -141,8 +141,8 @@ namespace DordaNo
                         using (Bitmap bmp = new Bitmap(w, h))
                         using (Graphics g = Graphics.FromImage(bmp))
                         {
-                            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                            g.SmoothingMode = SmoothingMode.HighQuality;
                             g.DrawImage(img, 0, 0, w, h);
     
                             using (MemoryStream ms2 = new MemoryStream())
@@ -371,7 +371,7 @@ namespace DordaNo
         }
 
         /// <summary>The page asks for a local file: it gets the picked file as a data URL.</summary>
-        private async Task HandleNativeFilePickAsync(CoreWebView2 core, MainForm.BlobMessage msg)
+        private async Task HandleNativeFilePickAsync(CoreWebView2 core, BlobMessage msg)
         {
             using (OpenFileDialog ofd = new OpenFileDialog())
             {
@@ -385,7 +385,7 @@ namespace DordaNo
         }
 
         /// <summary>The page asks for a JSON file: it gets the picked file's text.</summary>
-        private async Task HandleNativeJsonPickAsync(CoreWebView2 core, MainForm.BlobMessage msg)
+        private async Task HandleNativeJsonPickAsync(CoreWebView2 core, BlobMessage msg)
         {
             using (OpenFileDialog ofd = new OpenFileDialog())
             {
@@ -400,7 +400,7 @@ namespace DordaNo
         /// The page creates a scene: its JSON is kept in the HASIL SCENE store and the page is told
         /// whether that worked.
         /// </summary>
-        private async Task HandleNativeSceneCreateAsync(CoreWebView2 core, MainForm.BlobMessage msg)
+        private async Task HandleNativeSceneCreateAsync(CoreWebView2 core, BlobMessage msg)
         {
             bool saved = await IngestRawJsonAsync(msg.json ?? msg.text ?? "", msg.name ?? "scene.json", "scene", msg.appTitle ?? "", msg.appUrl ?? "", msg.sessionId ?? "", msg.autoOpenDrawer ?? true);
             await ReplyToNativeBridgeAsync(core, "sceneCreate", new Dictionary<string, object> { { "callbackId", msg.callbackId ?? "" }, { "ok", saved } });
@@ -497,12 +497,12 @@ namespace DordaNo
         {
             if (sourceCore == null || string.IsNullOrWhiteSpace(videoUrl)) return null;
     
-            // Kemungkinan 1: video URL bisa di-fetch dari isi WebView2 chat Flow,
+            // Video URL bisa di-fetch dari isi WebView2 chat Flow,
             // supaya cookies/session Flow terpakai walau link hasil memakai domain media.
             try
             {
-                var ws = await FetchVideoBytesFromWebViewAsync(sourceCore, videoUrl);
-                if (ws != null && ws.Item1 != null && ws.Item1.Length > 0) return ws;
+                var fromPage = await FetchVideoBytesFromWebViewAsync(sourceCore, videoUrl);
+                if (fromPage != null && fromPage.Item1 != null && fromPage.Item1.Length > 0) return fromPage;
             }
             catch {}
     
@@ -511,17 +511,17 @@ namespace DordaNo
                 string cookieHeader = "";
                 try
                 {
-                    var agentNative = Uri.IsWellFormedUriString(videoUrl, UriKind.Absolute) ? new Uri(videoUrl) : null;
-                    if (agentNative != null && sourceCore.CookieManager != null)
+                    var videoUri = Uri.IsWellFormedUriString(videoUrl, UriKind.Absolute) ? new Uri(videoUrl) : null;
+                    if (videoUri != null && sourceCore.CookieManager != null)
                     {
-                        var cookies = await sourceCore.CookieManager.GetCookiesAsync(agentNative.AbsoluteUri);
-                        var pair = new List<string>();
+                        var cookies = await sourceCore.CookieManager.GetCookiesAsync(videoUri.AbsoluteUri);
+                        var cookiePairs = new List<string>();
                         foreach (CoreWebView2Cookie ck in cookies)
                         {
                             if (ck == null || string.IsNullOrWhiteSpace(ck.Name)) continue;
-                            pair.Add(ck.Name + "=" + ck.Value);
+                            cookiePairs.Add(ck.Name + "=" + ck.Value);
                         }
-                        cookieHeader = string.Join("; ", pair.ToArray());
+                        cookieHeader = string.Join("; ", cookiePairs.ToArray());
                     }
                 }
                 catch {}
@@ -582,7 +582,7 @@ namespace DordaNo
             try
             {
                 EnqueueVideoTransfer(new Dictionary<string, object> {
-                    { "t", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
+                    { "t", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
                     { "fileName", fileName ?? "flow_video.mp4" },
                     { "mimeType", string.IsNullOrWhiteSpace(mimeType) ? "video/mp4" : mimeType },
                     { "base64", b64 }
@@ -593,7 +593,7 @@ namespace DordaNo
             {
                 frame = await OpenAndFindGabungkanVideoFrameAsync();
                 EnqueueVideoTransfer(new Dictionary<string, object> {
-                    { "t", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
+                    { "t", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
                     { "fileName", fileName ?? "flow_video.mp4" },
                     { "mimeType", string.IsNullOrWhiteSpace(mimeType) ? "video/mp4" : mimeType },
                     { "base64", b64 }
@@ -619,7 +619,7 @@ namespace DordaNo
             {
                 var frame = await OpenAndFindGabungkanVideoFrameAsync();
                 EnqueueVideoTransfer(new Dictionary<string, object> {
-                    { "t", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
+                    { "t", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
                     { "fallbackUrl", videoUrl ?? "" }
                 });
                 if (frame != null)
@@ -658,7 +658,7 @@ namespace DordaNo
             try
             {
                 string txt = File.ReadAllText(path, Encoding.UTF8);
-                var ser = new System.Web.Script.Serialization.JavaScriptSerializer{ MaxJsonLength = int.MaxValue };
+                var ser = new JavaScriptSerializer{ MaxJsonLength = int.MaxValue };
                 var list = ser.Deserialize<List<SavedStoreItem>>(txt);
                 return list ?? new List<SavedStoreItem>();
             }
@@ -669,7 +669,7 @@ namespace DordaNo
         {
             try
             {
-                var ser = new System.Web.Script.Serialization.JavaScriptSerializer{ MaxJsonLength = int.MaxValue };
+                var ser = new JavaScriptSerializer{ MaxJsonLength = int.MaxValue };
                 File.WriteAllText(GetSavedStoreIndexPath(kind), ser.Serialize(list ?? new List<SavedStoreItem>()), Encoding.UTF8);
             }
             catch {}

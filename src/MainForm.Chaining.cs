@@ -25,35 +25,35 @@ namespace DordaNo {
             // be delivered.
             if (!_drawerReady || _drawerWebView == null || _drawerWebView.CoreWebView2 == null) return;
             try {
-                SavedStoreItem it = FindSavedStoreItem("project", id);
-                if (it == null) return;
-                string fp = Path.Combine(GetSavedStoreDir("project"), it.storedFile ?? "");
-                if (!File.Exists(fp)) return;
-                string raw = File.ReadAllText(fp, Encoding.UTF8);
+                SavedStoreItem item = FindSavedStoreItem("project", id);
+                if (item == null) return;
+                string path = Path.Combine(GetSavedStoreDir("project"), item.storedFile ?? "");
+                if (!File.Exists(path)) return;
+                string raw = File.ReadAllText(path, Encoding.UTF8);
                 JavaScriptSerializer ser = new JavaScriptSerializer();
                 // The serializer's default limit of 2,097,152 characters is too small for files
                 // holding base64 images. The same instance serializes the result below, so the
                 // raised limit applies there too.
                 ser.MaxJsonLength = int.MaxValue;
-                Dictionary<string, object> d = ser.Deserialize<Dictionary<string, object>>(raw);
-                if (d == null) return;
+                Dictionary<string, object> doc = ser.Deserialize<Dictionary<string, object>>(raw);
+                if (doc == null) return;
                 List<Dictionary<string, object>> assets = new List<Dictionary<string, object>>();
                 List<Dictionary<string, object>> scenes = new List<Dictionary<string, object>>();
                 List<Dictionary<string, object>> prompts = new List<Dictionary<string, object>>();
                 HashSet<string> seenImgs = new HashSet<string>();
                 // Used only for the output scene cards, keyed by their generated title.
-                Dictionary<string, object> editedPrompts = d.ContainsKey("editedScenePrompts") ? d["editedScenePrompts"] as Dictionary<string, object> : null;
+                Dictionary<string, object> editedPrompts = doc.ContainsKey("editedScenePrompts") ? doc["editedScenePrompts"] as Dictionary<string, object> : null;
                 // Each image is keyed by a hash of its normalized data URL. The first occurrence
                 // keeps its title and file name, and later copies under other fields are dropped.
                 // Empty results after normalization are ignored. ".png" is appended whatever the
                 // actual image type.
                 Action<string, string, string, string> addAsset = (title, fileName, kind, dataUrl) => {
-                    string u = NormalizeImgDataUrl(dataUrl);
-                    if (string.IsNullOrEmpty(u)) return;
-                    string k = ImageHashKeyForDataUrl(u);
-                    if (seenImgs.Contains(k)) return;
-                    seenImgs.Add(k);
-                    assets.Add(new Dictionary<string, object> { { "title", title }, { "fileName", fileName + ".png" }, { "kind", kind }, { "data", u } });
+                    string normalized = NormalizeImgDataUrl(dataUrl);
+                    if (string.IsNullOrEmpty(normalized)) return;
+                    string hashKey = ImageHashKeyForDataUrl(normalized);
+                    if (seenImgs.Contains(hashKey)) return;
+                    seenImgs.Add(hashKey);
+                    assets.Add(new Dictionary<string, object> { { "title", title }, { "fileName", fileName + ".png" }, { "kind", kind }, { "data", normalized } });
                 };
                 // Whitespace-only text is skipped. Every prompt from this helper is filed under
                 // section "Project".
@@ -63,8 +63,8 @@ namespace DordaNo {
                 };
                 // The "menus" layout is tried first. If "menus" is missing or not an object, the
                 // file is read as the V5.5 layout instead, never both.
-                if (d.ContainsKey("menus") && d["menus"] is Dictionary<string, object>) {
-                    Dictionary<string, object> menus = (Dictionary<string, object>)d["menus"];
+                if (doc.ContainsKey("menus") && doc["menus"] is Dictionary<string, object>) {
+                    Dictionary<string, object> menus = (Dictionary<string, object>)doc["menus"];
                     foreach (KeyValuePair<string, object> me in menus) {
                         Dictionary<string, object> menu = me.Value as Dictionary<string, object>;
                         if (menu == null) continue;
@@ -128,16 +128,16 @@ namespace DordaNo {
                                     StringBuilder sbp = new StringBuilder();
                                     ArrayList dets = sc.ContainsKey("details") ? sc["details"] as ArrayList : null;
                                     if (dets != null) {
-                                        foreach (object dr in dets) {
-                                            Dictionary<string, object> dd = dr as Dictionary<string, object>;
-                                            if (dd == null) continue;
+                                        foreach (object row in dets) {
+                                            Dictionary<string, object> rowMap = row as Dictionary<string, object>;
+                                            if (rowMap == null) continue;
                                             // label_id is preferred over label, and value_id over
                                             // value. A row without a value is dropped, and one
                                             // without a label keeps the bare value. For example,
                                             // {label_id:"Kamera", value:"close-up"} gives "Kamera:
                                             // close-up".
-                                            string lb = StrProp(dd, "label_id", ""); if (string.IsNullOrEmpty(lb)) lb = StrProp(dd, "label", "");
-                                            string vv = StrProp(dd, "value_id", ""); if (string.IsNullOrEmpty(vv)) vv = StrProp(dd, "value", "");
+                                            string lb = StrProp(rowMap, "label_id", ""); if (string.IsNullOrEmpty(lb)) lb = StrProp(rowMap, "label", "");
+                                            string vv = StrProp(rowMap, "value_id", ""); if (string.IsNullOrEmpty(vv)) vv = StrProp(rowMap, "value", "");
                                             if (!string.IsNullOrEmpty(vv)) sbp.AppendLine((string.IsNullOrEmpty(lb) ? "" : lb + ": ") + vv);
                                         }
                                     }
@@ -163,9 +163,9 @@ namespace DordaNo {
                     }
                 } else {
                     // Struktur V5.5: images.*, fields, outputs
-                    Dictionary<string, object> v5Imgs = d.ContainsKey("images") ? d["images"] as Dictionary<string, object> : null;
-                    Dictionary<string, object> v5Fields = d.ContainsKey("fields") ? d["fields"] as Dictionary<string, object> : null;
-                    Dictionary<string, object> v5Outs = d.ContainsKey("outputs") ? d["outputs"] as Dictionary<string, object> : null;
+                    Dictionary<string, object> v5Imgs = doc.ContainsKey("images") ? doc["images"] as Dictionary<string, object> : null;
+                    Dictionary<string, object> v5Fields = doc.ContainsKey("fields") ? doc["fields"] as Dictionary<string, object> : null;
+                    Dictionary<string, object> v5Outs = doc.ContainsKey("outputs") ? doc["outputs"] as Dictionary<string, object> : null;
                     if (v5Imgs != null) {
                         // Foto Produk Library (multi-foto, masing-masing punya collageBase64)
                         ArrayList plLib = v5Imgs.ContainsKey("productLibrary") ? v5Imgs["productLibrary"] as ArrayList : null;
@@ -191,11 +191,11 @@ namespace DordaNo {
                         ArrayList models = v5Imgs.ContainsKey("models") ? v5Imgs["models"] as ArrayList : null;
                         if (models != null) {
                             for (int mi = 0; mi < models.Count; mi++) {
-                                Dictionary<string, object> m = models[mi] as Dictionary<string, object>;
-                                if (m == null) continue;
-                                string role = StrProp(m, "role", "");
-                                string mt = string.IsNullOrEmpty(role) ? ("Foto Model #" + (mi + 1)) : ("Foto Model · " + role);
-                                addAsset(mt, "Model_" + (mi + 1), "character", StrProp(m, "base64", ""));
+                                Dictionary<string, object> model = models[mi] as Dictionary<string, object>;
+                                if (model == null) continue;
+                                string role = StrProp(model, "role", "");
+                                string modelTitle = string.IsNullOrEmpty(role) ? ("Foto Model #" + (mi + 1)) : ("Foto Model · " + role);
+                                addAsset(modelTitle, "Model_" + (mi + 1), "character", StrProp(model, "base64", ""));
                             }
                         }
                         addAsset("Location Sheet", "Location_Sheet", "location", StrProp(v5Imgs, "locationSheetBase64", ""));
@@ -207,10 +207,10 @@ namespace DordaNo {
                             ArrayList arr = v5Imgs.ContainsKey(arrKey) ? v5Imgs[arrKey] as ArrayList : null;
                             if (arr == null) return;
                             for (int ai = 0; ai < arr.Count; ai++) {
-                                object o = arr[ai];
-                                if (o is string) addAsset(title + " #" + (ai + 1), fnPfx + "_" + (ai + 1), kind, o as string);
-                                else if (o is Dictionary<string, object>) {
-                                    Dictionary<string, object> md = (Dictionary<string, object>)o;
+                                object entry = arr[ai];
+                                if (entry is string) addAsset(title + " #" + (ai + 1), fnPfx + "_" + (ai + 1), kind, entry as string);
+                                else if (entry is Dictionary<string, object>) {
+                                    Dictionary<string, object> md = (Dictionary<string, object>)entry;
                                     string src = StrProp(md, "fromModel", ""); if (string.IsNullOrEmpty(src)) src = StrProp(md, "fromCastId", ""); if (string.IsNullOrEmpty(src)) src = StrProp(md, "fromProductId", "");
                                     string lbl = !string.IsNullOrEmpty(src) ? (title + " · " + src) : (title + " #" + (ai + 1));
                                     addAsset(lbl, fnPfx + "_" + (ai + 1), kind, StrProp(md, "base64", ""));
@@ -221,8 +221,8 @@ namespace DordaNo {
                         addAssetList("additionalLocationPhotos", "Foto Lokasi Tambahan", "Lokasi_Tambahan", "location");
                         Dictionary<string, object> anc = v5Imgs.ContainsKey("anchors") ? v5Imgs["anchors"] as Dictionary<string, object> : null;
                         if (anc != null) {
-                            foreach (KeyValuePair<string, object> a in anc) {
-                                addPrompt("Visual Anchor · " + a.Key, a.Value as string);
+                            foreach (KeyValuePair<string, object> anchor in anc) {
+                                addPrompt("Visual Anchor · " + anchor.Key, anchor.Value as string);
                             }
                         }
                     }
@@ -230,7 +230,7 @@ namespace DordaNo {
                     // in outputs is skipped, including plain text ones, not just those with
                     // images.
                     bool usedProdItems = false;
-                    ArrayList prodItemsSrc = d.ContainsKey("productionItems") ? d["productionItems"] as ArrayList : null;
+                    ArrayList prodItemsSrc = doc.ContainsKey("productionItems") ? doc["productionItems"] as ArrayList : null;
                     if (prodItemsSrc != null && prodItemsSrc.Count > 0) {
                         usedProdItems = true;
                         for (int pi = 0; pi < prodItemsSrc.Count; pi++) {
@@ -245,13 +245,13 @@ namespace DordaNo {
                             // The stored title is appended only when it is more than a plain scene
                             // number. "scene #3" and "Scene3" are dropped, while "Opening shot"
                             // gives "Scene #3 · Opening shot".
-                            if (!string.IsNullOrEmpty(rawTitle) && !System.Text.RegularExpressions.Regex.IsMatch(rawTitle, @"^scene\s*#?\s*\d+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) {
+                            if (!string.IsNullOrEmpty(rawTitle) && !Regex.IsMatch(rawTitle, @"^scene\s*#?\s*\d+$", RegexOptions.IgnoreCase)) {
                                 prodTitle = prodTitle + " · " + rawTitle;
                             }
                             string vp = StrProp(itSrc, "videoPrompt", "") ?? "";
                             string ip = StrProp(itSrc, "imagePrompt", "") ?? "";
                             string narr = (StrProp(itSrc, "narration", "") ?? "").Trim();
-                            string ms = (StrProp(itSrc, "motionSettings", "") ?? "").Trim();
+                            string motionSettings = (StrProp(itSrc, "motionSettings", "") ?? "").Trim();
                             // Only a JSON boolean true counts. A string "true" is not a bool here,
                             // so the item is still merged.
                             bool promptEdited = itSrc.ContainsKey("promptEdited") && itSrc["promptEdited"] is bool && (bool)itSrc["promptEdited"];
@@ -263,11 +263,11 @@ namespace DordaNo {
                                 // The motion settings go first, and any existing prompt moves
                                 // under [SARAN GERAKAN]. This is skipped if the marker or the
                                 // settings text is already present, so reloading does not stack it
-                                // twice. For example, ms "pan kiri" and vp "close-up" become
+                                // twice. For example, motionSettings "pan kiri" and vp "close-up" become
                                 // "[SETTING GERAKAN]\npan kiri\n\n[SARAN GERAKAN]\nclose-up". This
                                 // runs before the narration step so narration always ends up last.
-                                if (!string.IsNullOrEmpty(ms) && vp.IndexOf("[SETTING GERAKAN]", StringComparison.OrdinalIgnoreCase) < 0 && vp.IndexOf(ms, StringComparison.OrdinalIgnoreCase) < 0) {
-                                    vp = "[SETTING GERAKAN]\n" + ms + (!string.IsNullOrWhiteSpace(vp) ? "\n\n[SARAN GERAKAN]\n" + vp : "");
+                                if (!string.IsNullOrEmpty(motionSettings) && vp.IndexOf("[SETTING GERAKAN]", StringComparison.OrdinalIgnoreCase) < 0 && vp.IndexOf(motionSettings, StringComparison.OrdinalIgnoreCase) < 0) {
+                                    vp = "[SETTING GERAKAN]\n" + motionSettings + (!string.IsNullOrWhiteSpace(vp) ? "\n\n[SARAN GERAKAN]\n" + vp : "");
                                 }
                                 // The narration is appended only when the prompt does not already
                                 // contain it, compared case-insensitively as a substring.
@@ -292,18 +292,18 @@ namespace DordaNo {
                         }
                     }
                     // Ambil narasi global
-                    ArrayList globalNarrationList = d.ContainsKey("globalNarration") ? d["globalNarration"] as ArrayList : null;
+                    ArrayList globalNarrationList = doc.ContainsKey("globalNarration") ? doc["globalNarration"] as ArrayList : null;
                     // Entries may be strings or objects with text or narration. Blank entries are
                     // dropped, and the rest are trimmed and joined one per line.
                     if (globalNarrationList != null && globalNarrationList.Count > 0) {
                         StringBuilder sbNarr = new StringBuilder();
-                        foreach (object nn in globalNarrationList) {
-                            string line = nn as string;
+                        foreach (object entry in globalNarrationList) {
+                            string line = entry as string;
                             if (string.IsNullOrEmpty(line)) {
-                                Dictionary<string, object> nd = nn as Dictionary<string, object>;
-                                if (nd != null) {
-                                    line = StrProp(nd, "text", "");
-                                    if (string.IsNullOrEmpty(line)) line = StrProp(nd, "narration", "");
+                                Dictionary<string, object> entryMap = entry as Dictionary<string, object>;
+                                if (entryMap != null) {
+                                    line = StrProp(entryMap, "text", "");
+                                    if (string.IsNullOrEmpty(line)) line = StrProp(entryMap, "narration", "");
                                 }
                             }
                             if (!string.IsNullOrWhiteSpace(line)) sbNarr.AppendLine(line.Trim());
@@ -318,19 +318,18 @@ namespace DordaNo {
                         addPrompt("Detail Karakter AI", StrProp(v5Fields, "ai-model-custom-details", ""));
                     }
                     if (v5Outs != null) {
-                        foreach (KeyValuePair<string, object> o in v5Outs) {
-                            string sv = o.Value as string;
+                        foreach (KeyValuePair<string, object> output in v5Outs) {
+                            string sv = output.Value as string;
                             if (string.IsNullOrEmpty(sv)) continue;
                             // Jika kita sudah punya production items, jangan double-add dari outputs
                             if (usedProdItems) continue;
                             // Only quoted data:image URLs in src attributes are captured. Every
                             // image in one output becomes a card sharing that output's whole
                             // stripped text.
-                            MatchCollection imgsInOut = System.Text.RegularExpressions.Regex.Matches(sv, "<img[^>]+src=[\"'](data:image/[^\"']+)[\"']", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            MatchCollection imgsInOut = Regex.Matches(sv, "<img[^>]+src=[\"'](data:image/[^\"']+)[\"']", RegexOptions.IgnoreCase);
                             string stripped = HtmlToReadableText(sv);
                             // Kalau output mengandung gambar, treat sebagai scene cards
                             if (imgsInOut.Count > 0) {
-                                int odx = 1;
                                 foreach (Match im in imgsInOut) {
                                     // The title doubles as the key into editedScenePrompts, so
                                     // changing its format or the order in which cards are built
@@ -340,15 +339,15 @@ namespace DordaNo {
                                     // and "Scene #3 (B)". Inside the initializer below,
                                     // scenes.Count is read before Add, so imageName matches the
                                     // title and itemIndex is that number minus one.
-                                    string scTitle = "Scene #" + (scenes.Count + 1) + " (" + o.Key.ToUpperInvariant() + ")";
+                                    string scTitle = "Scene #" + (scenes.Count + 1) + " (" + output.Key.ToUpperInvariant() + ")";
                                     // A saved edit replaces the stripped text for this card only.
                                     // A non-string value under the key yields an empty prompt.
                                     string vp = editedPrompts != null && editedPrompts.ContainsKey(scTitle) ? editedPrompts[scTitle] as string : stripped;
                                     scenes.Add(new Dictionary<string, object>() {
                                     { "title", scTitle },
-                                    { "section", o.Key.ToUpperInvariant() },
+                                    { "section", output.Key.ToUpperInvariant() },
                                     { "image", NormalizeImgDataUrl(im.Groups[1].Value) },
-                                    { "imageName", "Scene_" + (scenes.Count + 1) + "_" + o.Key + ".png" },
+                                    { "imageName", "Scene_" + (scenes.Count + 1) + "_" + output.Key + ".png" },
                                     { "videoPrompt", vp ?? "" },
                                     { "imagePrompt", "" },
                                     { "narration", "" },
@@ -357,22 +356,21 @@ namespace DordaNo {
                                     { "itemIndex", scenes.Count },
                                     { "sceneKey", scTitle }
                                 });
-                                    odx++;
                                 }
                             } else {
-                                if (!string.IsNullOrWhiteSpace(stripped)) addPrompt("Hasil Output & Prompt (" + o.Key.ToUpperInvariant() + ")", stripped);
+                                if (!string.IsNullOrWhiteSpace(stripped)) addPrompt("Hasil Output & Prompt (" + output.Key.ToUpperInvariant() + ")", stripped);
                             }
                         }
                     }
                 }
-                object cleanVideoPromptNode = BuildCleanPromptJsonNode(d, "");
+                object cleanVideoPromptNode = BuildCleanPromptJsonNode(doc, "");
                 // Serialized on its own so the page receives it as text.
                 string cleanPromptJson = ser.Serialize(cleanVideoPromptNode);
                 var resultObj = new Dictionary<string, object> {
-                { "id", it.id },
-                { "title", it.title },
-                { "fileName", it.fileName },
-                { "mode", it.mode },
+                { "id", item.id },
+                { "title", item.title },
+                { "fileName", item.fileName },
+                { "mode", item.mode },
                 { "jsonPromptText", cleanPromptJson },
                 { "assets", assets },
                 { "sceneCards", scenes },

@@ -218,7 +218,7 @@ namespace DordaNo {
             public int releasedTicks;
             public MainForm owner;
 
-            public void OnDragWatchTick(object ws, EventArgs we)
+            public void OnDragWatchTick(object sender, EventArgs e)
             {
                 // The timer stops itself once the owner's drag flag is cleared, so it never
                 // outlives the drag.
@@ -229,7 +229,7 @@ namespace DordaNo {
                 }
 
                 // A clear 32768 bit in the result counts as a released reading for this tick.
-                if ((GetAsyncKeyState(1) & 32768) == 0) {
+                if ((GetAsyncKeyState(VK_LBUTTON) & 32768) == 0) {
                     releasedTicks++;
 
                     // Two consecutive released readings are needed before a left-up is sent, and
@@ -237,7 +237,7 @@ namespace DordaNo {
                     // tick until the drag flag clears.
                     if (releasedTicks >= 2) {
                         try {
-                            // 強制左ボタン解放 (global mouse_event)
+                            // Forces a global left-button release (mouse_event).
                             mouse_event(MouseEventLeftUp, 0, 0, 0, 0);
                         } catch {
                         }
