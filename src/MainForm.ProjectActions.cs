@@ -5,7 +5,6 @@ using System.IO;
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
